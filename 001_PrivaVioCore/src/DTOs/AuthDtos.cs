@@ -1,0 +1,11 @@
+namespace PrivaVio.Core.DTOs;
+
+/// <summary>
+/// Carries the verification token; the request type adds no format rules.
+/// </summary>
+public record VerifyEmailRequest(string Token);
+public record ResendVerificationRequest(string Email);
+/// <summary>
+/// Deletion needs the account password, not just the session.
+/// </summary>
+public record DeleteAccountRequest(string Password);

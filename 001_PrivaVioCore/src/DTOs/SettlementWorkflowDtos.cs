@@ -1,0 +1,10 @@
+namespace PrivaVio.Core.DTOs;
+
+/// <summary>
+/// Reason is non-nullable; callers must always supply rejection text.
+/// </summary>
+public record RejectSettlementRequest(string Reason);
+/// <summary>
+/// Notes defaults to null, so omitting it still binds.
+/// </summary>
+public record UpdateSettlementRequest(decimal Amount, string? Notes = null);
