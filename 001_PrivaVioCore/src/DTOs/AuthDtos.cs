@@ -9,3 +9,14 @@ public record ResendVerificationRequest(string Email);
 /// Deletion needs the account password, not just the session.
 /// </summary>
 public record DeleteAccountRequest(string Password);
+
+/// <summary>A signed-in session: the token and the user it belongs to.</summary>
+public record LoginResponse(
+    string Token,
+    Guid UserId,
+    string Email,
+    string DisplayName,
+    bool IsPremium,
+    string PreferredLanguage,
+    string PreferredCurrency,
+    string? AvatarUrl = null);

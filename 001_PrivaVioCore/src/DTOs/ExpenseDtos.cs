@@ -40,3 +40,8 @@ public record UpdateExpenseRequest(
     decimal? ExchangeRate = null,
     decimal? EstimatedAmount = null,
     bool? AmountRemindersOff = null);
+
+/// <summary>
+/// One participant of an expense: a custom share wins over a weight, which wins over an equal split.
+/// </summary>
+public record ExpenseParticipantRequest(Guid UserId, decimal? CustomShare = null, decimal? Weight = null);

@@ -35,3 +35,19 @@ public static class EntitlementStatuses
     public const string Expired = "expired";
     public const string Refunded = "refunded";
 }
+
+/// <summary>
+/// What a purchase grants: a personal PRO (Kind pro), or a group's pass or club pool (GroupId set).
+/// </summary>
+public class Entitlement
+{
+    public Guid UserId { get; set; }
+    public Guid? GroupId { get; set; }
+    public string Kind { get; set; } = null!;
+    public string Source { get; set; } = null!;
+    public string Status { get; set; } = EntitlementStatuses.Active;
+    public DateTime CreatedAt { get; set; }
+    public DateTime? ExpiresAt { get; set; }
+    public string? ManageUrl { get; set; }
+    public string? CancelUrl { get; set; }
+}

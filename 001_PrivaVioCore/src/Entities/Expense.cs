@@ -11,7 +11,8 @@ public class Expense
     /// </summary>
     public Guid Id { get; set; }
     public Guid GroupId { get; set; }
-    public Guid PaidBy { get; set; }
+    public Guid PaidByUserId { get; set; }
+    public Guid CreatedByUserId { get; set; }
     public decimal Amount { get; set; }
     /// <summary>
     /// Defaults to EUR when nothing else is set, independent of the group currency.
@@ -24,6 +25,15 @@ public class Expense
     /// </summary>
     public string? Category { get; set; }
     public Guid? CategoryId { get; set; } // FK to ExpenseCategory
+    public DateTime ExpenseDate { get; set; }
+    public string? Notes { get; set; }
+    public Guid? ActivityId { get; set; }
+    /// <summary>Amount and currency as entered, when converted from a foreign currency.</summary>
+    public decimal? OriginalAmount { get; set; }
+    public string? OriginalCurrency { get; set; }
+    /// <summary>True while the real amount is still to be filled in; EstimatedAmount holds the guess.</summary>
+    public bool IsAmountPending { get; set; }
+    public decimal? EstimatedAmount { get; set; }
 
     /// <summary>The allowance this expense was paid from, or null if paid outside it.</summary>
     public Guid? AllowanceId { get; set; }
@@ -36,8 +46,9 @@ public class Expense
     public DateTime CreatedAt { get; set; }
 
     public Group Group { get; set; } = null!;
-    public User Payer { get; set; } = null!; // payer
-    public ExpenseCategory? CategoryNavigation { get; set; }
+    public User PaidByUser { get; set; } = null!; // payer
+    public ExpenseCategory? ExpenseCategory { get; set; }
+    public Activity? Activity { get; set; }
     /// <summary>
     /// Members with no row here take no part, rather than owing zero.
     /// </summary>

@@ -8,11 +8,15 @@ public class ExpenseParticipant
     /// <summary>
     /// One row per expense and user; a duplicate pair would count one member twice.
     /// </summary>
+    public Guid Id { get; set; }
     public Guid ExpenseId { get; set; }
     public Guid UserId { get; set; }
 
-    /// <summary>Relative split weight (typically 1.0). The share is this over the participants' total shares.</summary>
-    public decimal Shares { get; set; }
+    /// <summary>The participant's part of the amount, in the expense currency.</summary>
+    public decimal Share { get; set; }
+    /// <summary>True for an equal split; Weight is the relative split weight when one was given.</summary>
+    public bool IsEqual { get; set; } = true;
+    public decimal? Weight { get; set; }
 
     /// <summary>
     /// Amount this participant actually paid toward the expense. NULL means "use the fair share".

@@ -9,6 +9,12 @@ public class Group
     public string Name { get; set; } = null!;
     public string? Description { get; set; }
     public string Currency { get; set; } = "EUR";
+    public string Kind { get; set; } = "general";
+    public DateTime? StartDate { get; set; }
+    public DateTime? EndDate { get; set; }
+    public decimal? Budget { get; set; }
+    public bool IsArchived { get; set; }
+    public DateTime? ArchivedAt { get; set; }
     /// <summary>
     /// Controls whether the payer may change shares that are already fully paid.
     /// </summary>

@@ -6,8 +6,10 @@ public enum GroupRole
     /// Declared lowest to highest, so the underlying values order the roles by rank.
     /// </summary>
     Member,
+    CoAdmin,
     Admin,
-    Owner
+    Owner,
+    Administrator = Admin
 }
 
 /// <summary>
@@ -20,6 +22,12 @@ public class GroupMember
     public Guid UserId { get; set; }
     public GroupRole Role { get; set; } // Owner, Admin, Member
     public DateTime JoinedAt { get; set; }
+    public bool IsActive { get; set; } = true;
+    public string Status { get; set; } = "active"; // active, left
+    public bool IsSharedAccount { get; set; }
+    /// <summary>For a managed participant: the administrator who manages them.</summary>
+    public Guid? ManagedByUserId { get; set; }
+    public bool PayViaManager { get; set; }
     public Guid? AddedBy { get; set; }
     /// <summary>
     /// Only managed participants have a claim code; it matches GetMemberByClaimCodeAsync.

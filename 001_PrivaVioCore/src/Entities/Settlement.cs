@@ -7,12 +7,21 @@ public class Settlement
     /// <summary>
     /// FromUser pays ToUser; the amount is positive in that direction.
     /// </summary>
-    public Guid FromUser { get; set; }      // who paid
-    public Guid ToUser { get; set; }        // who receives
+    public Guid FromUserId { get; set; }      // who paid
+    public Guid ToUserId { get; set; }        // who receives
     public decimal Amount { get; set; }
     public string Currency { get; set; } = "EUR";
     public DateTime CreatedAt { get; set; }
-    public string? Note { get; set; }
+    public string? Notes { get; set; }
+    public DateTime SettlementDate { get; set; }
+    public Guid CreatedByUserId { get; set; }
+    /// <summary>"reported", "confirmed" or "rejected"; see SettlementStatus.</summary>
+    public string Status { get; set; } = "reported";
+    public DateTime? StatusChangedAt { get; set; }
+    // Pocket-money rows: the allowance, the entry kind and the booking that made them
+    public Guid? AllowanceId { get; set; }
+    public string? AllowanceKind { get; set; }
+    public Guid? AllowanceBookingId { get; set; }
     // Per-side confirmation state
     public bool FromConfirmed { get; set; }
     public DateTime? FromConfirmedAt { get; set; }
@@ -21,6 +30,6 @@ public class Settlement
     // The transfer was rejected (never received)
     public bool IsRejected { get; set; }
     public Group Group { get; set; } = null!;
-    public User FromUserNav { get; set; } = null!;
-    public User ToUserNav { get; set; } = null!;
+    public User FromUser { get; set; } = null!;
+    public User ToUser { get; set; } = null!;
 }

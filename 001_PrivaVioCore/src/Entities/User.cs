@@ -59,6 +59,18 @@ public class User
     public DateTime? MustStopUse { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime? LastLoginAt { get; set; }
+    public DateTime? DeletedAt { get; set; }
+    public DateTime? InactivityWarningSentAt { get; set; }
+    public string? PaymentLink { get; set; }
+    public bool IsPremium { get; set; }
+    public DateTime? PremiumExpiresAt { get; set; }
+
+    // Feedback prompts
+    public DateTime? ReviewRequestLastAt { get; set; }
+    public bool SatisfactionPromptDisabled { get; set; }
+    public DateTime? SatisfactionPromptLastShownAt { get; set; }
+    public int SatisfactionPromptDismissCount { get; set; }
+    public int? SatisfactionPromptDismissAppMajor { get; set; }
 
     /// <summary>
     /// Allowance schedule. The balance is derived from the allowance ledger, never stored.

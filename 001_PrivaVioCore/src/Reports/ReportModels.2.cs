@@ -13,3 +13,4 @@ public sealed record ReportMonth(DateTime Month, int Count, decimal Amount, IRea
 /// </summary>
 public sealed record ReportExpense(DateTime Date, string Description, string Category, string Activity, string PaidBy, decimal Amount, IReadOnlyList<string> Participants, bool EqualSplit, decimal? SubjectShare, bool InReview, string Notes, decimal? OriginalAmount = null, string? OriginalCurrency = null);
 public sealed record ReportPayment(DateTime Date, string FromName, string ToName, decimal Amount, string Status, string Note);
+public sealed record ReportPending(DateTime Date, string? Description, string PaidBy, decimal? Estimate);

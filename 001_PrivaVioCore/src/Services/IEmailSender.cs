@@ -17,9 +17,3 @@ public interface IEmailSender
         IReadOnlyList<EmailInlineImage> inlineImages,
         CancellationToken cancellationToken = default);
 }
-
-/// <summary>An inline (cid) image part.</summary>
-/// <param name="ContentId">Matched by the html body's cid: reference.</param>
-/// <param name="Base64">MIME base64 for the image part.</param>
-/// <param name="ContentType">MIME type of the decoded image.</param>
-public record EmailInlineImage(string ContentId, string Base64, string ContentType);
