@@ -20,3 +20,7 @@ public record LoginResponse(
     string PreferredLanguage,
     string PreferredCurrency,
     string? AvatarUrl = null);
+
+public record LoginRequest(string Email, string Password);
+public record RegisterRequest(string Email, string Password, string DisplayName, string? Language, string? Currency);
+public record ForgotPasswordRequest(string Email);

@@ -2,6 +2,12 @@ using System.Text.Json.Serialization;
 
 namespace PrivaVio.Core.DTOs;
 
+/// <summary>The reasons a dispute can give; "other" needs a message.</summary>
+public static class DisputeReason
+{
+    public static readonly IReadOnlyList<string> All = ["wrong_amount", "not_involved", "duplicate", "other"];
+}
+
 /// <summary>
 /// A request that omits RemoveParticipant defaults to false, so the participant stays.
 /// </summary>

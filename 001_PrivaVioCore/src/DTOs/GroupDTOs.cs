@@ -15,3 +15,6 @@ public record UpdateGroupRequest(
     DateTime? EndDate = null,
     decimal? Budget = null,
     bool? AllowClaimFromLink = null);
+
+/// <summary>Joins a group by invite code, optionally taking one of its open spots.</summary>
+public record JoinGroupRequest(string Code, Guid? SpotId);

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using PrivaVio.Core.Services;
 
 namespace PrivaVio.Core.Utilities;
 
@@ -25,4 +26,9 @@ public static partial class EmailAddressRules
 
         return Pattern().IsMatch(candidate);
     }
+
+    /// Addresses under the domains the app mints itself (managed participants, deleted accounts) belong to no one who can register.
+    public static bool IsOwnedMailboxDomain(string? email)
+        => email?.Trim() is { } e && (ParticipantRules.IsPlaceholderEmail(e)
+            || e.EndsWith(AccountRetention.DeletedEmailDomain, StringComparison.OrdinalIgnoreCase));
 }

@@ -1,3 +1,4 @@
+using Microsoft.Maui.Controls.Shapes;
 using PrivaVio.Core.DTOs;
 using PrivaVio.MAUI.Services;
 

@@ -1,3 +1,5 @@
+using Microsoft.Maui.Layouts;
+
 namespace PrivaVio.MAUI.Controls;
 
 // Horizontal wrap that fills each line like CSS flex-wrap. Justify

@@ -10,7 +10,7 @@ public partial class AppDialogs
     /// Returns true only when an allowance was actually stored; cancel, scrim tap and plan-limit
     /// refusals all return false.
     /// </summary>
-    public async Task<bool> AllowanceAsync(GroupDetailDto group, Guid me, AllowanceDto? existing)
+    public async Task<bool> AllowanceFormAsync(GroupDetailDto group, AllowanceDto? existing, Guid me)
     {
         var editing = existing != null;
         var childPicker = MemberPicker(group, m => !m.IsSharedAccount,
@@ -86,6 +86,10 @@ public partial class AppDialogs
 
         var saved = false;
         string? limitCode = null;
+        // Position 0 is the main giver and position 1 the chosen second one, if any.
+        List<Guid> GiverPicks(Picker picker, List<GroupMemberDto> candidates) => picker.SelectedIndex > 0
+            ? [givers[giverPicker.SelectedIndex].UserId, candidates[picker.SelectedIndex - 1].UserId]
+            : [givers[giverPicker.SelectedIndex].UserId];
         var page = new DialogPage(
             editing ? string.Format(T("allowance_change"), existing!.ChildName) : T("allowance_new"),
             group.Name, DialogKind.None, body,
@@ -105,15 +109,15 @@ public partial class AppDialogs
                         // index past the choice list.
                         if (repeat.SelectedIndex < 0 || repeat.SelectedIndex >= RepeatChoicesPocket.Length)
                         { error.Text = T("err_generic"); error.IsVisible = true; return false; }
-                        var (frequency, interval) = RepeatChoicesPocket[repeat.SelectedIndex];
+                        var (_, frequency, interval) = RepeatChoicesPocket[repeat.SelectedIndex];
                         var (ok, savedAllowance, limits) = await _api.SaveAllowanceAsync(group.Id,
-                            new AllowanceRequest(childPicker.SelectedIndex >= 0 ? children[childPicker.SelectedIndex] : Guid.Empty,
-                                parsedAmount, notBookedYet ? startPicker.Date : null,
-                                givers[giverPicker.SelectedIndex],
-                                GiverPicks(secondPicker, secondCandidates),
-                                frequency, interval,
-                                endBox.IsChecked ? endPicker.Date.AddDays(1).AddSeconds(-1) : null,
-                                string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim()),
+                            new CreateAllowanceRequest(ChildUserId: childPicker.SelectedIndex >= 0 ? children[childPicker.SelectedIndex].UserId : Guid.Empty,
+                                Amount: parsedAmount, StartDate: notBookedYet ? startPicker.Date ?? DateTime.Today : existing!.StartDate,
+                                GivenByUserId: givers[giverPicker.SelectedIndex].UserId,
+                                GiverUserIds: GiverPicks(secondPicker, secondCandidates),
+                                Frequency: frequency, Interval: interval,
+                                EndDate: endBox.IsChecked ? endPicker.Date?.AddDays(1).AddSeconds(-1) : null,
+                                Note: string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim()),
                             editing ? existing!.Id : null);
                         if (!ok)
                         {
@@ -126,7 +130,7 @@ public partial class AppDialogs
                         saved = true;
                         return true;
                     })
-            ], wideOnly: true, dismissOnScrimTap: true, maxWidth: 480);
+            ], closeOnBackdrop: true, maxWidth: 480);
         FocusOnAppear(page, amount);
         var result = await _dialogs.ShowAsync(page);
         if (limitCode != null) await PlanLimits.ShowLimitAsync(_dialogs, _loc, limitCode, group.Id.ToString());
@@ -139,7 +143,7 @@ public partial class AppDialogs
     /// Returns true once the invite request succeeded, even if the e-mail itself failed; the result
     /// dialog explains which case applies.
     /// </summary>
-    public async Task<bool> InviteMemberAsync(Guid groupId, string groupName, string inviteCode, string email)
+    public async Task<bool> InviteMemberAsync(Guid groupId, string groupName, string inviteCode, string? email = null)
     {
         InviteMemberResponse? response = null;
         var emailField = new InputField { Text = email ?? string.Empty, Label = T("email"),
@@ -158,13 +162,13 @@ public partial class AppDialogs
                     async () =>
                     {
                         (response, var result) = await _api.InviteMemberAsync(groupId,
-                            new InviteMemberRequest(email: emailField.Text.Trim()));
+                            new InviteMemberRequest(emailField.Text.Trim()));
                         // A null response means the request failed; the toast shows the reason and
                         // returning false keeps the dialog open for another try.
                         if (response == null) { await Toast(string.Empty, result); return false; }
                         return true;
                     })
-            ], wideOnly: true, dismissOnScrimTap: true, maxWidth: 480);
+            ], closeOnBackdrop: true, maxWidth: 480);
         // Enter in the e-mail field triggers the same path as the send button, including its
         // validation and close rule.
         emailField.ReturnCommand = new Command(async () => _ = await _dialogs.ActivateAsync("send"));
@@ -209,8 +213,11 @@ public partial class AppDialogs
         // An empty body is passed as null so the result dialog shows no blank content area.
         var resultPage = new DialogPage(title, sub, kind, resultBody.Children.Count > 0 ? resultBody : null,
             [new DialogButton("ok", T("done"), DialogButtonRole.Primary)],
-            wideOnly: true, dismissOnScrimTap: true, maxWidth: 480);
+            closeOnBackdrop: true, maxWidth: 480);
         _ = await _dialogs.ShowAsync(resultPage);
         return true;
     }
+
+    // A short notice over the open dialog; without a message the generic error text is shown.
+    private Task Toast(string title, string? message) => _dialogs.AlertAsync(title, message ?? T("error_generic"), DialogKind.Error);
 }

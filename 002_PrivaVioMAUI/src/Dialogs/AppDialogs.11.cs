@@ -1,6 +1,5 @@
 using PrivaVio.Core.DTOs;
 using PrivaVio.MAUI.Controls;
-using PrivaVio.MAUI.Interfaces;
 using PrivaVio.MAUI.Services;
 
 namespace PrivaVio.MAUI.Dialogs;
@@ -11,7 +10,7 @@ namespace PrivaVio.MAUI.Dialogs;
 /// </summary>
 public partial class AppDialogs
 {
-    private        async Task<bool> ShowCreateContributionAsync(GroupDetailDto group, Guid me)
+    private async Task<bool> TransferFormAsync(GroupDetailDto group, Guid me)
     {
         var recipient = group.Members.FirstOrDefault(m => m.IsSharedAccount);
 
@@ -64,80 +63,61 @@ public partial class AppDialogs
 
         async Task<bool> SaveAsync()
         {
-            error.Text = string.Empty;
+            amount.ErrorText = string.Empty;
             error.IsVisible = false;
-            if (fromPicker.SelectedIndex < 0 || fromPicker.SelectedIndex >= fromList.Count ||
-                toPicker.SelectedIndex   < 0 || toPicker.SelectedIndex   >= toList.Count)
+            // Only strictly positive amounts are accepted; zero and unparsable text get the same
+            // message.
+            if (!AmountParser.TryParse(amount.Text, out var value) || value <= 0m)
             {
-                error.Text = T("validation_required");
+                amount.ErrorText = T("amount_invalid");
+                return false;
+            }
+
+            // ElementAtOrDefault turns an out-of-range or -1 picker index into null instead of
+            // throwing.
+            var fromId = fromList.ElementAtOrDefault(fromPicker.SelectedIndex)?.UserId;
+            var toId = toList.ElementAtOrDefault(toPicker.SelectedIndex)?.UserId;
+            // A missing pick on either side and a transfer from a member to themselves share one
+            // error message.
+            if (fromId == null || toId == null || fromId == toId)
+            {
+                error.Text = T("err_transfer_same");
                 error.IsVisible = true;
                 return false;
             }
-            var from = fromList[fromPicker.SelectedIndex];
-            var to   = toList[toPicker.SelectedIndex];
 
-            // Keeps only digits and separators, so a symbol or space typed by the user never
-            // blocks parsing; an empty result fails TryParse below.
-            var typed = string.Concat((amount.Text ?? "").Where(ch => char.IsDigit(ch) || ch == ',' || ch == '.'));
-            // With a comma present, dots are read as thousands separators and the comma as
-            // decimal: "1.234,50" becomes "1234.50" and parses as 1234.5. Without a comma, "12.5"
-            // parses as 12.5. Zero or negative is rejected.
-            if (!decimal.TryParse(typed.Contains(',') ? typed.Replace(".", "").Replace(",", ".") : typed,
-                    System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var value)
-                || value <= 0)
-            { amount.ErrorText = ""; amount.ErrorText = T("amount_invalid"); error.IsVisible = false; return false; }
+            // A picker with no selection reports index -1, so it is clamped to the first repeat
+            // choice.
+            var choice = RepeatChoicesAll[Math.Max(0, repeat.SelectedIndex)];
+            var request = new CreateRecurringRequest(
+                "transfer",
+                choice.Item2,
+                choice.Item3,
+                AsUtcDate(startPicker.Date ?? DateTime.Today),
+                endBox.IsChecked ? AsUtcDate(endPicker.Date ?? DateTime.Today) : (DateTime?)null,
+                null,
+                fromId,
+                toId,
+                value,
+                string.IsNullOrWhiteSpace(description.Text) ? null : description.Text.Trim());
 
-            var compensation = to.IsSharedAccount;
-
-            // Mirror the backend's gates here: posting when the limit (or the "real transfer
-            // needs both sides as people" rule) rejects it anyway just burns an attempt
-            // instead of showing a helpful screen.
-            if (compensation) limitCode = "contribution.compensation";
-            else if (from.IsVirtual || to.IsVirtual) limitCode = "contribution.even_big";
-            else if (from.UserId == to.UserId) error.Text = T("transfer_same_person");
-            else if (value > ExpensesPage.EvenSplitCap ||
-                     (typed.IndexOfAny(new[] { ',', '.' }) >= 0 && typed.Split(new[] { ',', '.' }).Last().Any(c => c != '0')))
-                 error.Text = T("transfer_round_only");
-            // A limit code closes the dialog path with false; the limit screen is shown only after
-            // the dialog has been dismissed, so the two never overlap.
-            if (limitCode is not null || error.Text.Length > 0)
+            var response = await _api.PostAsync<CreateRecurringRequest, CreateRecurringResponse>($"groups/{group.Id}/recurring", request);
+            if (response == null)
             {
-                // Shows the label only for text errors; a limit code alone leaves it hidden.
-                error.IsVisible = error.Text.Length > 0;
-                return false;
-            }
-
-            try
-            {
-                await _api.PostAsync($"groups/{group.Id}/contributions", new
+                // A plan-limit error is reported as success with limitCode set and created left
+                // false, so the dialog closes and the caller decides how to show the limit.
+                if (PlanLimits.IsLimitCode(_api.LastErrorCode))
                 {
-                    from_user_id = from.UserId, to_user_id = to.UserId, amount = value,
-                    description = string.IsNullOrWhiteSpace(description.Text) ? (string?)null : description.Text.Trim(),
-                    frequency = RepeatAt(repeat.SelectedIndex).Key,
-                    start_date = startPicker.Date?.Date,
-                    end_date = endBox.IsChecked ? endPicker.Date?.Date : null,
-                });
-                // Save returns true only after the post succeeds, and only then does the dialog
-                // close.
-                created = true;
-                return true;
-            }
-            catch (PlanLimitException ex)
-            {
-                _loc.RecordPlanLimit(ex.Code);
-                // A server-side limit takes the same route as the local gates, so one screen
-                // handles both.
-                limitCode = ex.Code;
-                return false;
-            }
-            catch (Exception ex)
-            {
-                // Appends the inner message when present, so a wrapped network error still shows
-                // its cause.
-                error.Text = $"{ex.Message}{(ex.InnerException is null ? "" : " — " + ex.InnerException.Message)}";
+                    limitCode = _api.LastErrorCode;
+                    return true;
+                }
+                error.Text = _api.LastError ?? T("error_generic");
                 error.IsVisible = true;
                 return false;
             }
+
+            created = true;
+            return true;
         }
 
         var page = new DialogPage(T("rec_new_transfer"), group.Name, DialogKind.None, body,

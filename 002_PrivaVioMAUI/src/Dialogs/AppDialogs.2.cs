@@ -6,7 +6,6 @@ using PrivaVio.Core.DTOs;
 using PrivaVio.Core.Services;
 using PrivaVio.Core.Utilities;
 using PrivaVio.MAUI.Controls;
-using PrivaVio.MAUI.Helpers;
 using PrivaVio.MAUI.Services;
 
 namespace PrivaVio.MAUI.Dialogs;
@@ -114,14 +113,14 @@ public partial class AppDialogs
                         { Text = string.Format(T("payment_reference"), ibanRef), FontSize = 13, TextColor = Brand.TextSecondary });
 
                     var copyButtons = new WrapLayout { Spacing = 8 };
-                    var copyAmount = uu(T("copy_amount"));
+                    var copyAmount = SmallSecondaryButton(T("copy_amount"));
                     // The copied amount is the suggested amount, not whatever is currently typed
                     // in the amount field. The returned task is discarded so the handler stays
                     // synchronous.
                     copyAmount.Clicked += (_, _) => _ = Copy(suggestion.Amount.ToString("0.00", culture));
-                    var copyRef = uu(T("copy_reference"));
+                    var copyRef = SmallSecondaryButton(T("copy_reference"));
                     copyRef.Clicked += (_, _) => _ = Copy(ibanRef);
-                    var copyAll = uu(T("copy_all_details"));
+                    var copyAll = SmallSecondaryButton(T("copy_all_details"));
                     copyAll.Clicked += (_, _) => _ = Copy(string.Format(T("iban_details"), holder, IbanValidator.Format(payee.Iban)!, suggestion.Amount.ToString("0.00", culture), currency));
                     copyButtons.Add(copyAmount);
                     copyButtons.Add(copyRef);
@@ -132,7 +131,8 @@ public partial class AppDialogs
                     // case-insensitively; other currencies get the copy buttons only.
                     if (string.Equals(currency, "EUR", StringComparison.OrdinalIgnoreCase))
                     {
-                        qr = new Image { WidthRequest = 200, HeightRequest = 200, Aspect = Aspect.AspectFit, HorizontalOptions = LayoutOptions.Center };
+                        qr = new Image { WidthRequest = 200, HeightRequest = 200, Aspect = Aspect.AspectFit, HorizontalOptions = LayoutOptions.Center,
+                            Source = PaymentQr.Create(EpcQrPayload.Build(holder, payee.Iban, suggestion.Amount, ibanRef)) };
                         SemanticProperties.SetDescription(qr, T("sepa_qr"));
                         var qrBlock = new VerticalStackLayout { Spacing = 6, HorizontalOptions = LayoutOptions.Center };
                         qrBlock.Add(new Border
@@ -156,6 +156,14 @@ public partial class AppDialogs
                         details.Add(qrBlock);
                         var saveQr = new Button { Text = T("save_qr"), HorizontalOptions = LayoutOptions.Center };
                         ApplyStyle(saveQr, "TertiaryButton");
+                        // Shares an EPC payment QR code for the entered amount. Nothing is shared unless
+                        // the amount parses, is positive and EpcQrPayload.Build returns a payload.
+                        async Task SaveQr()
+                        {
+                            if (AmountParser.TryParse(amountField.Text, out var qrAmount) && qrAmount > 0
+                                && EpcQrPayload.Build(holder, payee.Iban, qrAmount, remittance, null) is { } payload)
+                                await ShareQrImageAsync(payload, suggestion.ToUserName);
+                        }
                         // The handler is async void, so any exception is caught and logged here
                         // instead of escaping to the UI thread.
                         saveQr.Clicked += async (_, _) => { try { await SaveQr(); } catch (Exception ex) { Debug.WriteLine("[DIAGNOSTIC] qr save failed: " + ex.Message); } };
@@ -218,38 +226,44 @@ public partial class AppDialogs
             new DialogButton("cancel", T("cancel"), DialogButtonRole.Tertiary),
             new DialogButton("record", isPayer ? T("i_paid") : T("mark_received"), DialogButtonRole.Primary, async () =>
             {
-                // The amount is parsed again at submit time rather than reusing Recalc's result. A
-                // non-positive value shows an alert, returns false and posts nothing.
-                var amount = ParseMoney(amountField.Value, culture);
-                if (amount <= 0)
+                // The error is cleared on every attempt so that a stale message never outlives a
+                // corrected entry.
+                amountField.ErrorText = string.Empty;
+                if (!AmountParser.TryParse(amountField.Text, out var a) || a <= 0)
                 {
-                    await _dialogs.ShowAlertAsync(T("amount"), T("error_amount"));
+                    amountField.ErrorText = T("amount_invalid");
                     return false;
                 }
-                var request = new CreatePaymentRequest
+                // Rounding to two decimals first means the overpayment check, the confirmation text
+                // and the posted amount all use the same value; for example, 10.004 becomes 10.00 and
+                // is not treated as an overpayment against 10.00.
+                a = Math.Round(a, 2);
+                // A confirmation is asked for only when the rounded amount exceeds the suggestion by
+                // at least one cent. Declining it leaves the sheet open with nothing posted.
+                if (a - suggestion.Amount >= 0.01m
+                    && !await _dialogs.ConfirmAsync(T("overpay_title"),
+                        string.Format(T("effect_overpaid"), _loc.FormatMoney(a - suggestion.Amount, currency),
+                                      suggestion.ToUserName), T("record_payment_cta"), null, false, null,
+                        DialogKind.Warning))
+                    return false;
+                // The method is set to "transfer" only when the payee has an IBAN on file; otherwise
+                // it is left null.
+                var request = new CreateSettlementRequest(groupId, suggestion.ToUserId, a, null,
+                    payee?.Iban != null ? "transfer" : null,
+                    suggestion.FromUserId);
+                var created = await _api.PostAsync<CreateSettlementRequest, object>("settlements", request);
+                // A null result counts as a failure. The API's last error, or a generic message, is
+                // shown under the amount field, and DataChangeTracker is not marked.
+                if (created == null)
                 {
-                    GroupId = groupId,
-                    FromUserId = suggestion.FromUserId,
-                    ToUserId = suggestion.ToUserId,
-                    Amount = amount,
-                    Currency = currency
-                };
-                try
-                {
-                    // The callback returns true only after the post succeeds. On any exception the
-                    // server's message is shown to the user and false is returned.
-                    await _api.PostAsync<PaymentDto>("payments", request);
-                    return true;
-                }
-                catch (Exception ex)
-                {
-                    Debug.WriteLine("[DIAGNOSTIC] payment record failed: " + ex.Message);
-                    await _dialogs.ShowAlertAsync(T("payment"), ex.Message);
+                    amountField.ErrorText = _api.LastError ?? T("error_generic");
                     return false;
                 }
+                DataChangeTracker.MarkChanged();
+                return true;
             })
         },
-            sticky: true, maxWidth: 520);
+            closeOnBackdrop: false, maxWidth: 520);
         // The result is true only when the dialog closed through the record button; cancel or
         // dismissal gives false.
         return await _dialogs.ShowAsync(page) == "record";
@@ -294,7 +308,7 @@ public partial class AppDialogs
     }
 
     // A read-only value box with a copy button.
-    private View CopyRow(string value, bool large)
+    private View CopyRow(string value, bool large = false)
     {
         // A read-only Entry rather than a Label, so the value can still be selected by hand.
         var text = new Entry
@@ -353,6 +367,34 @@ public partial class AppDialogs
         row.Add(ShareTile("share", T("share"), "\uE15A", Brand.CoralPressed));
         row.Add(ShareTile("copy", copyLabel ?? T("copy"), "\uE0A2", Brand.CoralPressed));
         return row;
+
+        Button ShareTile(string channel, string label, string glyph, Color color)
+        {
+            var b = new Button
+            {
+                Text = label,
+                ImageSource = new FontImageSource { FontFamily = "Lucide", Glyph = glyph, Color = color, Size = 16 },
+                ContentLayout = new Button.ButtonContentLayout(Button.ButtonContentLayout.ImagePosition.Left, 6),
+            };
+            ApplyStyle(b, "SecondaryButtonSmall");
+            b.Clicked += async (_, _) =>
+            {
+                if (await ShareHelper.ShareAsync(_api, channel, kind, text, url, "PrivaVio"))
+                {
+                    // The callback runs after every successful share, whatever the channel. Only
+                    // the copy channel also relabels the button.
+                    shared?.Invoke();
+                    if (channel == "copy")
+                    {
+                        // The text is on the clipboard now — confirm it in place.
+                        b.Text = T("copied");
+                        await Task.Delay(1600);
+                        b.Text = label;
+                    }
+                }
+            };
+            return b;
+        }
     }
 
     /// <summary>
@@ -418,6 +460,6 @@ public partial class AppDialogs
         [
             new DialogButton("ok", T("done"), DialogButtonRole.Primary)
         ],
-            sticky: true, maxWidth: 520));
+            closeOnBackdrop: false, maxWidth: 520));
     }
 }

@@ -158,12 +158,12 @@ public partial class AppDialogs
             string.Format(T("split_weight_title"), member.DisplayName),
             T("split_weight"),
             T("split_weight_body"),
-            initial: SplitWeightText(member.SplitWeight),
+            initialValue: SplitWeightText(member.SplitWeight),
             keyboard: Keyboard.Numeric,
-            accept: T("save"),
+            confirmText: T("save"),
             validate: value => AmountParser.TryParse(value, out var parsed)
                 && SplitWeights.IsValid(parsed) ? null : T("split_weight_invalid"),
-            symbol: "\uE212");
+            icon: "\uE212");
         // Cancel, unparseable text or an unchanged weight skips the request; the validator already
         // limited accepted text to weights that SplitWeights allows.
         if (text is null

@@ -78,7 +78,7 @@ public partial class AppDialogs
             case "reject":
             {
                 var note = await _dialogs.PromptAsync(T("dispute_reject"), T("dispute_note"),
-                    T("dispute_reject_hint"), accept: T("dispute_reject"));
+                    T("dispute_reject_hint"), confirmText: T("dispute_reject"));
                 // Cancelling the note prompt drops the whole rejection without calling the server.
                 if (note == null) return false;
                 if (await _api.PostAsync<ResolveDisputeRequest, DisputeDto>($"disputes/{d.Id}/resolve",
@@ -317,8 +317,8 @@ public partial class AppDialogs
     public async Task<AddParticipantResult?> AddParticipantAsync(Guid groupId, string groupName)
     {
         var form = new ParticipantForm(this, language: _loc.CurrentLanguage);
-        ParticipantDto? added = null;
-        bool? inviteInstead = null;
+        GroupMemberDto? added = null;
+        string? inviteInstead = null;
 
         var page = new DialogPage(T("participant_add_title"), string.Format(T("participant_add_hint"), groupName),
             DialogKind.None, form.View,
@@ -326,28 +326,62 @@ public partial class AppDialogs
                     new DialogButton("save", T("add"), DialogButtonRole.Primary, async () =>
                     {
                         if (!form.Validate()) return false;
-                        var (participant, replacementInvite) = await _api.PostAsync<AddParticipantRequest, AddParticipantResponse>(
-                            $"groups/{groupId}/participants",
-                            new AddParticipantRequest(form.Name, form.Email, form.Language, form.Note, form.Consent, form.Replacement));
-                        if (participant != null)
+                        var request = new CreateManagedParticipantRequest(form.Name, form.Email, form.Language, form.Note, form.Consent, null, false);
+                        added = await _api.PostAsync<CreateManagedParticipantRequest, GroupMemberDto>($"groups/{groupId}/participants", request);
+                        if (added != null) return true;
+
+                        switch (_api.LastErrorCode)
                         {
-                            added = participant;
-                            // The server's replacement-invite flag is handed back unchanged, so
-                            // the caller can offer an invitation instead.
-                            inviteInstead = replacementInvite;
-                            return true;
+                            case "account_exists":
+                                var choice = await _dialogs.ChooseAsync(
+                                    T("participant_has_account_title"),
+                                    new[]
+                                    {
+                                        new DialogOption("invite", T("invite_member"), "\uE1A2", false, T("participant_invite_instead_hint")),
+                                        new DialogOption("anyway", T("participant_add_anyway"), "\uE19F", false, T("participant_add_anyway_hint")),
+                                    },
+                                    T("participant_has_account_body"));
+                                // Choosing invite adds nobody; it returns true with added left null and
+                                // inviteInstead set to the entered email, so the caller must check
+                                // inviteInstead before using added.
+                                if (choice == "invite")
+                                {
+                                    inviteInstead = form.Email;
+                                    return true;
+                                }
+                                // Any answer other than the two offered options, including a dismissed dialog,
+                                // leaves the form open without retrying.
+                                if (choice != "anyway")
+                                    return false;
+
+                                // Retries the same request with only IgnoreExistingAccount switched on, so
+                                // every form value is sent unchanged the second time.
+                                added = await _api.PostAsync<CreateManagedParticipantRequest, GroupMemberDto>(
+                                    $"groups/{groupId}/participants", request with { IgnoreExistingAccount = true });
+                                if (added != null)
+                                    return true;
+                                form.ShowError(_api.LastError);
+                                return false;
+                            // The server requires consent for this participant, so the error is shown on the
+                            // consent control instead of the general error line.
+                            case "consent_required":
+                                form.ShowConsentError();
+                                return false;
+                            case "limit_members":
+                                // The limit text is followed by a note that settling stays free.
+                                form.ShowError(PlanLimits.LimitText(_loc, "limit_members") + " " + T("settle_always_free"));
+                                return false;
+                            default:
+                                form.ShowError(_api.LastError);
+                                return false;
                         }
-                        // A missing consent is shown on the consent control itself; any other
-                        // error goes to the form's general error area.
-                        if (_api.LastErrorCode == "consent_required") form.ShowConsentError(); else form.ShowError(_api.LastError);
-                        return false;
                     })
             }, true, true, 520);
         FocusOnAppear(page, form.NameField);
 
         var result = await _dialogs.ShowAsync(page);
         // Only a completed save returns a result; cancel gives null.
-        return result == "save" ? new AddParticipantResult(added, inviteInstead) : null;
+        return result == "save" ? new AddParticipantResult(added!, inviteInstead) : null;
     }
 
     public async Task<bool> EditParticipantAsync(Guid groupId, GroupMemberDto participant,
@@ -400,6 +434,4 @@ public partial class AppDialogs
         // back.
         return await _dialogs.ShowAsync(page) == "save";
     }
-
-    public record AddParticipantResult(ParticipantDto? Participant, bool? InviteInstead);
 }

@@ -30,7 +30,7 @@ public partial class AppDialogs
                 // The pause request sends only the inverted flag, so one case covers both pause
                 // and resume.
                 if (await _api.PutAsync<UpdateRecurringRequest, RecurringSeriesDto>("recurring/" + s.Id,
-                        new UpdateRecurringRequest(Paused: !s.IsPaused)) is null)
+                        new UpdateRecurringRequest(IsPaused: !s.IsPaused)) is null)
                     return await HandleRecurringErrorAsync(group);
                 return true;
             case "stop":
@@ -157,7 +157,7 @@ public partial class AppDialogs
                 return await AllowanceFormAsync(group, a, me);
             case "pause": case "resume":
                 if (await _api.PutAsync<UpdateAllowanceRequest, AllowanceDto>($"allowances/{a.Id}",
-                        new UpdateAllowanceRequest(Paused: !a.IsPaused)) is null)
+                        new UpdateAllowanceRequest(IsPaused: !a.IsPaused)) is null)
                     return await HandleRecurringErrorAsync(group);
                 return true;
             case "stop":

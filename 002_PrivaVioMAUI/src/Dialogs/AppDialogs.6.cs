@@ -59,7 +59,7 @@ namespace PrivaVio.MAUI.Dialogs
             // An unchanged existing email never needs it.
             public bool Consent => _consent.IsChecked || (Email != null && !EmailChanged);
 
-            public ParticipantForm(AppDialogs owner, string name, string email, string language, string note)
+            public ParticipantForm(AppDialogs owner, string? name = null, string? email = null, string? language = null, string? note = null)
             {
                 _owner = owner;
                 _originalEmail = email;

@@ -277,7 +277,7 @@ public partial class AppDialogs
                 body.Add(ListRow(s.Kind == "transfer" ? "\uE04D" : "\uE149", title, sub,
                     SeriesStatus(s), _loc.FormatMoney(s.Amount, group.Currency),
                     s.IsPaused || s.PauseReason != null ? Brand.Danger : Brand.TextSecondary,
-                    () => { page?.Close("s:" + id); return Task.CompletedTask; }));
+                    () => page?.CloseAsync("s:" + id) ?? Task.CompletedTask));
             }
             if (!data.Limits.Unlimited)
                 body.Add(SmallHint(PlanLimits.FreeUsageText(_loc, data.Limits.ActiveSeries, data.Limits.MaxFreeSeries)));
@@ -299,7 +299,7 @@ public partial class AppDialogs
                     body.Add(ListRow("\uE204", a.ChildName, sub, status,
                         CreditText(a.Balance, v => _loc.FormatMoney(v, group.Currency)),
                         a.IsPaused ? Brand.Danger : Brand.TextSecondary,
-                        () => { page?.Close("a:" + id); return Task.CompletedTask; }));
+                        () => page?.CloseAsync("a:" + id) ?? Task.CompletedTask));
                 }
                 if (isAdmin && !data.Limits.Unlimited)
                     body.Add(SmallHint(PlanLimits.FreeUsageText(_loc, data.Limits.ActiveAllowances, data.Limits.MaxFreeAllowances)));
@@ -317,7 +317,7 @@ public partial class AppDialogs
                         _loc.FormatMoney(w.Spent, group.Currency)), string.Empty,
                     string.Format(T("shared_balance"), _loc.FormatMoney(w.Balance, group.Currency)),
                     Brand.TextSecondary,
-                    () => { page?.Close("w:" + userId); return Task.CompletedTask; }));
+                    () => page?.CloseAsync("w:" + userId) ?? Task.CompletedTask));
             }
 
             body.Add(SmallHint(T("rec_hint")));
@@ -325,7 +325,7 @@ public partial class AppDialogs
             // Archived groups can still be browsed and opened, but offer no button for adding new
             // items.
             if (!group.IsArchived) buttons.Add(new DialogButton("new", T("rec_new"), DialogButtonRole.Primary));
-            page = new DialogPage(T("rec_section_title"), T("rec_section_hint"),
+            page = new DialogPage(T("rec_section_title"), T("rec_section_hint"), DialogKind.None,
                 body: body, buttons: buttons, maxWidth: 560);
             // The list rows close the page with "s:", "a:" or "w:" plus an id, so the returned key
             // says which item was tapped; "new" and "close" come from the buttons.
@@ -386,7 +386,7 @@ public partial class AppDialogs
         if (isAdmin)
         {
             options.Add(new DialogOption("allowance", T("allowance_new"), "\uE204"));
-            options.Add(new DialogOption("shared", T("shared_title"), "\uE056", Hint: T("shared_choose")));
+            options.Add(new DialogOption("shared", T("shared_title"), "\uE056", Description: T("shared_choose")));
         }
         var choice = await _dialogs.ChooseAsync(T("rec_new"), options);
         // Limits are checked after the choice so the user sees every option and gets the

@@ -412,8 +412,8 @@ public partial class AppDialogs
             // Empty input does nothing and shows no error.
             if (string.IsNullOrWhiteSpace(value)) return;
 
-            var dto = await _api.PostAsync<AddCategoryRequest, GroupCategoryDto>(
-                "groups/" + groupId + "/categories", new AddCategoryRequest(value));
+            var dto = await _api.PostAsync<CreateCategoryRequest, ExpenseCategoryDto>(
+                "groups/" + groupId + "/categories", new CreateCategoryRequest(value));
             if (dto is null)
             {
                 // The failure text uses the server's message when there is one, with the category
@@ -433,7 +433,7 @@ public partial class AppDialogs
             // The rows are cleared before the request, so the list stays empty while loading, and
             // a failed load shows the same empty-state label as a group with no categories.
             list.Children.Clear();
-            var categories = await _api.GetAsync<List<GroupCategoryDto>>("groups/" + groupId + "/categories");
+            var categories = await _api.GetAsync<List<ExpenseCategoryDto>>("groups/" + groupId + "/categories");
             if (categories is null || categories.Count == 0)
             {
                 list.Children.Add(new Label
@@ -450,7 +450,7 @@ public partial class AppDialogs
                 list.Children.Add(CategoryRow(category));
         }
 
-        View CategoryRow(GroupCategoryDto category)
+        View CategoryRow(ExpenseCategoryDto category)
         {
             var row = new Grid
             {
@@ -478,7 +478,7 @@ public partial class AppDialogs
                 FontFamily = FontFamilies.Icons,
                 FontSize = 14
             };
-            ApplyStyle(action, "DangerButton", "IconButton");
+            ApplyStyle(action, "DangerButton"); ApplyStyle(action, "IconButton");
             action.BackgroundColor = Color.FromArgb("#FDECE4");
             // The screen-reader text uses the raw category name, while the visible label shows the
             // localized name.
@@ -487,7 +487,7 @@ public partial class AppDialogs
             {
                 if (!await _dialogs.ConfirmAsync(T("delete_category"),
                         string.Format(T("delete_category_body"), category.Name),
-                        T("delete_category"), T("cancel"), danger: true))
+                        T("delete_category"), T("cancel"), destructive: true))
                     return;
 
                 var response = await _api.DeleteAsync("groups/" + groupId + "/categories/" + category.Id);
@@ -498,7 +498,7 @@ public partial class AppDialogs
                     await _dialogs.AlertAsync(T("error_title"), T("error_connection"), DialogKind.Error);
                     return;
                 }
-                if (!response.IsSuccessStatusCode)
+                if (!response)
                 {
                     await _dialogs.AlertAsync(T("delete_category"), T("delete_category_failed"), DialogKind.Error);
                     return;

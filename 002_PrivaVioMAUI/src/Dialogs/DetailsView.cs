@@ -16,7 +16,7 @@ public static class DetailsView
     /// Rows are laid out in enumeration order, one grid row per pair. An empty sequence still
     /// returns the framed border, with an empty grid inside.
     /// </summary>
-    public static View Create(IEnumerable<(string Key, string Value)> rows)
+    public static View Create(params IEnumerable<(string Key, string Value)> rows)
     {
         var grid = new Grid { ColumnSpacing = 16, RowSpacing = 8 };
         // The key column is sized to fit the widest key, and the value column takes the remaining

@@ -41,11 +41,11 @@ public class DialogPage : ContentPage
         DialogKind kind,
         View? body,
         IReadOnlyList<DialogButton> buttons,
-        bool dismissOnOverlay = true,
+        bool closeOnBackdrop = true,
         bool showClose = true,
         double maxWidth = 480)
     {
-        _dismissOnOverlay = dismissOnOverlay;
+        _dismissOnOverlay = closeOnBackdrop;
         _maxWidth = maxWidth;
         BackgroundColor = Colors.Transparent;
         NavigationPage.SetHasNavigationBar(this, false);

@@ -12,7 +12,7 @@ namespace PrivaVio.MAUI.Dialogs;
 /// Mail-overview dialog: pick recipients (all / free selection, optionally copied to the group
 /// admins), a period filter and an optional message, then preview or send the overview mail.
 /// </summary>
-public class OverviewMailDialog
+public partial class OverviewMailDialog
 {
     private readonly IDialogService _dialogs;
     private readonly IApiService _api;
@@ -230,9 +230,8 @@ public class OverviewMailDialog
                         return true;
                 })
             },
-            dismissable: true,
-            scrollable: true,
-            maxContentWidth: 560);
+            closeOnBackdrop: true,
+            maxWidth: 560);
 
         // Cancel, dismissal and a blocked send all land here with a result other than "send", so
         // nothing is reported and false is returned.
@@ -274,9 +273,8 @@ public class OverviewMailDialog
             DialogKind.Warning,
             details,
             new[] { new DialogButton("ok", T("done"), DialogButtonRole.Primary) },
-            dismissable: true,
-            scrollable: true,
-            maxContentWidth: 480);
+            closeOnBackdrop: true,
+            maxWidth: 480);
         await _dialogs.ShowAsync(page);
         return true;
     }
@@ -306,9 +304,8 @@ public class OverviewMailDialog
             DialogKind.None,
             body,
             new[] { new DialogButton("ok", T("overview_back_to_form"), DialogButtonRole.Primary) },
-            dismissable: true,
-            scrollable: true,
-            maxContentWidth: 720);
+            closeOnBackdrop: true,
+            maxWidth: 720);
         await _dialogs.ShowAsync(page);
     }
 

@@ -289,7 +289,7 @@ public class PrintDialog
 
         var choice = await _dialogs.ShowAsync(new DialogPage(
             title, group.Name, DialogKind.None, body, buttons,
-            dismissOnScrim: true, showCancel: true, maxWidth: 560));
+            closeOnBackdrop: true, showClose: true, maxWidth: 560));
 
         // A cancelled dialog or a failed fetch leaves nothing to open or share.
         if (path is null || choice is not ("open" or "share")) return;

@@ -3,7 +3,7 @@ using PrivaVio.MAUI.Controls;
 
 namespace PrivaVio.MAUI.Models;
 
-public enum ActionKind { Pay, Receive, Pending }
+public enum ActionKind { Pay, Receive, Pending, Info }
 
 public sealed class ActionItem
 {
@@ -15,7 +15,7 @@ public sealed class ActionItem
     public SettlementSuggestionDto? Suggestion { get; init; }
 
     /// <summary>
-    /// Any kind other than Pay or Receive, i.e. Pending, gets the third glyph.
+    /// Any kind other than Pay or Receive, i.e. Pending or Info, gets the third glyph.
     /// </summary>
     public string Icon => Kind switch
     {

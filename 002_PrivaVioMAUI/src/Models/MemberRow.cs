@@ -13,6 +13,7 @@ public sealed partial class MemberRow : ObservableObject
     public string Name => Source.DisplayName;
     public string Email => Source.Email;
     public bool IsManaged => Source.IsManaged;
+    public bool IsActive => Source.Status == "active";
     public bool CanOpen { get; init; }
     /// <summary>
     /// Exact, case-sensitive match on the role string.

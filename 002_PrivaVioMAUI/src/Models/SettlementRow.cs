@@ -11,16 +11,16 @@ public sealed partial class SettlementRow : ObservableObject
     public string FromName => Source.FromUserName;
     public string ToName => Source.ToUserName;
     /// <summary>
-    /// These flags are fixed at construction; nothing here derives them from Source.
+    /// These flags are set by the view model; nothing here derives them from Source.
     /// </summary>
-    public bool InvolvesMe { get; init; }
-    public bool IsMyDebt { get; init; }
-    public bool ActForPayer { get; init; }
-    public bool ActForReceiver { get; init; }
+    public bool InvolvesMe { get; set; }
+    public bool IsMyDebt { get; set; }
+    public bool ActForPayer { get; set; }
+    public bool ActForReceiver { get; set; }
     public string AmountText { get; init; } = string.Empty;
-    public string Sentence { get; init; } = string.Empty;
-    public string ActionText { get; init; } = string.Empty;
-    public string WaitingText { get; init; } = string.Empty;
+    public string Sentence { get; set; } = string.Empty;
+    public string ActionText { get; set; } = string.Empty;
+    public string WaitingText { get; set; } = string.Empty;
 
     /// <summary>
     /// Photos are observable, so assigning them after the row is bound still refreshes the view.

@@ -1,8 +1,33 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using PrivaVio.Core.DTOs;
 
 namespace PrivaVio.MAUI.Services
 {
+    public interface IApiService
+    {
+        string? LastError { get; }
+        int? LastStatusCode { get; }
+        string? LastErrorCode { get; }
+        bool LastFailureWasNetwork { get; }
+        string ApiRoot { get; }
+        void SetAuthToken(string token);
+        void ClearAuthToken();
+        Task<T?> GetAsync<T>(string endpoint);
+        Task<TResponse?> PostAsync<TRequest, TResponse>(string endpoint, TRequest data);
+        Task<TResponse?> PutAsync<TRequest, TResponse>(string endpoint, TRequest data);
+        Task<TResponse?> PostMultipartAsync<TResponse>(string endpoint, string filePath, string formFieldName = "file");
+        Task<TResponse?> PutBytesAsync<TResponse>(string endpoint, byte[] data, string contentType);
+        Task<(byte[]? Bytes, string? FileName)> GetFileAsync(string endpoint);
+        Task<bool> DeleteAsync(string endpoint);
+        Task<(InviteMemberResponse? Response, string? Error)> InviteMemberAsync(Guid groupId, InviteMemberRequest request);
+        Task<(bool Ok, AllowanceDto? Saved, LimitRefusal? Limits)> SaveAllowanceAsync(Guid groupId, CreateAllowanceRequest request, Guid? allowanceId);
+        string LastFailureMessage(string fallback, int maxLength, ILocalizationService loc);
+    }
+
+    /// <summary>A save the plan refused; Code is one of the PlanLimits codes.</summary>
+    public sealed record LimitRefusal(string Code);
+
     public class ApiService : IApiService
     {
         private readonly HttpClient _httpClient;
@@ -390,6 +415,34 @@ namespace PrivaVio.MAUI.Services
                 CrashLog.WriteApiFailure("DELETE", ex, LastFailureWasNetwork);
                 return false;
             }
+        }
+
+        /// <summary>The invite by e-mail; on failure the response is null and Error says why.</summary>
+        public async Task<(InviteMemberResponse? Response, string? Error)> InviteMemberAsync(Guid groupId, InviteMemberRequest request)
+        {
+            var response = await PostAsync<InviteMemberRequest, InviteMemberResponse>($"groups/{groupId}/invite", request);
+            return (response, response is null ? LastError : null);
+        }
+
+        /// <summary>Creates the group's allowance, or changes the given one; Limits is set when a plan cap refused it.</summary>
+        public async Task<(bool Ok, AllowanceDto? Saved, LimitRefusal? Limits)> SaveAllowanceAsync(Guid groupId, CreateAllowanceRequest request, Guid? allowanceId)
+        {
+            var saved = allowanceId is { } id
+                ? await PutAsync<CreateAllowanceRequest, AllowanceDto>($"allowances/{id}", request)
+                : await PostAsync<CreateAllowanceRequest, AllowanceDto>($"groups/{groupId}/allowances", request);
+            return (saved is not null, saved, PlanLimits.IsLimitCode(LastErrorCode) ? new LimitRefusal(LastErrorCode!) : null);
+        }
+
+        /// <summary>
+        /// The last failure in words: no connection, the text for its error code (with maxLength
+        /// for {0}), the server's message, or else the fallback.
+        /// </summary>
+        public string LastFailureMessage(string fallback, int maxLength, ILocalizationService loc)
+        {
+            if (LastFailureWasNetwork) return loc.T("error_connection");
+            var key = "err_" + LastErrorCode;
+            if (LastErrorCode is not null && loc.T(key) != key) return string.Format(loc.T(key), maxLength);
+            return string.IsNullOrWhiteSpace(LastError) ? fallback : LastError;
         }
     }
 

@@ -4,6 +4,32 @@ using Microsoft.Maui.Storage;
 
 namespace PrivaVio.MAUI.Services;
 
+public interface IAuthService
+{
+    bool IsAuthenticated { get; }
+    string? CurrentUserId { get; }
+    UserDto? CurrentUser { get; }
+    string? LastLoginError { get; }
+    bool LastLoginWasConnectionError { get; }
+    string LastEmail { get; }
+    void ForgetLastEmail();
+    Task<bool> LoginAsync(string email, string password);
+    Task<bool> IsGoogleAvailableAsync();
+    Task<GoogleSignInResult> SignInWithGoogleAsync();
+    Task<bool> RegisterAsync(string email, string password, string displayName);
+    Task LogoutAsync();
+    Task<bool> TryRestoreSessionAsync();
+    Task<UserDto?> GetProfileAsync();
+    Task<bool> UpdateProfileAsync(string displayName);
+    Task<bool> ChangePasswordAsync(string currentPassword, string newPassword);
+    Task<bool> UpdatePreferencesAsync(string? language, string? currency);
+    Task<UserDto?> UploadAvatarAsync(string filePath);
+    Task<bool> DeleteAvatarAsync();
+    Task<(bool Ok, string? Error)> UpdatePaymentDetailsAsync(string iban, string holderName);
+    Task<(bool Ok, string? Error)> UpdatePaymentLinkAsync(string? link);
+    string? ResolveAvatarUrl(string? avatarUrl);
+}
+
 /// <summary>
 /// Holds the session in memory and mirrors the token, user id and profile into SecureStorage so a
 /// restart can restore them.

@@ -1,7 +1,9 @@
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.ApplicationModel;
 using System.Diagnostics;
+#if WINDOWS
 using Windows.ApplicationModel.DataTransfer;
+#endif
 
 namespace PrivaVio.MAUI.Services;
 
@@ -36,6 +38,7 @@ public static class ClipboardHelper
         return false;
     }
 
+#if WINDOWS
     private static Task<bool> CopyCore(string text)
     {
         var package = new Windows.ApplicationModel.DataTransfer.DataPackage
@@ -48,4 +51,11 @@ public static class ClipboardHelper
         Windows.ApplicationModel.DataTransfer.Clipboard.Flush();
         return Task.FromResult(true);
     }
+#else
+    private static async Task<bool> CopyCore(string text)
+    {
+        await Clipboard.Default.SetTextAsync(text);
+        return true;
+    }
+#endif
 }

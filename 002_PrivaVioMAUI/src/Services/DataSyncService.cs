@@ -1,5 +1,11 @@
 namespace PrivaVio.MAUI.Services;
 
+public interface IDataSyncService
+{
+    bool IsSyncing { get; }
+    Task SyncAsync();
+}
+
 public class DataSyncService : IDataSyncService
 {
     private readonly IApiService _apiService;

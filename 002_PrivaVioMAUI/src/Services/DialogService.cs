@@ -10,6 +10,17 @@ namespace PrivaVio.MAUI.Services;
 //   ChooseAsync    an option sheet; each option is a tappable row with an optional icon.
 public sealed record DialogOption(string Key, string Label, string? Icon = null, bool IsDestructive = false, string? Description = null);
 
+public interface IDialogService
+{
+    Task AlertAsync(string title, string message, PrivaVio.MAUI.Dialogs.DialogKind kind = PrivaVio.MAUI.Dialogs.DialogKind.Info, string? buttonText = null);
+    Task ErrorAsync(string? detail = null);
+    Task<bool> ConfirmAsync(string title, string message, string confirmText, string? cancelText = null, bool destructive = false, View? details = null, PrivaVio.MAUI.Dialogs.DialogKind? kind = null);
+    Task<string?> PromptAsync(string title, string label, string? message = null, string? initialValue = null, string? placeholder = null, Microsoft.Maui.Keyboard? keyboard = null, string? confirmText = null, Func<string, string?>? validate = null, string? icon = null);
+    Task<string?> ChooseAsync(string title, IEnumerable<DialogOption> options, string? message = null);
+    Task<string?> ShowAsync(Dialogs.DialogPage page);
+    Task<bool> ActivateAsync(string key);
+}
+
 public class DialogService : IDialogService
 {
     readonly ILocalizationService _localization;
@@ -25,9 +36,9 @@ public class DialogService : IDialogService
         if (kind == PrivaVio.MAUI.Dialogs.DialogKind.Error)
             SessionHealth.MarkError();
 
-        var page = new PrivaVio.MAUI.Dialogs.DialogPage(title, message, kind, details: null, buttons: new[]
+        var page = new PrivaVio.MAUI.Dialogs.DialogPage(title, message, kind, null, new[]
         {
-            new PrivaVio.MAUI.Dialogs.DialogButton(key: "ok", label: buttonText ?? T("ok"), role: PrivaVio.MAUI.Dialogs.DialogButtonRole.Primary),
+            new PrivaVio.MAUI.Dialogs.DialogButton("ok", buttonText ?? T("ok"), PrivaVio.MAUI.Dialogs.DialogButtonRole.Primary),
         });
 
         await ShowAsync(page);
@@ -49,8 +60,8 @@ public class DialogService : IDialogService
         // role still follows destructive alone.
         var page = new PrivaVio.MAUI.Dialogs.DialogPage(title, message, kind ?? (destructive ? PrivaVio.MAUI.Dialogs.DialogKind.Destructive : PrivaVio.MAUI.Dialogs.DialogKind.Question), details, new[]
         {
-            new PrivaVio.MAUI.Dialogs.DialogButton(key: "cancel", label: cancelText ?? T("cancel"), role: PrivaVio.MAUI.Dialogs.DialogButtonRole.Tertiary),
-            new PrivaVio.MAUI.Dialogs.DialogButton(key: "confirm", label: confirmText, role: destructive ? PrivaVio.MAUI.Dialogs.DialogButtonRole.Danger : PrivaVio.MAUI.Dialogs.DialogButtonRole.Primary),
+            new PrivaVio.MAUI.Dialogs.DialogButton("cancel", cancelText ?? T("cancel"), PrivaVio.MAUI.Dialogs.DialogButtonRole.Tertiary),
+            new PrivaVio.MAUI.Dialogs.DialogButton("confirm", confirmText, destructive ? PrivaVio.MAUI.Dialogs.DialogButtonRole.Danger : PrivaVio.MAUI.Dialogs.DialogButtonRole.Primary),
         });
 
         var result = await ShowAsync(page);
@@ -92,9 +103,9 @@ public class DialogService : IDialogService
         PrivaVio.MAUI.Dialogs.DialogPage? page = null;
         page = new PrivaVio.MAUI.Dialogs.DialogPage(title, message, PrivaVio.MAUI.Dialogs.DialogKind.None, field, new[]
         {
-            new PrivaVio.MAUI.Dialogs.DialogButton(key: "cancel", label: T("cancel"), role: PrivaVio.MAUI.Dialogs.DialogButtonRole.Tertiary),
-            new PrivaVio.MAUI.Dialogs.DialogButton(key: "confirm", label: confirmText ?? T("ok"), role: PrivaVio.MAUI.Dialogs.DialogButtonRole.Primary,
-                validate: (Func<Task<bool>>)Validate),
+            new PrivaVio.MAUI.Dialogs.DialogButton("cancel", T("cancel"), PrivaVio.MAUI.Dialogs.DialogButtonRole.Tertiary),
+            new PrivaVio.MAUI.Dialogs.DialogButton("confirm", confirmText ?? T("ok"), PrivaVio.MAUI.Dialogs.DialogButtonRole.Primary,
+                (Func<Task<bool>>)Validate),
         });
 
         // Enter on a single-line field confirms the dialog.
@@ -126,7 +137,7 @@ public class DialogService : IDialogService
 
         page = new PrivaVio.MAUI.Dialogs.DialogPage(title, message, PrivaVio.MAUI.Dialogs.DialogKind.None, list, new[]
         {
-            new PrivaVio.MAUI.Dialogs.DialogButton(key: "cancel", label: T("cancel"), role: PrivaVio.MAUI.Dialogs.DialogButtonRole.Tertiary),
+            new PrivaVio.MAUI.Dialogs.DialogButton("cancel", T("cancel"), PrivaVio.MAUI.Dialogs.DialogButtonRole.Tertiary),
         }, maxWidth: 420);
 
         var result = await ShowAsync(page);
@@ -214,5 +225,15 @@ public class DialogService : IDialogService
         // This completes with whatever key the page reports, such as a button key or an option
         // key.
         return await page.Result;
+    }
+
+    // Runs the button with this key on the dialog shown on top, as a click on it would; false
+    // when no dialog is shown.
+    public async Task<bool> ActivateAsync(string key)
+    {
+        if (Application.Current?.Windows.FirstOrDefault()?.Page?.Navigation.ModalStack.LastOrDefault() is not Dialogs.DialogPage page)
+            return false;
+        await page.InvokeAsync(key);
+        return true;
     }
 }

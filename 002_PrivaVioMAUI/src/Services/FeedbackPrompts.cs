@@ -3,6 +3,19 @@ namespace PrivaVio.MAUI.Services;
 // Pytania o feedback i kolejka wysyłki. Stan pytań (ile razy pokazano,
 // ewentualny snooze) żyje na serwerze (POST feedback/prompt-state), a lokalnie
 // trzymana jest tylko kolejka niewysłanych zgłoszeń.
+public interface IFeedbackPrompts
+{
+    Task<bool> ShouldShowSatisfactionAsync();
+    Task MarkSatisfactionShownAsync();
+    Task DismissSatisfactionAsync();
+    Task OnHappyMomentAsync();
+    Task RecordGroupOpenedAsync();
+    Task<FeedbackSendResult> SendAsync(int? score, string topic, string message, bool contactAllowed);
+    Task FlushQueueAsync();
+    Task<bool?> GetSatisfactionEnabledAsync();
+    Task<bool> SetSatisfactionEnabledAsync(bool enabled);
+}
+
 public class FeedbackPrompts : IFeedbackPrompts
 {
     private const string QueueKey = "feedback_queue";

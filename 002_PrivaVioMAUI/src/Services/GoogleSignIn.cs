@@ -193,7 +193,9 @@ public static class GoogleSignIn
         {
             try
             {
+#if WINDOWS
                 (Application.Current?.Windows.FirstOrDefault()?.Handler?.PlatformView as Microsoft.UI.Xaml.Window)?.Activate();
+#endif
             }
             catch { }
         });

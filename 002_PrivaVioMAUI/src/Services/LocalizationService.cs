@@ -37,7 +37,14 @@ public partial class LocalizationService : ILocalizationService, INotifyProperty
         ["zh-CN"] = new() { ["Store.Age4Plus"] = "4+", ["Store.Age12Plus"] = "12+" },
         ["zh-TW"] = new() { ["Store.Age4Plus"] = "4+", ["Store.Age12Plus"] = "12+" },
     };
-    private static readonly Dictionary<string, Dictionary<string, string>> CompleteStrings = MergeLayers([.. new Dictionary<string, Dictionary<string, string>>[] { Strings, FeatureStrings, FeedbackStrings, FormStrings, GoogleStrings, PendingStrings, PlanStrings, PocketStrings, PrivacyStrings, ReceiptStrings, RecurringStrings, SharingStrings, StoreStrings, UiStrings, WeightStrings, AppStoreStrings }]);
+    // Merged on first use: the layers stand in another part of this class, whose initialisers may run later.
+    private static Dictionary<string, Dictionary<string, string>> CompleteStrings => field ??= MergeLayers([.. new Dictionary<string, Dictionary<string, string>>[] { Strings, FeatureStrings, FeedbackStrings, FormStrings, GoogleStrings, PendingStrings, PlanStrings, PocketStrings, PrivacyStrings, ReceiptStrings, RecurringStrings, SharingStrings, StoreStrings, UiStrings, WeightStrings, AppStoreStrings }]);
+
+    /// <summary>
+    /// Both values start from SupportedLocales detection when the service is constructed.
+    /// </summary>
+    private string _language = SupportedLocales.DetectLanguage();
+    private string _currency = SupportedLocales.DetectCurrency();
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -53,11 +60,11 @@ public partial class LocalizationService : ILocalizationService, INotifyProperty
 
     public string T(string key)
     {
-        if (Strings.TryGetValue(_language, out var dictionary) && dictionary.TryGetValue(key, out var value))
+        if (CompleteStrings.TryGetValue(_language, out var dictionary) && dictionary.TryGetValue(key, out var value))
             return value;
         // A key found in neither the current nor the English dictionary is returned unchanged and
         // shows as the raw key.
-        return Strings["en"].TryGetValue(key, out var english) ? english : key;
+        return CompleteStrings["en"].TryGetValue(key, out var english) ? english : key;
     }
 
     public string Plural(string key, int count)
@@ -66,7 +73,7 @@ public partial class LocalizationService : ILocalizationService, INotifyProperty
         // entry. The template receives the count as {0}.
         var form = PluralForm(_language, count);
         var template = form != null
-            && Strings.TryGetValue(_language, out var dictionary)
+            && CompleteStrings.TryGetValue(_language, out var dictionary)
             && dictionary.TryGetValue(key + "_" + form, out var pluralValue)
                 ? pluralValue
                 : T(key);
@@ -168,5 +175,17 @@ public partial class LocalizationService : ILocalizationService, INotifyProperty
         var cur = currency ?? Preferences.Default.Get("preferred_currency", SupportedLocales.DetectCurrency(null));
         await SetLanguageAsync(lang);
         await SetCurrencyAsync(cur);
+    }
+
+    /// <summary>One dictionary per language from the layers; later layers add their keys.</summary>
+    private static Dictionary<string, Dictionary<string, string>> MergeLayers(IEnumerable<Dictionary<string, Dictionary<string, string>>> layers)
+    {
+        var merged = new Dictionary<string, Dictionary<string, string>>();
+        foreach (var (language, texts) in layers.SelectMany(layer => layer))
+        {
+            if (!merged.TryGetValue(language, out var target)) merged[language] = target = new();
+            foreach (var (key, text) in texts) target[key] = text;
+        }
+        return merged;
     }
 }

@@ -18,6 +18,19 @@ public sealed record PendingExpense(
     string? Error = null,
     string? ReceiptPath = null);
 
+public interface IOfflineExpenseQueue
+{
+    /// <summary>Raised whenever the queue changes so open lists refresh right away.</summary>
+    event EventHandler? Changed;
+
+    IReadOnlyList<PendingExpense> Items { get; }
+    IReadOnlyList<PendingExpense> ForGroup(Guid groupId);
+    Task AddAsync(PendingExpense item);
+    Task<int> FlushAsync();
+    Task RetryAsync(Guid clientId);
+    Task RemoveAsync(Guid clientId);
+}
+
 /// <summary>
 /// Pending expenses are persisted to a JSON file in app data. Changes to the list go through _lock,
 /// and each item belongs to the user stored in UserId.

@@ -13,7 +13,10 @@ public static class PlanLimits
     public const string RecurringCode = "limit_recurring";
     public const string AllowancesCode = "limit_allowances";
 
-    public static bool IsLimitCode(string code) => code is
+    /// <summary>The longest category name, also the input field's cap.</summary>
+    public const int MaxCategoryNameLength = 60;
+
+    public static bool IsLimitCode(string? code) => code is
         ExpensesCode or MembersCode or RecurringCode or AllowancesCode;
 
     /// <summary>

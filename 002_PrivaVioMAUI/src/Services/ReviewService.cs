@@ -6,6 +6,13 @@ namespace PrivaVio.MAUI.Services;
 /// In-app review prompt. This build has no store prompt, so a request reports that nothing
 /// was shown and the button falls back to just thanking the person.
 /// </summary>
+public interface IReviewService
+{
+	bool CanRequestReview { get; }
+	Task<bool> RequestReviewAsync();
+	Task<bool> OpenRatePageAsync();
+}
+
 public class ReviewService : IReviewService
 {
 	/// <summary>

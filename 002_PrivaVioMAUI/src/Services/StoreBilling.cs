@@ -4,7 +4,22 @@ namespace PrivaVio.MAUI.Services;
 
 /// <summary>What the store counts - the product, plus the proof of payment the server will
 /// verify. Pending is a payment that has not gone through yet.</summary>
-public sealed record StorePurchase(string ProductId, string PurchaseToken, bool Pending);
+public sealed record StorePurchase(string ProductId, string PurchaseToken, bool Pending, string? GroupId = null);
+
+public enum StorePurchaseStatus { Success, Canceled, Unavailable, Pending, Error }
+
+/// <summary>The device's store: its offers, buying, and the purchases it holds.</summary>
+public interface IStoreBilling
+{
+	string? Store { get; }
+	bool IsSupported { get; }
+	string ApiPath { get; }
+	Task<IReadOnlyList<StoreOffer>> GetOffersAsync(IEnumerable<StoreProductDto> products);
+	Task<StorePurchaseResult> PurchaseAsync(StoreOffer offer, string accountId, string profileId);
+	Task<IReadOnlyList<StorePurchase>> GetOwnedPurchasesAsync();
+	Task<IReadOnlyList<StorePurchase>> RestoreAsync();
+	Task FinishAsync(IReadOnlyList<string> transactionIds);
+}
 
 /// <summary>One product at the price the store charges this person here, in the currency it
 /// charges - what a buying button shows, and what the purchase is of.</summary>
@@ -33,6 +48,7 @@ public sealed class NoStoreBilling : IStoreBilling
 	/// </summary>
 	public string? Store => null;
 	public bool IsSupported => false;
+	public string ApiPath => string.Empty;
 
 	public Task<IReadOnlyList<StoreOffer>> GetOffersAsync(IEnumerable<StoreProductDto> products)
 		=> Task.FromResult<IReadOnlyList<StoreOffer>>(Array.Empty<StoreOffer>());
@@ -48,4 +64,9 @@ public sealed class NoStoreBilling : IStoreBilling
 	/// </summary>
 	public Task<IReadOnlyList<StorePurchase>> GetOwnedPurchasesAsync()
 		=> Task.FromResult<IReadOnlyList<StorePurchase>>(Array.Empty<StorePurchase>());
+
+	public Task<IReadOnlyList<StorePurchase>> RestoreAsync() => GetOwnedPurchasesAsync();
+
+	/// <summary>There is nothing to finish without a store.</summary>
+	public Task FinishAsync(IReadOnlyList<string> transactionIds) => Task.CompletedTask;
 }

@@ -11,6 +11,18 @@ namespace PrivaVio.MAUI.Services;
 /// without releasing a new app build. It is non-blocking and fails quiet —
 /// being offline must never interrupt a user.
 /// </summary>
+public interface IUpdateService
+{
+    string CurrentVersion { get; }
+    int CurrentBuild { get; }
+    bool UpdateAvailable { get; }
+    bool IsStoreManaged { get; }
+    AppVersionInfo? Latest { get; }
+    event EventHandler? StateChanged;
+    Task CheckForUpdatesAsync(bool force = false);
+    Task OpenUpdateAsync();
+}
+
 public class UpdateService : IUpdateService
 {
     public const string VersionFeedUrl = "https://downloads.example/version.json";

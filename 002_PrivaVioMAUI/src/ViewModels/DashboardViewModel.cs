@@ -304,8 +304,7 @@ public partial class DashboardViewModel : ViewModelBase
     {
         var form = await _appDialogs.GroupFormAsync(
             T("new_group"), T("create_group_cta"),
-            currency: _auth.CurrentUser?.PreferredCurrency ?? Localization.CurrentCurrency,
-            createInDefaultTenantIfContactsOnly: true);
+            currency: _auth.CurrentUser?.PreferredCurrency ?? Localization.CurrentCurrency);
         if (form is null) return;
 
         var created = await _api.PostAsync<CreateGroupRequest, GroupDto>("groups",

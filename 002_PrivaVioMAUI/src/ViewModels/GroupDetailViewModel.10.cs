@@ -2,7 +2,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivaVio.Core.DTOs;
-using PrivaVio.Core.Enums;
 using PrivaVio.MAUI.Dialogs;
 using PrivaVio.MAUI.Models;
 using PrivaVio.MAUI.Services;
@@ -27,10 +26,10 @@ public partial class GroupDetailViewModel : ViewModelBase
         string? chosen = await _dialogs.ChooseAsync(
             T("participant_archived_title"),
             archived.Select(p => new DialogOption(
-                Value: p.UserId.ToString(),
-                Title: p.DisplayName,
-                Badge: "\uE2CD",
-                Destructive: false,
+                Key: p.UserId.ToString(),
+                Label: p.DisplayName,
+                Icon: "\uE2CD",
+                IsDestructive: false,
                 Description: T("participant_reactivate"))),
             T("participant_archived_hint"));
 

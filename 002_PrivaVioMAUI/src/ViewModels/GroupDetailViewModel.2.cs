@@ -10,7 +10,6 @@ using Microsoft.Maui.Media;
 
 namespace PrivaVio.MAUI.ViewModels;
 
-[QueryProperty(nameof(GroupId), nameof(GroupId))]
 public partial class GroupDetailViewModel : ViewModelBase
 {
     [RelayCommand]
@@ -302,7 +301,7 @@ public partial class GroupDetailViewModel : ViewModelBase
             {
                 Source = new ExpenseSummaryDto(p.ClientId, f.Description, f.Amount, p.Currency,
                     p.PaidByName, f.PaidByUserId ?? Guid.Empty, MeId, f.ExpenseDate ?? p.SavedAt,
-                    AmountPending: f.AmountPending, EstimatedAmount: f.EstimatedAmount),
+                    IsAmountPending: f.AmountPending, EstimatedAmount: f.EstimatedAmount),
                 GroupId = detail.Id,
                 GroupName = detail.Name,
                 AmountText = f.AmountPending ? T("amount_follows") : Money(f.Amount),

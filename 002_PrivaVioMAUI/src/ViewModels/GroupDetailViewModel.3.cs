@@ -109,23 +109,23 @@ public partial class GroupDetailViewModel : ViewModelBase
         var options = new List<DialogOption>();
         if (CanModifyExpense(expense))
         {
-            options.Add(new DialogOption("edit", T("edit_expense"), "\uE1F9", hint: T("edit_expense_hint")));
-            options.Add(new DialogOption("delete", T("delete_expense"), "\uE18E", Danger: true, hint: T("delete_expense_hint")));
-            options.Add(new DialogOption("guest", T("guest_link_share"), "\uE4A8", hint: T("guest_link_expense_hint")));
+            options.Add(new DialogOption("edit", T("edit_expense"), "\uE1F9", Description: T("edit_expense_hint")));
+            options.Add(new DialogOption("delete", T("delete_expense"), "\uE18E", IsDestructive: true, Description: T("delete_expense_hint")));
+            options.Add(new DialogOption("guest", T("guest_link_share"), "\uE4A8", Description: T("guest_link_expense_hint")));
         }
         else
             summary += "\n\n" + T("expense_edit_forbidden");
         // Items are inserted at index 0 in reverse priority, so the final order is receipt, ask,
         // fill-in amount, disputes, then the edit/delete/guest block, with report always last.
         if (expense.OpenDisputes > 0)
-            options.Insert(0, new DialogOption("disputes", T("disputes_title"), "\uE193", hint: T("expense_in_review")));
+            options.Insert(0, new DialogOption("disputes", T("disputes_title"), "\uE193", Description: T("expense_in_review")));
         if (expense.IsAmountPending)
         {
             summary += "\n\n" + T("pending_edit_banner");
             // Adds a second "edit" option labelled as filling in the amount; both lead to the same
             // edit page.
             if (CanModifyExpense(expense))
-                options.Insert(0, new DialogOption("edit", T("amount_fill_in"), "\uE296", hint: T("amount_later_hint")));
+                options.Insert(0, new DialogOption("edit", T("amount_fill_in"), "\uE296", Description: T("amount_later_hint")));
             // Asking only makes sense when someone else paid; the payer fills in the amount
             // directly.
             if (expense.PaidByUserId != MeId && !IsArchived)
@@ -133,7 +133,7 @@ public partial class GroupDetailViewModel : ViewModelBase
         }
         if (expense.HasReceipt)
             options.Insert(0, new DialogOption("receipt", T("receipt_view"), "\uE3D7"));
-        options.Add(new DialogOption("report", T("dispute_title"), "\uE07B", hint: T("dispute_menu_hint")));
+        options.Add(new DialogOption("report", T("dispute_title"), "\uE07B", Description: T("dispute_menu_hint")));
 
         var choice = await _dialogs.ChooseAsync(expense.Description, options, summary);
         switch (choice)
@@ -248,8 +248,8 @@ public partial class GroupDetailViewModel : ViewModelBase
         var choice = await _dialogs.ChooseAsync(row.Description,
             new[]
             {
-                new DialogOption("retry", T("offline_retry"), "\uE149", hint: failed ?? T("expense_pending_sync")),
-                new DialogOption("discard", T("offline_discard"), "\uE18E", Danger: true, hint: T("offline_discard_hint")),
+                new DialogOption("retry", T("offline_retry"), "\uE149", Description: failed ?? T("expense_pending_sync")),
+                new DialogOption("discard", T("offline_discard"), "\uE18E", IsDestructive: true, Description: T("offline_discard_hint")),
             },
             row.AmountText + " · " + row.DateText);
 
@@ -276,7 +276,7 @@ public partial class GroupDetailViewModel : ViewModelBase
 
         var choice = await _dialogs.ChooseAsync(T("guest_link_share"),
             others.Select(p => new DialogOption(p.UserId.ToString(), p.DisplayName, "\uE19F",
-                hint: string.Format(T("guest_link_share_for"), Money(p.Share)))),
+                Description: string.Format(T("guest_link_share_for"), Money(p.Share)))),
             T("guest_link_pick_person"));
         if (choice is null) return;
 

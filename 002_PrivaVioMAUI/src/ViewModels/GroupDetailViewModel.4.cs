@@ -2,7 +2,6 @@ using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivaVio.Core.DTOs;
-using PrivaVio.Core.Enums;
 using PrivaVio.MAUI.Controls;
 using PrivaVio.MAUI.Dialogs;
 using PrivaVio.MAUI.Models;
@@ -121,7 +120,7 @@ public partial class GroupDetailViewModel : ViewModelBase
                         new DialogButton("anon", T("participant_erase_with_name"), DialogButtonRole.Danger),
                         new DialogButton("keep", T("participant_erase_keep_name"), DialogButtonRole.Primary)
                     },
-                    closeOnBackdrop: true, closeButton: true));
+                    closeOnBackdrop: true, showClose: true));
                 // Closing by backdrop, close button or cancel gives a value other than these two
                 // and aborts without a request.
                 if (erase is not ("anon" or "keep")) break;
@@ -132,7 +131,7 @@ public partial class GroupDetailViewModel : ViewModelBase
                     await _dialogs.ErrorAsync(_apiService.LastError);
                 break;
             case "delete":
-                if (!await _dialogs.ConfirmAsync(T("participant_delete"), string.Format(T("participant_delete_body"), p.DisplayName), T("participant_delete"), danger: true))
+                if (!await _dialogs.ConfirmAsync(T("participant_delete"), string.Format(T("participant_delete_body"), p.DisplayName), T("participant_delete"), destructive: true))
                     break;
                 if (await _apiService.DeleteAsync(path))
                     await ReloadAfterChangeAsync();
@@ -242,7 +241,7 @@ public partial class GroupDetailViewModel : ViewModelBase
         // This threshold is half a cent, so an amount such as 0.004 is treated as settled here and
         // no balance line is added.
         if (Math.Abs(member.Balance) >= 0.005m) message += $"\n\n{string.Format(T("member_has_balance"), member.Name, member.BalanceText)}";
-        bool ok = await _dialogs.ConfirmAsync(T("remove_member"), message, T("remove_member"), danger: true);
+        bool ok = await _dialogs.ConfirmAsync(T("remove_member"), message, T("remove_member"), destructive: true);
         if (!ok) return;
         bool deleted = await _apiService.DeleteAsync($"groups/{GroupId}/members/{member.UserId}");
         if (deleted) await ReloadAfterChangeAsync();
@@ -269,7 +268,7 @@ public partial class GroupDetailViewModel : ViewModelBase
         // only while the group has no expenses.
         string? currency = form.Currency == GroupDetail.Currency ? null : form.Currency;
         var result = await _apiService.PutAsync<UpdateGroupRequest, GroupDto>("groups/" + GroupId,
-            new UpdateGroupRequest(form.Name, form.Description ?? string.Empty, currency, form.Kind, ClearBudget: true,
+            new UpdateGroupRequest(form.Name, form.Description ?? string.Empty, currency, form.Kind, SetPeriodAndBudget: true,
                 form.StartDate, form.EndDate, form.Budget));
         if (result != null)
             await ReloadAfterChangeAsync();
@@ -370,7 +369,7 @@ public partial class GroupDetailViewModel : ViewModelBase
                 new DialogButton("proceed", proceedText, DialogButtonRole.Danger),
                 new DialogButton("settle", T("settle_first"), DialogButtonRole.Primary)
             },
-            closeOnBackdrop: true, closeButton: true));
+            closeOnBackdrop: true, showClose: true));
         // Settling navigates away and still returns "settle", so the caller must not continue with
         // its action.
         if (choice == "settle")

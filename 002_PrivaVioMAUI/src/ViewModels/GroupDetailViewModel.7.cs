@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivaVio.Core.DTOs;
-using PrivaVio.Core.Enums;
 using PrivaVio.MAUI.Controls;
 using PrivaVio.MAUI.Dialogs;
 using PrivaVio.MAUI.Models;
@@ -15,7 +14,6 @@ using Microsoft.Maui.Graphics;
 
 namespace PrivaVio.MAUI.ViewModels;
 
-[QueryProperty(nameof(GroupId), nameof(GroupId))]
 public partial class GroupDetailViewModel : ViewModelBase
 {
     /// <summary>

@@ -4,14 +4,12 @@ using System.Net.Http.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivaVio.Core.DTOs;
-using PrivaVio.Core.Enums;
 using PrivaVio.MAUI.Dialogs;
 using PrivaVio.MAUI.Models;
 using PrivaVio.MAUI.Services;
 
 namespace PrivaVio.MAUI.ViewModels;
 
-[QueryProperty(nameof(GroupId), "GroupId")]
 public partial class GroupDetailViewModel : ViewModelBase
 {
     /// <summary>
@@ -68,11 +66,11 @@ public partial class GroupDetailViewModel : ViewModelBase
             case "categories": if (await _appDialogs.ManageCategoriesAsync(Guid.Parse(GroupId))) await ReloadAfterChangeAsync(); break;
             case "code": await ShowInviteCodeAsync(); break;
             case "participant": await AddParticipantAsync(); break;
-            case "archived_people": await ReactivateParticipantAsync(); break;
-            case "archive": await ArchiveAsync(); break;
+            case "archived_people": await ReactivateArchivedParticipantAsync(); break;
+            case "archive": await ConfirmArchiveGroupAsync(); break;
             case "unarchive": await UnarchiveAsync(); break;
-            case "leave": await LeaveAsync(); break;
-            case "delete": await DeleteAsync(); break;
+            case "leave": await LeaveGroupAsync(); break;
+            case "delete": await ConfirmDeleteGroupAsync(); break;
         }
     }
 
@@ -108,7 +106,7 @@ public partial class GroupDetailViewModel : ViewModelBase
                     Members.Where(m => m.IsActive).Select(m => new DialogOption(m.UserId.ToString(), m.Name, "\uE19F")), T("guest_link_pick_person"));
                 // First cannot miss here, because the chosen value came from this same Members
                 // list.
-                if (person != null) { var m = Members.First(x => x.UserId.ToString() == person); await _appDialogs.ShareGuestLinkAsync(GroupDetail.Id, m.UserId, m.Name, activityId: a.Id, activityName: a.Name); }
+                if (person != null) { var m = Members.First(x => x.UserId.ToString() == person); await _appDialogs.ShareGuestLinkAsync(GroupDetail.Id, m.UserId, m.Name, activityId: a.Id, scopeName: a.Name); }
                 break;
         }
     }

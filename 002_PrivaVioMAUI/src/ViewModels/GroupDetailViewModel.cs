@@ -170,10 +170,24 @@ public partial class GroupDetailViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// Runs each time the query parameter sets GroupId. The load starts even for an empty id, but
+    /// the group-opened feedback is recorded only for a non-empty one.
+    /// </summary>
+    partial void OnGroupIdChanged(string value)
+    {
+        // Not awaited, because a partial change hook is void, so the setter returns before loading
+        // finishes.
+        _ = LoadGroupDetailAsync();
+        if (!string.IsNullOrEmpty(value)) _ = _feedback.RecordGroupOpenedAsync();
+    }
+
+    /// <summary>
     /// Falls back to Guid.Empty when there is no current user id or it is not a valid Guid, so
     /// comparisons against member ids simply find no match.
     /// </summary>
     private Guid MeId => Guid.TryParse(_authService.CurrentUserId, out var id) ? id : Guid.Empty;
+
+    private string NameOf(Guid userId) => Members.FirstOrDefault(m => m.UserId == userId)?.Name ?? "?";
 
     /// <summary>
     /// Before the detail loads, the currency is null, so amounts are formatted without a group

@@ -3,7 +3,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivaVio.Core.DTOs;
-using PrivaVio.Core.Enums;
 using PrivaVio.MAUI.Dialogs;
 using PrivaVio.MAUI.Models;
 using PrivaVio.MAUI.Services;
@@ -139,7 +138,7 @@ public partial class GroupsViewModel : ViewModelBase
     {
         AppDialogs.GroupFormResult? form = await _appDialogs.GroupFormAsync(
             T("new_group"), T("create_group_cta"),
-            defaultCurrency: _authService.CurrentUser?.PreferredCurrency ?? Localization.CurrentCurrency);
+            currency: _authService.CurrentUser?.PreferredCurrency ?? Localization.CurrentCurrency);
         if (form is null) return;
 
         var request = new CreateGroupRequest(form.Name, form.Description, form.Currency,

@@ -247,8 +247,8 @@ public partial class SettlementsViewModel : ViewModelBase
         var recorded = await _appDialogs.RecordPaymentAsync(
             Guid.Parse(GroupId), GroupName, Currency, row.Source, MeId,
             row.FromPhoto, row.ToPhoto,
-            useOnlinePayment: row.ActForPayer ? true : row.ActForReceiver ? false : null,
-            actingForOtherName: onBehalf);
+            row.ActForPayer ? true : row.ActForReceiver ? false : (bool?)null,
+            onBehalf);
         if (!recorded) return;
 
         // HasSuggestions is only read after the reload, so the "all settled" message reflects the
@@ -313,8 +313,7 @@ public partial class SettlementsViewModel : ViewModelBase
                 T("payment_reject"),
                 T("payment_reject_reason"),
                 string.Format(T("payment_reject_message"), s.FromUserName, row.AmountText),
-                initialText: null, placeholder: null, keyboard: null,
-                acceptText: T("payment_reject"), validation: null);
+                confirmText: T("payment_reject"));
             // Null means the prompt was cancelled. An empty reason is still sent.
             if (reason == null) return;
             var rejected = await _apiService.PostAsync<RejectSettlementRequest, SettlementDto>(
@@ -328,9 +327,9 @@ public partial class SettlementsViewModel : ViewModelBase
             var text = await _dialogs.PromptAsync(
                 T("change_amount"), T("amount") + " (" + Localization.CurrencySymbol(s.Currency) + ")",
                 string.Format(T("change_amount_message"), s.FromUserName, s.ToUserName),
-                initialText: s.Amount.ToString("0.00", Localization.Culture),
-                keyboard: Keyboard.Numeric, acceptText: T("save"),
-                validation: value => AmountParser.TryParse(value, out var parsed) && parsed > 0 ? null : T("amount_invalid"),
+                s.Amount.ToString("0.00", Localization.Culture),
+                keyboard: Keyboard.Numeric, confirmText: T("save"),
+                validate: value => AmountParser.TryParse(value, out var parsed) && parsed > 0 ? null : T("amount_invalid"),
                 icon: "\uE056");
             // The prompt's validation already rejects amounts of zero or below. This check only
             // turns the accepted text back into a number.
@@ -345,7 +344,7 @@ public partial class SettlementsViewModel : ViewModelBase
         else if (choice == "undo")
         {
             var ok = await _dialogs.ConfirmAsync(T("undo_payment_title"), T("undo_payment_body"),
-                T("undo_payment"), null, destructive: true, detailsView: details);
+                T("undo_payment"), null, destructive: true, details: details);
             if (!ok) return;
             if (!await _apiService.DeleteAsync($"settlements/{s.Id}")) { await _dialogs.ErrorAsync(_apiService.LastError); return; }
             DataChangeTracker.MarkChanged();

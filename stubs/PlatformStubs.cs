@@ -1,0 +1,112 @@
+// Stand-in for the MAUI platform layer, which plain net10.0 lacks: in-memory Preferences and
+// SecureStorage, a FileSystem in a temporary folder, Connectivity, DeviceInfo/AppInfo of a Windows
+// desktop, and a main thread that runs work inline. Installed through MAUI's own (internal)
+// SetDefault/SetCurrent hooks, as a platform head would. Not part of the app.
+using System.Collections.Concurrent;
+using System.Reflection;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Devices;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Networking;
+using Microsoft.Maui.Storage;
+
+namespace PrivaVio.Stubs;
+
+public static class PlatformStubs
+{
+    public static MemoryPreferences Preferences { get; } = new();
+    public static MemorySecureStorage SecureStorage { get; } = new();
+    public static StubConnectivity Connectivity { get; } = new();
+
+    /// <summary>Installs every stand-in; <paramref name="dataDir"/> holds AppData and Cache.</summary>
+    public static void Install(string dataDir)
+    {
+        Hook(typeof(Microsoft.Maui.Storage.Preferences), "SetDefault", Preferences);
+        Hook(typeof(Microsoft.Maui.Storage.SecureStorage), "SetDefault", SecureStorage);
+        Hook(typeof(FileSystem), "SetCurrent", new TempFileSystem(dataDir));
+        Hook(typeof(Microsoft.Maui.Networking.Connectivity), "SetCurrent", Connectivity);
+        Hook(typeof(DeviceInfo), "SetCurrent", new DesktopDevice());
+        Hook(typeof(AppInfo), "SetCurrent", new DesktopDevice());
+        typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(a => a())]);
+        DispatcherProvider.SetCurrent(new InlineDispatcher());
+    }
+
+    /// <summary>Sets a stand-in through an Essentials class's internal hook.</summary>
+    public static void Hook(Type essentials, string method, object implementation) =>
+        essentials.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [implementation]);
+}
+
+public sealed class MemoryPreferences : IPreferences
+{
+    readonly ConcurrentDictionary<string, object?> _values = new();
+    static string K(string key, string? shared) => (shared ?? "") + "/" + key;
+    public bool ContainsKey(string key, string? sharedName = null) => _values.ContainsKey(K(key, sharedName));
+    public void Remove(string key, string? sharedName = null) => _values.TryRemove(K(key, sharedName), out _);
+    public void Clear(string? sharedName = null) => _values.Clear();
+    public void Set<T>(string key, T value, string? sharedName = null) => _values[K(key, sharedName)] = value;
+    public T Get<T>(string key, T defaultValue, string? sharedName = null) =>
+        _values.TryGetValue(K(key, sharedName), out var v) && v is T t ? t : defaultValue;
+}
+
+public sealed class MemorySecureStorage : ISecureStorage
+{
+    readonly ConcurrentDictionary<string, string> _values = new();
+    public Task<string?> GetAsync(string key) => Task.FromResult(_values.TryGetValue(key, out var v) ? v : null);
+    public Task SetAsync(string key, string value) { _values[key] = value; return Task.CompletedTask; }
+    public bool Remove(string key) => _values.TryRemove(key, out _);
+    public void RemoveAll() => _values.Clear();
+}
+
+public sealed class TempFileSystem(string root) : IFileSystem
+{
+    public string AppDataDirectory { get; } = Directory.CreateDirectory(Path.Combine(root, "data")).FullName;
+    public string CacheDirectory { get; } = Directory.CreateDirectory(Path.Combine(root, "cache")).FullName;
+    public Task<Stream> OpenAppPackageFileAsync(string filename) => throw new FileNotFoundException(filename);
+    public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(false);
+}
+
+public sealed class StubConnectivity : IConnectivity
+{
+    NetworkAccess _access = NetworkAccess.Internet;
+    public NetworkAccess NetworkAccess
+    {
+        get => _access;
+        set { _access = value; ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs(value, ConnectionProfiles)); }
+    }
+    public IEnumerable<ConnectionProfile> ConnectionProfiles => [ConnectionProfile.Ethernet];
+    public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged;
+}
+
+/// <summary>A Windows desktop, as the app's only head is.</summary>
+public sealed class DesktopDevice : IDeviceInfo, IAppInfo
+{
+    public string Model => "Desktop";
+    public string Manufacturer => "Stand-in";
+    public string Name => Environment.MachineName;
+    public string VersionString => "1.0.0";
+    public Version Version => new(1, 0, 0);
+    public DevicePlatform Platform => DevicePlatform.WinUI;
+    public DeviceIdiom Idiom => DeviceIdiom.Desktop;
+    public DeviceType DeviceType => DeviceType.Physical;
+    public string PackageName => "com.privavio.app";
+    public string BuildString => "1";
+    public void ShowSettingsUI() { }
+    public AppTheme RequestedTheme => AppTheme.Light;
+    public AppPackagingModel PackagingModel => AppPackagingModel.Unpackaged;
+    public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+}
+
+/// <summary>Runs dispatched work at once on the calling thread (there is one UI thread here).</summary>
+public sealed class InlineDispatcher : IDispatcher, IDispatcherProvider
+{
+    public IDispatcher GetForCurrentThread() => this;
+    public bool IsDispatchRequired => false;
+    public bool Dispatch(Action action) { action(); return true; }
+    public bool DispatchDelayed(TimeSpan delay, Action action)
+    {
+        _ = Task.Delay(delay).ContinueWith(_ => action());
+        return true;
+    }
+    public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
+}

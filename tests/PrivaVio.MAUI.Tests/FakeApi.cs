@@ -1,0 +1,67 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+
+namespace PrivaVio.MAUI.Tests;
+
+/// <summary>
+/// A small HTTP server on 127.0.0.1 standing in for the PrivaVio API: a test primes the answers it
+/// needs (method and path, status, JSON body) and reads back what the app sent.
+/// </summary>
+public sealed class FakeApi : IDisposable
+{
+    public sealed record Request(string Method, string Path, string Query, string Body, string? Authorization)
+    {
+        public JsonElement Json => JsonDocument.Parse(Body).RootElement;
+    }
+
+    static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+    readonly HttpListener _listener = new();
+    readonly ConcurrentDictionary<string, (int Status, string Body)> _answers = new();
+    public ConcurrentQueue<Request> Requests { get; } = new();
+    public string BaseUrl { get; }
+
+    public FakeApi()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        BaseUrl = $"http://127.0.0.1:{port}/api/";
+        _listener.Prefixes.Add(BaseUrl);
+        _listener.Start();
+        _ = Task.Run(LoopAsync);
+    }
+
+    /// <summary>Answers METHOD path (without the api/ prefix and query) with a status and a body.</summary>
+    public void On(string method, string path, object? body = null, int status = 200) =>
+        _answers[method + " " + path] = (status, body is null ? "" : body as string ?? JsonSerializer.Serialize(body, Web));
+
+    public void Reset() { _answers.Clear(); Requests.Clear(); }
+
+    public Request Sent(string method, string path) =>
+        Requests.Last(r => r.Method == method && r.Path == path);
+
+    async Task LoopAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await _listener.GetContextAsync(); } catch { return; }
+            var path = ctx.Request.Url!.AbsolutePath["/api/".Length..];
+            var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+            Requests.Enqueue(new Request(ctx.Request.HttpMethod, path, ctx.Request.Url.Query, body,
+                ctx.Request.Headers["Authorization"]));
+            var (status, answer) = _answers.TryGetValue(ctx.Request.HttpMethod + " " + path, out var a) ? a : (404, "");
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = "application/json";
+            var bytes = Encoding.UTF8.GetBytes(answer);
+            await ctx.Response.OutputStream.WriteAsync(bytes);
+            ctx.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
