@@ -110,3 +110,11 @@ public sealed class InlineDispatcher : IDispatcher, IDispatcherProvider
     }
     public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
 }
+
+/// <summary>The host's part: the service provider and the running application.</summary>
+public sealed class StubPlatformApplication(IServiceProvider services, Microsoft.Maui.IApplication application)
+    : Microsoft.Maui.IPlatformApplication
+{
+    public IServiceProvider Services => services;
+    public Microsoft.Maui.IApplication Application => application;
+}

@@ -209,6 +209,7 @@ public partial class LocalizationService
             ["payment_confirm"] = "Confirm receipt",
             ["payment_confirm_hint"] = "You received this payment",
             ["payment_details"] = "Payment details",
+            ["payment_link"] = "Payment link",
             ["payment_details_removed"] = "Your payment details have been removed.",
             ["payment_details_saved"] = "Your payment details have been saved.",
             ["payment_effect"] = "Still open afterwards: {0}",
