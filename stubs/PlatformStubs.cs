@@ -1,9 +1,10 @@
 // Stand-in for the MAUI platform layer, which plain net10.0 lacks: in-memory Preferences and
 // SecureStorage, a FileSystem in a temporary folder, Connectivity, DeviceInfo/AppInfo of a Windows
-// desktop, and a main thread that runs work inline. Installed through MAUI's own (internal)
+// desktop, a main thread that runs work inline, and the device services of DeviceStubs.cs. Installed through MAUI's own (internal)
 // SetDefault/SetCurrent hooks, as a platform head would. Not part of the app.
 using System.Collections.Concurrent;
 using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
@@ -17,6 +18,10 @@ public static class PlatformStubs
     public static MemoryPreferences Preferences { get; } = new();
     public static MemorySecureStorage SecureStorage { get; } = new();
     public static StubConnectivity Connectivity { get; } = new();
+    public static StubLauncher Launcher { get; } = new();
+    public static StubShare Share { get; } = new();
+    public static StubClipboard Clipboard { get; } = new();
+    public static StubMediaPicker MediaPicker { get; } = new();
 
     /// <summary>Installs every stand-in; <paramref name="dataDir"/> holds AppData and Cache.</summary>
     public static void Install(string dataDir)
@@ -27,6 +32,11 @@ public static class PlatformStubs
         Hook(typeof(Microsoft.Maui.Networking.Connectivity), "SetCurrent", Connectivity);
         Hook(typeof(DeviceInfo), "SetCurrent", new DesktopDevice());
         Hook(typeof(AppInfo), "SetCurrent", new DesktopDevice());
+        Hook(typeof(Microsoft.Maui.ApplicationModel.Launcher), "SetDefault", Launcher);
+        Hook(typeof(Browser), "SetDefault", Launcher);
+        Hook(typeof(Microsoft.Maui.ApplicationModel.DataTransfer.Share), "SetDefault", Share);
+        Hook(typeof(Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard), "SetDefault", Clipboard);
+        Hook(typeof(Microsoft.Maui.Media.MediaPicker), "SetDefault", MediaPicker);
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(a => a())]);
         DispatcherProvider.SetCurrent(new InlineDispatcher());
@@ -111,10 +121,55 @@ public sealed class InlineDispatcher : IDispatcher, IDispatcherProvider
     public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
 }
 
-/// <summary>The host's part: the service provider and the running application.</summary>
-public sealed class StubPlatformApplication(IServiceProvider services, Microsoft.Maui.IApplication application)
-    : Microsoft.Maui.IPlatformApplication
+/// <summary>
+/// The host's part, as a platform head plays it: the service provider, the running application
+/// with a handler (which gives animations their ticker), and its one window.
+/// </summary>
+public sealed class StubPlatformApplication : Microsoft.Maui.IPlatformApplication
 {
-    public IServiceProvider Services => services;
-    public Microsoft.Maui.IApplication Application => application;
+    public IServiceProvider Services { get; }
+    public Microsoft.Maui.IApplication Application { get; }
+    public Microsoft.Maui.Controls.Window Window { get; }
+
+    public StubPlatformApplication(Microsoft.Maui.Hosting.MauiApp app)
+    {
+        Services = app.Services;
+        Application = Services.GetRequiredService<Microsoft.Maui.IApplication>();
+        Microsoft.Maui.IPlatformApplication.Current = this;
+        var context = new Microsoft.Maui.MauiContext(Services);
+        var handler = new HostApplicationHandler();
+        handler.SetMauiContext(context);
+        ((Microsoft.Maui.Controls.Application)Application).Handler = handler;
+        Window = (Microsoft.Maui.Controls.Window)Application.CreateWindow(new Microsoft.Maui.ActivationState(context));
+        // As a platform does: the page that comes on screen appears, the one it covers disappears.
+        Window.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(Window.Page)) return;
+            if (Window.Page is Microsoft.Maui.Controls.NavigationPage nav)
+            {
+                nav.Pushed += (_, _) => Show();
+                nav.Popped += (_, _) => Show();
+                nav.PoppedToRoot += (_, _) => Show();
+            }
+            Show();
+        };
+        Window.ModalPushed += (_, _) => Show();
+        Window.ModalPopped += (_, _) => Show();
+    }
+
+    Microsoft.Maui.Controls.Page? _shown;
+
+    void Show()
+    {
+        var page = Window.Navigation.ModalStack.LastOrDefault()
+                   ?? (Window.Page as Microsoft.Maui.Controls.NavigationPage)?.CurrentPage ?? Window.Page;
+        if (page == _shown) return;
+        _shown?.SendDisappearing();
+        (_shown = page)?.SendAppearing();
+    }
+
+    sealed class HostApplicationHandler : Microsoft.Maui.Handlers.ApplicationHandler
+    {
+        protected override object CreatePlatformElement() => new();
+    }
 }

@@ -41,8 +41,13 @@ public sealed class FakeApi : IDisposable
 
     public void Reset() { _answers.Clear(); Requests.Clear(); }
 
-    public Request Sent(string method, string path) =>
-        Requests.Last(r => r.Method == method && r.Path == path);
+    /// <summary>The last request to METHOD path, waiting up to five seconds for it.</summary>
+    public async Task<Request> Sent(string method, string path)
+    {
+        bool Match(Request r) => r.Method == method && r.Path == path;
+        await TestApp.Until(() => Requests.Any(Match), method + " " + path);
+        return Requests.Last(Match);
+    }
 
     async Task LoopAsync()
     {

@@ -7,15 +7,26 @@ namespace PrivaVio.MAUI.Tests;
 public class SessionTests
 {
     [Fact]
-    public async Task Start_shows_login_and_sign_in_opens_dashboard()
+    public async Task Sign_in_opens_dashboard_and_stores_session()
     {
-        Api.Reset();
-        Api.On("GET", "auth/providers", new { google = false });
-        Assert.IsType<LoginPage>(Current);
-        Current.SendAppearing();
+        await Begin(signedIn: false);
         await SignIn();
         await Until(() => Current is DashboardPage, "the dashboard");
-        Assert.Equal("ann@example.com", Api.Sent("POST", "auth/login").Json.GetProperty("email").GetString());
+        Assert.Equal("ann@example.com", (await Api.Sent("POST", "auth/login")).Json.GetProperty("email").GetString());
         Assert.Equal("token-Ann", await SecureStorage.GetAsync("auth_token"));
+    }
+
+    [Fact]
+    public async Task Forgot_password_sends_the_address()
+    {
+        await Begin(signedIn: false);
+        Api.On("POST", "auth/forgot-password", new { });
+        var login = Get<ViewModels.LoginViewModel>();
+        login.Email = "ann@example.com";
+        var run = login.ForgotPasswordCommand.ExecuteAsync(null);
+        await Press("Send link");
+        Assert.Equal("ann@example.com", (await Api.Sent("POST", "auth/forgot-password")).Json.GetProperty("email").GetString());
+        await Press("OK");
+        await run;
     }
 }

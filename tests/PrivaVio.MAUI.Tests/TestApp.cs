@@ -25,9 +25,7 @@ public static class TestApp
         Api = new FakeApi();
         Preferences.Default.Set("api_base_url", Api.BaseUrl);
         Maui = MauiProgram.CreateMauiApp();
-        var app = Maui.Services.GetRequiredService<IApplication>();
-        IPlatformApplication.Current = new StubPlatformApplication(Maui.Services, app);
-        Window = (Window)app.CreateWindow(new ActivationState(new MauiContext(Maui.Services)));
+        Window = new StubPlatformApplication(Maui).Window;
     }
 
     public static T Get<T>() where T : notnull => Maui.Services.GetRequiredService<T>();
@@ -51,9 +49,25 @@ public static class TestApp
     /// <summary>Waits for a dialog and presses its button with this text, as a user would.</summary>
     public static async Task Press(string buttonText)
     {
-        await Until(() => Dialog is not null, "a dialog");
-        var button = Descendants(Dialog!).OfType<Button>().First(b => b.Text == buttonText);
-        button.SendClicked();
+        Button? Find() => Dialog is { } d ? Descendants(d).OfType<Button>().FirstOrDefault(b => b.Text == buttonText) : null;
+        await Until(() => Find() is not null, "a dialog button " + buttonText);
+        Find()!.SendClicked();
+    }
+
+    /// <summary>
+    /// A clean start for a test: no dialog open, no primed answers or recorded requests, and the
+    /// user signed in on the dashboard (or signed out on the login page).
+    /// </summary>
+    public static async Task Begin(bool signedIn = true)
+    {
+        while (Window.Page?.Navigation.ModalStack.Count > 0)
+            await Window.Page.Navigation.PopModalAsync(false);
+        Api.Reset();
+        Api.On("GET", "auth/providers", new { google = false });
+        await Get<Services.IAuthService>().LogoutAsync();
+        Get<Services.AppNavigator>().ShowLogin();
+        if (signedIn) await SignIn();
+        Api.Requests.Clear();
     }
 
     /// <summary>Signs in a user through the app's own login, ready for the next test.</summary>
