@@ -14,15 +14,15 @@ namespace PrivaVio.Stubs;
 public sealed class StubLauncher : ILauncher, IBrowser
 {
     public ConcurrentQueue<string> Opened { get; } = new();
-    /// <summary>Called with each address opened, as the browser following it.</summary>
+    /// <summary>Called with each address opened, as the browser following it (on its own).</summary>
     public Func<Uri, Task>? OnOpen { get; set; }
 
     public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
-    public async Task<bool> OpenAsync(Uri uri)
+    public Task<bool> OpenAsync(Uri uri)
     {
         Opened.Enqueue(uri.ToString());
-        if (OnOpen is { } open) await open(uri);
-        return true;
+        if (OnOpen is { } open) _ = Task.Run(() => open(uri));
+        return Task.FromResult(true);
     }
     public Task<bool> OpenAsync(OpenFileRequest request) { Opened.Enqueue(request.File.FullPath); return Task.FromResult(true); }
     public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
@@ -37,7 +37,7 @@ public sealed class StubShare : IShare
     public Task RequestAsync(ShareFileRequest request) { Shared.Enqueue(request.File.FullPath); return Task.CompletedTask; }
     public Task RequestAsync(ShareMultipleFilesRequest request)
     {
-        foreach (var file in request.Files) Shared.Enqueue(file.FullPath);
+        foreach (var file in request.Files ?? []) Shared.Enqueue(file.FullPath);
         return Task.CompletedTask;
     }
 }

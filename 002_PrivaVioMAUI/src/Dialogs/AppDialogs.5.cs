@@ -327,7 +327,7 @@ public partial class AppDialogs
     /// Frequency plus interval; "2weeks" and "quarterly" are weekly×2 and monthly×3, not separate
     /// frequencies.
     /// </summary>
-    private static readonly (string Key, string Frequency, int Interval)[] RepeatChoicesAll =
+    internal static readonly (string Key, string Frequency, int Interval)[] RepeatChoicesAll =
     [
         ("weekly", "weekly", 1),
         ("2weeks", "weekly", 2),
