@@ -1,3 +1,5 @@
+using System.Net;
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -21,6 +23,9 @@ public static class TestApp
 
     static TestApp()
     {
+        // No test reaches a host outside this machine: anything not on 127.0.0.1 goes to a closed
+        // local port and fails at once (the update feed's fixed address among them).
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9", true);
         PlatformStubs.Install(Directory.CreateTempSubdirectory("privavio-tests").FullName);
         Api = new FakeApi();
         Preferences.Default.Set("api_base_url", Api.BaseUrl);
@@ -79,6 +84,20 @@ public static class TestApp
         login.Password = "secret";
         await login.LoginCommand.ExecuteAsync(null);
     }
+
+    /// <summary>Taps the option row of the chooser on top whose label starts with this text.</summary>
+    public static async Task Choose(string label)
+    {
+        Border? Find() => Dialog is { } d ? Descendants(d).OfType<Border>()
+            .FirstOrDefault(b => SemanticProperties.GetDescription(b)?.StartsWith(label) == true) : null;
+        await Until(() => Find() is not null, "an option " + label);
+        Tap(Find()!);
+    }
+
+    /// <summary>Taps a view as a user would (its first tap gesture).</summary>
+    public static void Tap(View view) =>
+        typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(view.GestureRecognizers.OfType<TapGestureRecognizer>().First(), [view, null]);
 
     public static IEnumerable<Element> Descendants(Element root) =>
         root is IVisualTreeElement tree

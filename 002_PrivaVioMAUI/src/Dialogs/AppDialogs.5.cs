@@ -217,7 +217,7 @@ public partial class AppDialogs
             if (wallet.Movements.Count == 0) body.Add(SmallHint(T("wallet_empty")));
             foreach (var m in wallet.Movements)
             {
-                string title = T("mv_" + m.Kind) + (m.Description.Length > 0 ? " · " + m.Description : string.Empty);
+                string title = T("mv_" + m.Kind) + (m.Description?.Length > 0 ? " · " + m.Description : string.Empty);
                 string amountText = (m.Amount < 0 ? "−" : "+") + Money(Math.Abs(m.Amount));
                 // Only deletable movements with a reference close the page; other rows get a no-op
                 // tap. page is assigned below before the page is shown, so the closure sees it

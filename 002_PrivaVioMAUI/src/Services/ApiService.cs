@@ -144,10 +144,12 @@ namespace PrivaVio.MAUI.Services
             {
                 LastFailureWasNetwork = false;
                 LastStatusCode = null;
+                LastError = null;
                 var response = await _httpClient.GetAsync(endpoint);
                 if (!response.IsSuccessStatusCode)
                 {
                     LastStatusCode = (int)response.StatusCode;
+                    LastError = FailureMessage(LastStatusCode.Value, await response.Content.ReadAsStringAsync());
                     return default;
                 }
 

@@ -308,6 +308,7 @@ public partial class LocalizationService
             ["activity_delete_hint"] = "Remove this activity from the group",
             ["activity_edit"] = "Edit activity",
             ["activity_menu_hint"] = "Group expenses under an outing or event",
+            ["activity_none"] = "No activity",
             ["activity_new"] = "New activity",
             ["activity_no_expenses"] = "No expenses in this activity yet.",
             ["activity_paid_share"] = "Paid {0} · share {1}",
@@ -484,6 +485,7 @@ public partial class LocalizationService
             ["enter_valid_amount"] = "Enter a valid amount.",
             ["error_amount"] = "Enter a valid amount.",
             ["field_required"] = "This field is required.",
+            ["exchange_rate"] = "Exchange rate",
             ["forgot_password_hint"] = "Enter your email address and we'll send you a link to reset your password.",
             ["forgot_password_send"] = "Send link",
             ["forgot_password_sent_body"] = "If an account exists for this address, you'll receive an email with a reset link shortly.",
@@ -536,6 +538,7 @@ public partial class LocalizationService
             ["ask_amount"] = "Ask for the amount",
             ["ask_amount_sent"] = "We asked {0} to fill in the amount.",
             ["estimate_about"] = "about {0}",
+            ["estimate_optional"] = "Estimate (optional)",
             ["expense_pending_sync"] = "Waiting to sync",
             ["expense_sync_failed"] = "Sync failed: {0}",
             ["offline_discard"] = "Discard",
@@ -667,7 +670,10 @@ public partial class LocalizationService
     {
         ["en"] = new()
         {
+            ["receipt_add"] = "Add receipt photo",
+            ["receipt_added"] = "Receipt photo added",
             ["receipt_attached_short"] = "receipt",
+            ["receipt_invalid"] = "This file can't be used as a receipt: choose an image of up to 15 MB.",
             ["receipt_n_of"] = "{0} of {1}",
             ["receipt_next"] = "Next receipt",
             ["receipt_open_expense"] = "Open expense",
@@ -918,11 +924,14 @@ public partial class LocalizationService
     {
         ["en"] = new()
         {
+            ["split_custom"] = "Custom amounts",
+            ["split_equal"] = "Split equally",
             ["split_weight"] = "Share weight",
             ["split_weight_body"] = "How much this person counts when an expense is split equally, e.g. 0.5 for a child.",
             ["split_weight_hint"] = "Currently {0}",
             ["split_weight_invalid"] = "Enter a valid weight.",
             ["split_weight_title"] = "Share weight of {0}",
+            ["split_weights"] = "By weight",
         },
     };
 }

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using PrivaVio.Core.DTOs;
 using PrivaVio.MAUI.Controls;
 using PrivaVio.MAUI.Dialogs;
@@ -13,6 +14,7 @@ public partial class GroupDetailViewModel : ViewModelBase
     /// Applies one filter section per call and reloads the group; dismissing either dialog leaves
     /// the query unchanged and skips the reload.
     /// </summary>
+    [RelayCommand]
     private async Task ShowFiltersAsync()
     {
         if (GroupDetail == null) return;
