@@ -75,6 +75,10 @@ public class MoneyTests
     }
 
     [Fact]
+    public void Converted_shares_close_a_gap_wider_than_their_count() =>
+        Equal([5.03m, 5.02m], ExchangeRates.ConvertShares([5m, 5m], 1m, 10.05m));
+
+    [Fact]
     public void Ecb_daily_file_yields_rates_per_euro()
     {
         const string xml = """

@@ -166,6 +166,40 @@ public class RecurringTests
     }
 
     [Fact]
+    public async Task Pocket_money_second_giver_lists_the_members_and_is_sent_after_the_giver()
+    {
+        var vm = await OpenGroup(RecOverview());
+        Api.On("POST", G + "/allowances", RecPocket);
+        var run = vm.OpenRecurringCommand.ExecuteAsync(null);
+        await Press("New"); await Tap("New pocket money"); await Opened<InputField>();
+        Assert.Equal(["None", "Ann", "Bob", "Kid"], Nth<Picker>(2).Items);
+        Nth<Picker>(2).SelectedIndex = 2;
+        Field(0).Text = "5";
+        await Press("Set up");
+        var made = (await Api.Sent("POST", G + "/allowances")).Json;
+        Assert.Equal([Ann, Bob], made.GetProperty("giverUserIds").EnumerateArray().Select(g => g.GetGuid()));
+        await Press("Done");
+        await run;
+    }
+
+    [Fact]
+    public async Task Pocket_money_change_without_an_end_date_removes_it()
+    {
+        var ending = RecPocket with { EndDate = DateTime.UtcNow.Date.AddMonths(6) };
+        var vm = await OpenGroup(RecOverview(pockets: [ending]));
+        Api.On("PUT", "allowances/" + RecAllowanceId, RecPocket);
+        var run = vm.OpenRecurringCommand.ExecuteAsync(null);
+        await Tap("Kid"); await Tap("Change"); await Opened<CheckBox>();
+        Nth<CheckBox>(0).IsChecked = false;
+        await Press("Save changes");
+        var change = (await Api.Sent("PUT", "allowances/" + RecAllowanceId)).Json;
+        Assert.True(change.GetProperty("clearEndDate").GetBoolean());
+        Assert.Equal(5m, change.GetProperty("amount").GetDecimal());
+        await Press("Done");
+        await run;
+    }
+
+    [Fact]
     public async Task Wallet_movement_is_deleted_and_a_member_marked_shared_account()
     {
         var wallet = new WalletDto(RecGroupId, RecKid, "Kid", "shared_account", "EUR", null, 30m, 10m, 20m,

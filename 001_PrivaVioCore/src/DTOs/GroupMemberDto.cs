@@ -23,5 +23,4 @@ public record GroupMemberDto(
     string? ManagedByName = null,
     Guid? ManagedByUserId = null,
     bool PayViaManager = false,
-    decimal SplitWeight = 1m,
-    string? AccountDisplayName = null);
+    decimal SplitWeight = 1m);

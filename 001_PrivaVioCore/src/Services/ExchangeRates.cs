@@ -96,8 +96,9 @@ public static class ExchangeRates
             .ThenByDescending(i => exact[i])
             .ToList();
         var remaining = Math.Abs(cents);
+        var sweeps = order.Count * (remaining + 1);
         // A negative share sums against the total, so the sweep must not push a share below zero.
-        for (var i = 0; remaining > 0 && i < order.Count * (remaining + 1); i++)
+        for (var i = 0; remaining > 0 && i < sweeps; i++)
         {
             // Wraps round the order, so a gap larger than the number of shares keeps cycling; the
             // loop bound stops it when every share is already at zero.

@@ -29,7 +29,7 @@ public partial class AppDialogs
         var secondPicker = new Picker
         {
             ItemsSource = new[] { T("allowance_second_none") }
-                .Concat(secondCandidates.Select(m => m.AccountDisplayName)).ToList(),
+                .Concat(secondCandidates.Select(m => m.DisplayName)).ToList(),
             SelectedIndex = preselectedSecond is { } sg
                 ? Math.Max(0, secondCandidates.FindIndex(m => m.UserId == sg) + 1) : 0
         };

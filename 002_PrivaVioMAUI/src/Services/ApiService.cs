@@ -426,11 +426,16 @@ namespace PrivaVio.MAUI.Services
             return (response, response is null ? LastError : null);
         }
 
-        /// <summary>Creates the group's allowance, or changes the given one; Limits is set when a plan cap refused it.</summary>
+        /// <summary>
+        /// Creates the group's allowance, or changes the given one with the form's values (no end date
+        /// removes it); Limits is set when a plan cap refused it.
+        /// </summary>
         public async Task<(bool Ok, AllowanceDto? Saved, LimitRefusal? Limits)> SaveAllowanceAsync(Guid groupId, CreateAllowanceRequest request, Guid? allowanceId)
         {
             var saved = allowanceId is { } id
-                ? await PutAsync<CreateAllowanceRequest, AllowanceDto>($"allowances/{id}", request)
+                ? await PutAsync<UpdateAllowanceRequest, AllowanceDto>($"allowances/{id}", new UpdateAllowanceRequest(request.Amount,
+                    request.Frequency, request.Interval, request.EndDate, ClearEndDate: request.EndDate is null,
+                    GivenByUserId: request.GivenByUserId, Note: request.Note, GiverUserIds: request.GiverUserIds, StartDate: request.StartDate))
                 : await PostAsync<CreateAllowanceRequest, AllowanceDto>($"groups/{groupId}/allowances", request);
             return (saved is not null, saved, PlanLimits.IsLimitCode(LastErrorCode) ? new LimitRefusal(LastErrorCode!) : null);
         }
