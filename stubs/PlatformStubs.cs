@@ -1,6 +1,6 @@
 // Stand-in for the MAUI platform layer, which plain net10.0 lacks: in-memory Preferences and
 // SecureStorage, a FileSystem in a temporary folder, Connectivity, DeviceInfo/AppInfo of a Windows
-// desktop, a main thread that runs work inline, and the device services of DeviceStubs.cs. Installed through MAUI's own (internal)
+// desktop, the one UI thread that runs the app's UI work, and the device services of DeviceStubs.cs. Installed through MAUI's own (internal)
 // SetDefault/SetCurrent hooks, as a platform head would. Not part of the app.
 using System.Collections.Concurrent;
 using System.Reflection;
@@ -22,6 +22,8 @@ public static class PlatformStubs
     public static StubShare Share { get; } = new();
     public static StubClipboard Clipboard { get; } = new();
     public static StubMediaPicker MediaPicker { get; } = new();
+    /// <summary>The UI thread: MainThread and the dispatcher send the app's UI work there, as a platform does.</summary>
+    public static UiThread Ui { get; } = new();
 
     /// <summary>Installs every stand-in; <paramref name="dataDir"/> holds AppData and Cache.</summary>
     public static void Install(string dataDir)
@@ -38,8 +40,8 @@ public static class PlatformStubs
         Hook(typeof(Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard), "SetDefault", Clipboard);
         Hook(typeof(Microsoft.Maui.Media.MediaPicker), "SetDefault", MediaPicker);
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
-            .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(a => a())]);
-        DispatcherProvider.SetCurrent(new InlineDispatcher());
+            .Invoke(null, [(Func<bool>)(() => Ui.IsCurrent), (Action<Action>)(a => Ui.Post(_ => a(), null))]);
+        DispatcherProvider.SetCurrent(new UiDispatcher());
     }
 
     /// <summary>Sets a stand-in through an Essentials class's internal hook.</summary>
@@ -107,15 +109,52 @@ public sealed class DesktopDevice : IDeviceInfo, IAppInfo
     public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
 }
 
-/// <summary>Runs dispatched work at once on the calling thread (there is one UI thread here).</summary>
-public sealed class InlineDispatcher : IDispatcher, IDispatcherProvider
+/// <summary>
+/// A platform's UI thread: work posted to it runs there one piece at a time, and an await on it comes
+/// back to it. A failure in one piece (an async void handler's) is written out and the thread goes on.
+/// </summary>
+public sealed class UiThread : SynchronizationContext
+{
+    readonly BlockingCollection<Action> _work = new();
+    readonly Thread _thread;
+
+    public UiThread()
+    {
+        _thread = new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var work in _work.GetConsumingEnumerable())
+                try { work(); } catch (Exception e) { Console.Error.WriteLine(e); }
+        }) { IsBackground = true, Name = "UI" };
+        _thread.Start();
+    }
+
+    public bool IsCurrent => Thread.CurrentThread == _thread;
+    public override void Post(SendOrPostCallback d, object? state) => _work.Add(() => d(state));
+    public override SynchronizationContext CreateCopy() => this;
+
+    /// <summary>Runs work on the UI thread; the task ends when the work has.</summary>
+    public Task Run(Func<Task> work)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Post(async _ =>
+        {
+            try { await work(); done.SetResult(); }
+            catch (Exception e) { done.SetException(e); }
+        }, null);
+        return done.Task;
+    }
+}
+
+/// <summary>Sends dispatched work to the UI thread.</summary>
+public sealed class UiDispatcher : IDispatcher, IDispatcherProvider
 {
     public IDispatcher GetForCurrentThread() => this;
-    public bool IsDispatchRequired => false;
-    public bool Dispatch(Action action) { action(); return true; }
+    public bool IsDispatchRequired => !PlatformStubs.Ui.IsCurrent;
+    public bool Dispatch(Action action) { PlatformStubs.Ui.Post(_ => action(), null); return true; }
     public bool DispatchDelayed(TimeSpan delay, Action action)
     {
-        _ = Task.Delay(delay).ContinueWith(_ => action());
+        _ = Task.Delay(delay).ContinueWith(_ => Dispatch(action));
         return true;
     }
     public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
@@ -123,7 +162,8 @@ public sealed class InlineDispatcher : IDispatcher, IDispatcherProvider
 
 /// <summary>
 /// The host's part, as a platform head plays it: the service provider, the running application
-/// with a handler (which gives animations their ticker), and its one window.
+/// with a handler (which gives animations their ticker, firing on the UI thread), and its one window.
+/// Made on the UI thread.
 /// </summary>
 public sealed class StubPlatformApplication : Microsoft.Maui.IPlatformApplication
 {
@@ -140,6 +180,9 @@ public sealed class StubPlatformApplication : Microsoft.Maui.IPlatformApplicatio
         var handler = new HostApplicationHandler();
         handler.SetMauiContext(context);
         ((Microsoft.Maui.Controls.Application)Application).Handler = handler;
+        var ticker = Services.GetRequiredService<Microsoft.Maui.Animations.IAnimationManager>().Ticker;
+        var fire = ticker.Fire;
+        ticker.Fire = () => PlatformStubs.Ui.Post(_ => fire?.Invoke(), null);
         Window = (Microsoft.Maui.Controls.Window)Application.CreateWindow(new Microsoft.Maui.ActivationState(context));
         // As a platform does: the page that comes on screen appears, the one it covers disappears.
         Window.PropertyChanged += (_, e) =>

@@ -49,12 +49,20 @@ public sealed class FakeApi : IDisposable
         return Requests.Last(Match);
     }
 
+    /// <summary>Takes each request as it comes and answers it on its own task, so one that never finishes
+    /// (or whose client has gone) holds up no other.</summary>
     async Task LoopAsync()
     {
         while (_listener.IsListening)
         {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); } catch { return; }
+            try { var ctx = await _listener.GetContextAsync(); _ = Task.Run(() => AnswerAsync(ctx)); } catch { }
+        }
+    }
+
+    async Task AnswerAsync(HttpListenerContext ctx)
+    {
+        try
+        {
             var path = ctx.Request.Url!.AbsolutePath["/api/".Length..];
             var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
             Requests.Enqueue(new Request(ctx.Request.HttpMethod, path, ctx.Request.Url.Query, body,
@@ -62,10 +70,14 @@ public sealed class FakeApi : IDisposable
             var (status, answer) = _answers.TryGetValue(ctx.Request.HttpMethod + " " + path, out var a) ? a : (404, "");
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = "application/json";
+            // A set length, not chunks: an empty chunked write ends the body early, and the stray end
+            // that follows spoils the next answer on the same connection.
             var bytes = Encoding.UTF8.GetBytes(answer);
+            ctx.Response.ContentLength64 = bytes.Length;
             await ctx.Response.OutputStream.WriteAsync(bytes);
             ctx.Response.Close();
         }
+        catch { ctx.Response.Abort(); }
     }
 
     public void Dispose() => _listener.Close();

@@ -255,7 +255,8 @@ public class SettingsTests
     [Fact]
     public async Task Feedback_is_queued_when_the_server_cannot_be_reached_and_sent_later()
     {
-        await Begin();
+        // Signed out: the dashboard would send the queue on its own while the test fills it.
+        await Begin(signedIn: false);
         Preferences.Default.Set("api_base_url", "http://127.0.0.1:9/api/");
         var offline = new ApiService();
         Preferences.Default.Set("api_base_url", Api.BaseUrl);

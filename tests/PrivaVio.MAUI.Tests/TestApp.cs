@@ -13,7 +13,8 @@ namespace PrivaVio.MAUI.Tests;
 
 /// <summary>
 /// The app as its Windows head starts it (MauiProgram, App, one window), with the platform's part
-/// played by stubs/ and the API by <see cref="FakeApi"/> on 127.0.0.1. One per test run.
+/// played by stubs/ and the API by <see cref="FakeApi"/> on 127.0.0.1. One per test run; it and each
+/// test from <see cref="Begin"/> on run on the stand-in's UI thread, as a user's taps do.
 /// </summary>
 public static class TestApp
 {
@@ -29,8 +30,15 @@ public static class TestApp
         PlatformStubs.Install(Directory.CreateTempSubdirectory("privavio-tests").FullName);
         Api = new FakeApi();
         Preferences.Default.Set("api_base_url", Api.BaseUrl);
-        Maui = MauiProgram.CreateMauiApp();
-        Window = new StubPlatformApplication(Maui).Window;
+        MauiApp maui = null!;
+        Window window = null!;
+        PlatformStubs.Ui.Run(() =>
+        {
+            maui = MauiProgram.CreateMauiApp();
+            window = new StubPlatformApplication(maui).Window;
+            return Task.CompletedTask;
+        }).Wait();
+        (Maui, Window) = (maui, window);
     }
 
     public static T Get<T>() where T : notnull => Maui.Services.GetRequiredService<T>();
@@ -61,9 +69,16 @@ public static class TestApp
 
     /// <summary>
     /// A clean start for a test: no dialog open, no primed answers or recorded requests, and the
-    /// user signed in on the dashboard (or signed out on the login page).
+    /// user signed in on the dashboard (or signed out on the login page). The test goes on on the UI
+    /// thread: its awaits, and those of the helper that calls this, come back there.
     /// </summary>
-    public static async Task Begin(bool signedIn = true)
+    public static Task Begin(bool signedIn = true)
+    {
+        SynchronizationContext.SetSynchronizationContext(PlatformStubs.Ui);
+        return PlatformStubs.Ui.Run(() => Start(signedIn));
+    }
+
+    static async Task Start(bool signedIn)
     {
         while (Window.Page?.Navigation.ModalStack.Count > 0)
             await Window.Page.Navigation.PopModalAsync(false);
@@ -71,7 +86,12 @@ public static class TestApp
         Api.On("GET", "auth/providers", new { google = false });
         await Get<Services.IAuthService>().LogoutAsync();
         Get<Services.AppNavigator>().ShowLogin();
-        if (signedIn) await SignIn();
+        if (signedIn)
+        {
+            await SignIn();
+            // The dashboard's own loading ends first, so none of its answers lands in the test's.
+            await Until(() => Current.BindingContext is ViewModels.DashboardViewModel { IsLoaded: true, IsBusy: false }, "the dashboard");
+        }
         Api.Requests.Clear();
     }
 
