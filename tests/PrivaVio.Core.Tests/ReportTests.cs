@@ -103,10 +103,12 @@ public class ReportTests
     {
         var allowance = new Allowance { GroupId = src.Group.Id, ChildUserId = cid.Id, CreatedByUserId = ann.Id };
         var rows = PocketMoneyRules.Booking(allowance, [ann.Id], "allowance", 5m, new DateTime(2026, 3, 15), "EUR", "week 1", null, DateTime.UtcNow)
-            .Concat(PocketMoneyRules.Booking(allowance, [ann.Id], "extra", 2m, new DateTime(2026, 3, 16), "EUR", null, null, DateTime.UtcNow));
+            .Concat(PocketMoneyRules.Booking(allowance, [ann.Id], "extra", 2m, new DateTime(2026, 3, 16), "EUR", null, null, DateTime.UtcNow))
+            .Concat(PocketMoneyRules.Booking(allowance, [ann.Id], "deduction", 1m, new DateTime(2026, 3, 14), "EUR", null, null, DateTime.UtcNow));
         var r = ReportBuilder.Build(new ReportSource { Group = src.Group, Expenses = [], Settlements = [.. rows],
             Balances = src.Balances, Suggestions = [], RequesterId = ann.Id, RequesterName = "Ann" }, new ReportRequest { Kind = ReportKinds.Payments }, En);
-        Equal(["Extra pocket money", "Pocket money · week 1"], r.Payments.Select(p => p.Note));
+        Equal(["Extra pocket money", "Pocket money · week 1", "Deducted from pocket money"], r.Payments.Select(p => p.Note));
+        All(r.Payments, p => Equal(("Cid", "Ann"), (p.FromName, p.ToName)));
     }
 
     [Fact]

@@ -22,6 +22,8 @@ public sealed class FakeApi : IDisposable
     readonly ConcurrentDictionary<string, (int Status, string Body)> _answers = new();
     public ConcurrentQueue<Request> Requests { get; } = new();
     public string BaseUrl { get; }
+    /// <summary>While set, answers wait for it (the requests are recorded at once).</summary>
+    public TaskCompletionSource? Hold;
 
     public FakeApi()
     {
@@ -34,6 +36,9 @@ public sealed class FakeApi : IDisposable
         _listener.Start();
         _ = Task.Run(LoopAsync);
     }
+
+    /// <summary>The status whose answer breaks off before its body, as when the connection drops.</summary>
+    public const int Drop = -1;
 
     /// <summary>Answers METHOD path (without the api/ prefix and query) with a status and a body.</summary>
     public void On(string method, string path, object? body = null, int status = 200) =>
@@ -67,7 +72,9 @@ public sealed class FakeApi : IDisposable
             var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
             Requests.Enqueue(new Request(ctx.Request.HttpMethod, path, ctx.Request.Url.Query, body,
                 ctx.Request.Headers["Authorization"]));
+            if (Hold is { } hold) await hold.Task;
             var (status, answer) = _answers.TryGetValue(ctx.Request.HttpMethod + " " + path, out var a) ? a : (404, "");
+            if (status == Drop) { ctx.Response.KeepAlive = false; ctx.Response.ContentLength64 = 1; ctx.Response.Close(); return; }
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = "application/json";
             // A set length, not chunks: an empty chunked write ends the body early, and the stray end

@@ -158,25 +158,38 @@ public class GroupPageTests
     [Fact]
     public async Task J16_edit_group_sends_the_form_and_refuses_an_empty_name()
     {
-        await Begin();
-        var vm = await Open();
-        var run = await Menu(vm.ManageCommand.ExecuteAsync(null), L("edit_group"));
-        await Form();
-        Field().Text = " ";
-        await Press(L("save"));
-        await Until(() => Field().ErrorText == L("field_required"), "the name refused");
-        Assert.DoesNotContain(Api.Requests, r => r.Method == "PUT");
+        // On a device west of UTC, the stored period keeps its days.
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/New_York");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            await Begin();
+            var vm = await Open(SkiDetail() with { StartDate = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc), EndDate = new DateTime(2026, 3, 8, 0, 0, 0, DateTimeKind.Utc) });
+            var run = await Menu(vm.ManageCommand.ExecuteAsync(null), L("edit_group"));
+            await Form();
+            Field().Text = " ";
+            await Press(L("save"));
+            await Until(() => Field().ErrorText == L("field_required"), "the name refused");
+            Assert.DoesNotContain(Api.Requests, r => r.Method == "PUT");
 
-        Field().Text = "Ski week";
-        Api.On("PUT", $"groups/{SkiId}", new GroupDto(SkiId, "Ski week", "Snow week", "USD", DateTime.UtcNow, 3, 80, false));
-        Api.On("GET", $"groups/{SkiId}", SkiDetail("Ski week"));
-        await Close(L("save"));
-        await Done(run);
-        var put = (await Api.Sent("PUT", $"groups/{SkiId}")).Json;
-        Assert.Equal("Ski week", put.GetProperty("name").GetString());
-        Assert.True(put.GetProperty("setPeriodAndBudget").GetBoolean());
-        Assert.Equal(500m, put.GetProperty("budget").GetDecimal());
-        Assert.Equal("Ski week", vm.GroupName);
+            Field().Text = "Ski week";
+            Api.On("PUT", $"groups/{SkiId}", new GroupDto(SkiId, "Ski week", "Snow week", "USD", DateTime.UtcNow, 3, 80, false));
+            Api.On("GET", $"groups/{SkiId}", SkiDetail("Ski week"));
+            await Close(L("save"));
+            await Done(run);
+            var put = (await Api.Sent("PUT", $"groups/{SkiId}")).Json;
+            Assert.Equal("Ski week", put.GetProperty("name").GetString());
+            Assert.True(put.GetProperty("setPeriodAndBudget").GetBoolean());
+            Assert.Equal(500m, put.GetProperty("budget").GetDecimal());
+            Assert.Equal((1, 8), (put.GetProperty("startDate").GetDateTime().Day, put.GetProperty("endDate").GetDateTime().Day));
+            Assert.Equal("Ski week", vm.GroupName);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]
@@ -222,8 +235,16 @@ public class GroupPageTests
         Assert.Equal("Ski rental", (await Api.Sent("POST", $"groups/{SkiId}/categories")).Json.GetProperty("name").GetString());
         await Until(() => Shows("Ski rental"), "the new category");
 
-        Api.On("DELETE", $"groups/{SkiId}/categories/{pass.Id}", new { });
+        // A dropped connection is told as one.
+        Api.On("DELETE", $"groups/{SkiId}/categories/{pass.Id}", null, FakeApi.Drop);
         var delete = Descendants(Dialog!).OfType<Button>().First(b => SemanticProperties.GetDescription(b) == L("delete_category") + " Lift pass");
+        delete.SendClicked();
+        await Close(L("delete_category"));
+        await Until(() => Shows(L("error_connection")), "the connection error");
+        await Close(L("ok"));
+        Api.Requests.Clear();
+
+        Api.On("DELETE", $"groups/{SkiId}/categories/{pass.Id}", new { });
         delete.SendClicked();
         await Close(L("delete_category"));
         await Api.Sent("DELETE", $"groups/{SkiId}/categories/{pass.Id}");
@@ -316,8 +337,22 @@ public class GroupPageTests
         var run = await Cleo("participant_edit_title");
         await Form();
         Field(0).Text = "Cleo B";
-        await Close(L("save"));
+        Field(1).Text = "cleo@new.example";
+        await Press(L("save"));
+        await Until(() => Shows(L("participant_consent_required")), "consent for the changed address");
+        Field(1).Text = "cleo@example.com";
+        // Back pressed while the save is on its way: the save still closes the dialog and the group reloads.
+        Api.Hold = new();
+        var dialog = Dialog!;
+        await Press(L("save"));
+        await Api.Sent("PUT", path);
+        int Loads() => Api.Requests.Count(r => r.Method == "GET" && r.Path == $"groups/{SkiId}");
+        var loads = Loads();
+        dialog.SendBackButtonPressed();
+        Api.Hold.SetResult();
+        Api.Hold = null;
         await Done(run);
+        Assert.True(Loads() > loads);
         Assert.Equal("Cleo B", (await Api.Sent("PUT", path)).Json.GetProperty("displayName").GetString());
 
         Api.On("GET", $"settlements/group/{SkiId}/payee/{SkiCleo}", new PayeeDetailsDto(SkiCleo, "Cleo", null, "", true));

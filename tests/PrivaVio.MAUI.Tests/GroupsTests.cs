@@ -89,10 +89,14 @@ public class GroupsTests
         Assert.Equal("satisfaction_shown", (await Api.Sent("POST", "feedback/prompt-state")).Json.GetProperty("event").GetString());
 
         var run = vm.RateSatisfactionCommand.ExecuteAsync("5");
-        await Press("Done");
-        await run;
+        // A note typed and then closed is not sent; the score is.
+        await Until(() => Dialog is not null, "the thanks");
+        Descendants(Dialog!).OfType<Editor>().Single().Text = "Great";
+        await Press("Close");
+        await Until(() => run.IsCompleted, "the score sent");
         Assert.False(vm.ShowSatisfaction);
-        Assert.Equal(5, (await Api.Sent("POST", "feedback")).Json.GetProperty("score").GetInt32());
+        var sent = (await Api.Sent("POST", "feedback")).Json;
+        Assert.Equal((5, System.Text.Json.JsonValueKind.Null), (sent.GetProperty("score").GetInt32(), sent.GetProperty("message").ValueKind));
         await vm.DismissSatisfactionCommand.ExecuteAsync(null);
         Assert.Equal("satisfaction_dismissed", (await Api.Sent("POST", "feedback/prompt-state")).Json.GetProperty("event").GetString());
     }
@@ -176,5 +180,18 @@ public class GroupsTests
         var sent = (await Api.Sent("POST", "groups/join")).Json;
         Assert.Equal(("ABC123", Fixtures.Bob.ToString()), (sent.GetProperty("code").GetString(), sent.GetProperty("spotId").GetString()));
         await GroupPageOpens(Fixtures.Holiday);
+    }
+
+    /// <summary>A view of a set size, as a platform would measure it.</summary>
+    sealed class Card : BoxView { protected override Size MeasureOverride(double w, double h) => new(80, 20); }
+
+    [Fact]
+    public void Group_cards_stacked_on_a_phone_keep_their_order()
+    {
+        var (first, second) = (new Card(), new Card());
+        var wrap = new WrapLayout { StackOnPhone = true, Children = { first, second } };
+        ((Microsoft.Maui.ILayout)wrap).CrossPlatformMeasure(100, double.PositiveInfinity);
+        ((Microsoft.Maui.ILayout)wrap).CrossPlatformArrange(new Rect(0, 0, 100, 100));
+        Assert.True(first.Frame.Y < second.Frame.Y);
     }
 }

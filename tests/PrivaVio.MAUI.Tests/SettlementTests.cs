@@ -84,6 +84,11 @@ public class SettlementTests
         await Press("OK");
         await run;
         Assert.True(vm.IsSettled);
+
+        // A load that fails does not read as settled up.
+        Api.On("GET", $"settlements/group/{S.Trip}/suggestions", new { message = "Down" }, 500);
+        await vm.LoadCommand.ExecuteAsync(null);
+        Assert.False(vm.IsSettled);
     }
 
     [Fact]

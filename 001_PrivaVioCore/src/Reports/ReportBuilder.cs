@@ -126,8 +126,8 @@ public static class ReportBuilder
                         names.GetValueOrDefault(s.FromUserId, s.FromUser?.DisplayName ?? "?"),
                         names.GetValueOrDefault(s.ToUserId, s.ToUser?.DisplayName ?? "?"), s.Amount, s.Status, s.Notes)
                     : new ReportPayment(s.SettlementDate,
-                        names.GetValueOrDefault(kindAllowance == "deduction" ? s.FromUserId : s.ToUserId, "?"),
                         names.GetValueOrDefault(kindAllowance == "deduction" ? s.ToUserId : s.FromUserId, "?"),
+                        names.GetValueOrDefault(kindAllowance == "deduction" ? s.FromUserId : s.ToUserId, "?"),
                         s.Amount, s.Status, string.IsNullOrWhiteSpace(s.Notes)
                             ? t["pocket_" + kindAllowance] : t["pocket_" + kindAllowance] + " · " + s.Notes);
             }).ToList();

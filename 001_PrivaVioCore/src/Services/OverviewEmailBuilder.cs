@@ -220,9 +220,7 @@ public static class OverviewEmailBuilder
         else if (balance > 0.005m) { label = t["you_get"]; color = Green; tint = GreenTint; }
         else { label = t["you_square"]; color = Teal; tint = TealTint; }
 
-        // Uses a strict < 0.005 test, so exactly ±0.005 falls in the square branch above but still
-        // shows an amount here.
-        var figure = Math.Abs(balance) < 0.005m ? t["square_word"] : Money(m, Math.Abs(balance));
+        var figure = Math.Abs(balance) <= 0.005m ? t["square_word"] : Money(m, Math.Abs(balance));
         return $"""
             <table role="presentation" width="100%" cellspacing="0" cellpadding="0" style="margin:0 0 16px;">
             <tr><td style="background:{tint};border-radius:12px;padding:20px 24px;">

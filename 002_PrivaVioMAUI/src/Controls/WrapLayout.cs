@@ -46,8 +46,8 @@ public class WrapLayout : Layout
             if (owner.StackOnPhone && !FitsOnOneLine(items, width))
             {
                 // Force each child onto its own line.
-                for (var i = items.Count - 1; i >= 0; i--)
-                    lines.Add([items[i]]);
+                foreach (var item in items)
+                    lines.Add([item]);
                 return lines;
             }
             var current = new List<IView>();

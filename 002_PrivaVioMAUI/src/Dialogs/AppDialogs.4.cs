@@ -394,7 +394,7 @@ public partial class AppDialogs
         var managerPicker = new Picker
         {
             ItemsSource = managers.Select(m => m.DisplayName).ToList(),
-            SelectedIndex = Math.Max(0, managers.FindIndex(m => m.UserId == participant.ManagedByUserId))
+            SelectedIndex = managers.FindIndex(m => m.UserId == participant.ManagedByUserId)
         };
         if (canChooseManager)
         {

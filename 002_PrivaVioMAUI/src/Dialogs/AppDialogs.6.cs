@@ -91,7 +91,7 @@ namespace PrivaVio.MAUI.Dialogs
                     SelectedIndex = Math.Max(0, _languages.FindIndex(l => l.Code == SupportedLocales.NormalizeLanguage(language)))
                 };
 
-                (_consentRow, _consent) = CheckRow(owner.T("participant_consent"), !string.IsNullOrWhiteSpace(email));
+                (_consentRow, _consent) = CheckRow(owner.T("participant_consent"), false);
                 _consentError = new Label { FontSize = 12, TextColor = Brand.Danger, IsVisible = false };
                 _formError = new Label { FontSize = 13, TextColor = Brand.Danger, IsVisible = false };
 

@@ -296,7 +296,7 @@ public partial class AppDialogs(Page page, ApiClient api, Localizer loc)
         {
             content.Add(new VerticalStackLayout { Spacing = 4, Children =
             {
-                payee.IbanHolderName is null
+                payee.IbanHolderName is null || string.Equals(payee.IbanHolderName, payee.DisplayName, StringComparison.OrdinalIgnoreCase)
                     ? (View)new Label { Text = payee.DisplayName, Style = Theme.FieldLabel }
                     : new HorizontalStackLayout { Spacing = 6, Children =
                     {

@@ -72,12 +72,12 @@ public partial class AppDialogs
         // The planning period is optional, so the range is offered behind a check box.
         var hasPeriod = startDate is not null || endDate is not null;
         var (periodRow, periodBox) = CheckRow(T("group_period_set"), hasPeriod);
-        // The stored date is converted to local time before taking the day, so a UTC midnight
-        // value shows as the user's local calendar day.
-        var startPicker = new DatePicker { Date = (startDate ?? DateTime.Today).ToLocalTime().Date, Format = "d MMM yyyy" };
+        // The stored date is a calendar day, so its day is taken as it is; converting a UTC
+        // midnight value to local time would move it to the day before west of UTC.
+        var startPicker = new DatePicker { Date = (startDate ?? DateTime.Today).Date, Format = "d MMM yyyy" };
         // Without an end date the end picker starts on the start date, so ticking the box gives a
         // valid one-day range rather than one ending before it starts.
-        var endPicker = new DatePicker { Date = (endDate ?? startDate ?? DateTime.Today).ToLocalTime().Date, Format = "d MMM yyyy" };
+        var endPicker = new DatePicker { Date = (endDate ?? startDate ?? DateTime.Today).Date, Format = "d MMM yyyy" };
         var dates = new Grid { ColumnSpacing = 12, IsVisible = hasPeriod };
         dates.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         dates.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
@@ -431,9 +431,11 @@ public partial class AppDialogs
         async Task RefreshAsync()
         {
             // The rows are cleared before the request, so the list stays empty while loading, and
-            // a failed load shows the same empty-state label as a group with no categories.
+            // a failed load shows the same empty-state label as a group with no categories. They
+            // are cleared again after it, so rows an overlapping refresh added are not doubled.
             list.Children.Clear();
             var categories = await _api.GetAsync<List<ExpenseCategoryDto>>("groups/" + groupId + "/categories");
+            list.Children.Clear();
             if (categories is null || categories.Count == 0)
             {
                 list.Children.Add(new Label

@@ -213,7 +213,9 @@ public class DialogPage : ContentPage
         return button is null ? Task.CompletedTask : HandleClickAsync(button);
     }
 
-    public Task CloseAsync(string? key) => CloseInternalAsync(key);
+    // A dismissal (null key) is ignored while a button's action runs; that action closes the
+    // dialog with its own key once it has finished.
+    public Task CloseAsync(string? key) => key is null && _busy.IsRunning ? Task.CompletedTask : CloseInternalAsync(key);
 
     protected override async void OnAppearing()
     {

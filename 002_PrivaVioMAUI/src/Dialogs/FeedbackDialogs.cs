@@ -77,11 +77,11 @@ public class FeedbackDialogs
                 new DialogButton("done", T("done"), DialogButtonRole.Primary),
             },
             true, true, 520);
-        await _dialogs.ShowAsync(page);
+        var choice = await _dialogs.ShowAsync(page);
 
-        // Whitespace-only text counts as no note; otherwise leading and trailing spaces are
-        // dropped before sending.
-        var message = string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim();
+        // The note goes only with Done. Whitespace-only text counts as no note; otherwise leading
+        // and trailing spaces are dropped before sending.
+        var message = choice != "done" || string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim();
         // An empty note still reports the score, with neither topic nor message; the trailing
         // false is sent in the slot the form fills from the contact checkbox, so a note from this
         // dialog is sent without contact consent.

@@ -315,7 +315,7 @@ public class PrintDialog
         // day before this month's first.
         return period switch
         {
-            Period.Group      => (group.StartDate?.ToLocalTime().Date, group.EndDate?.ToLocalTime().Date),
+            Period.Group      => (group.StartDate?.Date, group.EndDate?.Date),
             Period.ThisMonth  => (firstOfMonth, firstOfMonth.AddMonths(1).AddDays(-1)),
             Period.LastMonth  => (firstOfMonth.AddMonths(-1), firstOfMonth.AddDays(-1)),
             Period.Last3Months=> (today.AddMonths(-3).AddDays(1), today),

@@ -254,6 +254,7 @@ namespace PrivaVio.MAUI.Services
                 LastError = null;
                 LastStatusCode = null;
                 LastErrorCode = null;
+                LastFailureWasNetwork = false;
                 var response = await _httpClient.PutAsJsonAsync(endpoint, data);
                 var body = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)
@@ -271,6 +272,7 @@ namespace PrivaVio.MAUI.Services
             catch (Exception ex)
             {
                 LastError = ex.Message;
+                LastFailureWasNetwork = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
                 CrashLog.WriteApiFailure("PUT", ex, LastFailureWasNetwork);
                 return default;
             }
@@ -286,6 +288,7 @@ namespace PrivaVio.MAUI.Services
                 LastError = null;
                 LastStatusCode = null;
                 LastErrorCode = null;
+                LastFailureWasNetwork = false;
 
                 await using var stream = File.OpenRead(filePath);
                 var sniff = new byte[16];
@@ -322,6 +325,7 @@ namespace PrivaVio.MAUI.Services
             catch (Exception ex)
             {
                 LastError = ex.Message;
+                LastFailureWasNetwork = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
                 CrashLog.WriteApiFailure("multipart", ex, LastFailureWasNetwork);
                 return default;
             }
@@ -400,6 +404,7 @@ namespace PrivaVio.MAUI.Services
                 LastError = null;
                 LastStatusCode = null;
                 LastErrorCode = null;
+                LastFailureWasNetwork = false;
                 var response = await _httpClient.DeleteAsync(endpoint);
                 if (!response.IsSuccessStatusCode)
                 {
@@ -414,6 +419,7 @@ namespace PrivaVio.MAUI.Services
             catch (Exception ex)
             {
                 LastError = ex.Message;
+                LastFailureWasNetwork = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
                 CrashLog.WriteApiFailure("DELETE", ex, LastFailureWasNetwork);
                 return false;
             }

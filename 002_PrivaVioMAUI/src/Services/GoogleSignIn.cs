@@ -99,9 +99,9 @@ public static class GoogleSignIn
             };
             return new GoogleSignInResult(null, false, key);
         }
-        catch (TaskCanceledException)
+        catch (OperationCanceledException)
         {
-            // The browser flow was cancelled.
+            // The browser flow was cancelled, or the desktop wait ran out.
             return new GoogleSignInResult(null, true);
         }
         catch (Exception ex)
@@ -142,7 +142,7 @@ public static class GoogleSignIn
         while (!cts.IsCancellationRequested)
         {
             // Cancellation after five minutes surfaces as an OperationCanceledException, which the
-            // caller's TaskCanceledException handler catches as a cancel.
+            // caller catches as a cancel.
             using var client = await listener.AcceptTcpClientAsync(cts.Token);
             await using var stream = client.GetStream();
             using var reader = new StreamReader(stream, Encoding.ASCII, false, 4096, leaveOpen: true);

@@ -128,8 +128,8 @@ public sealed class OfflineExpenseQueue : IOfflineExpenseQueue
         var sent = 0;
         try
         {
-            // Items with an Error are skipped until RetryAsync clears it. The snapshot is needed
-            // because the loop removes from and replaces in _items.
+            // Items with an Error are skipped until RetryAsync clears it. The loop puts a new list
+            // in _items for each change, so a reader's list is never changed under it.
             foreach (var item in _items.Where(i => i.Error is null && i.UserId == user).ToList())
             {
                 // The request carries ClientId, and the receipt upload below uses the same id in
@@ -155,7 +155,7 @@ public sealed class OfflineExpenseQueue : IOfflineExpenseQueue
                 if (result is not null)
                 {
                     ReceiptPhotos.Delete(item.ReceiptPath);
-                    _items.RemoveAll(i => i.ClientId == item.ClientId);
+                    _items = _items.Where(i => i.ClientId != item.ClientId).ToList();
                     sent++;
                 }
                 else
@@ -163,8 +163,7 @@ public sealed class OfflineExpenseQueue : IOfflineExpenseQueue
                     // A transient failure stops the loop, so later items wait too and keep their
                     // order. Otherwise the item is marked refused with the server's error.
                     if (FailureIsTransient()) break;
-                    var index = _items.FindIndex(i => i.ClientId == item.ClientId);
-                    if (index >= 0) _items[index] = item with { Error = _api.LastError ?? "Refused" };
+                    _items = _items.Select(i => i.ClientId == item.ClientId ? item with { Error = _api.LastError ?? "Refused" } : i).ToList();
                 }
             }
             Write();

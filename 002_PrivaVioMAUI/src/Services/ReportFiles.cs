@@ -67,9 +67,10 @@ public static class ReportFiles
 	{
 		try
 		{
-			// A failure to list or delete is ignored; the new report is still written.
+			// A failure to list or to delete one file is ignored; the other files are still
+			// removed and the new report is still written.
 			foreach (var old in Directory.GetFiles(folder))
-				if (File.GetLastWriteTimeUtc(old) < DateTime.UtcNow.AddDays(-1)) File.Delete(old);
+				try { if (File.GetLastWriteTimeUtc(old) < DateTime.UtcNow.AddDays(-1)) File.Delete(old); } catch { }
 		}
 		catch
 		{

@@ -106,9 +106,10 @@ public class UpdateService : IUpdateService
 
         // Prefer a fresh check so the link we open is the current one.
         await CheckForUpdatesAsync(force: true);
-        // The Windows installer is preferred over the general page; on other platforms the page is
-        // used only when the feed has no downloads block.
-        var url = Latest?.WindowsDownloadUrl ?? Latest?.DownloadPage ?? "https://downloads.example/#download";
+        // This platform's download (the Android package or the Windows installer) is preferred over
+        // the general page, which is used only when the feed has no downloads block.
+        var url = (DeviceInfo.Current.Platform == DevicePlatform.Android ? Latest?.AndroidDownloadUrl : Latest?.WindowsDownloadUrl)
+            ?? Latest?.DownloadPage ?? "https://downloads.example/#download";
         await Browser.Default.OpenAsync(url, BrowserLaunchMode.SystemPreferred);
     }
 

@@ -169,8 +169,8 @@ public partial class GroupDetailViewModel : ViewModelBase
         {
             // An open start or end date shows as an ellipsis, so a range with only one known end
             // still shows.
-            var start = detail.StartDate is { } s ? Localization.FormatDate(s.ToLocalTime()) : "…";
-            var end = detail.EndDate is { } e ? Localization.FormatDate(e.ToLocalTime()) : "…";
+            var start = detail.StartDate is { } s ? Localization.FormatDate(s) : "…";
+            var end = detail.EndDate is { } e ? Localization.FormatDate(e) : "…";
             parts.Add($"{start} – {end}");
         }
         GroupInfoText = string.Join(" · ", parts);
@@ -357,9 +357,9 @@ public partial class GroupDetailViewModel : ViewModelBase
         // balance counts as settled.
         if (string.IsNullOrEmpty(own) || own == groupCurrency || Math.Abs(mine) < 0.005m) return;
         var quote = await _apiService.GetAsync<ExchangeRateDto>($"exchange-rates/quote?from={groupCurrency}&to={own}");
-        // The result is applied only if the caption is still the one passed in, so a reload
-        // finished in the meantime is not overwritten.
-        if (quote is not null && MyBalanceCaption == caption)
+        // The result is applied only if the caption and the balance are still the ones passed in,
+        // so a reload finished in the meantime is not overwritten.
+        if (quote is not null && MyBalanceCaption == caption && MyBalanceText == Money(Math.Abs(mine)))
             MyBalanceCaption = caption + " · ≈ " + Localization.FormatMoney(Math.Round(Math.Abs(mine) * quote.Rate, 2), own);
     }
 

@@ -226,6 +226,7 @@ public partial class GroupDetailViewModel(PrivaVioApiClient client, NavigationSe
                     // The pay or receive caption is passed through the NullIfEmpty helper before
                     // the date is appended, so the date suffix is always present.
                     NextActionText = ne.Add((NextActionIsPay ? localization.Get("PayCaption") : localization.Get("ReceiveCaption"))) + $": {group.MyNextPayDate}";
+                    NextActionHint = null;
 
                     if (NextActionIsPay)
                     {
@@ -237,8 +238,8 @@ public partial class GroupDetailViewModel(PrivaVioApiClient client, NavigationSe
                         if (!string.IsNullOrWhiteSpace(group.MyNextPaymentLink))
                         {
                             // Reference and link are joined with a newline when both exist; a link
-                            // alone becomes the whole hint. NextActionHint is never reset first,
-                            // so a reload with neither keeps the previous hint.
+                            // alone becomes the whole hint. NextActionHint is reset above on each
+                            // load, so a reload with neither shows no hint.
                             NextActionHint = (NextActionHint == null ? "" : NextActionHint + Environment.NewLine) + ne.Add(group.MyNextPaymentLink);
                             LastPaymentLink = group.MyNextPaymentLink;
                         }
@@ -293,10 +294,9 @@ public partial class GroupDetailViewModel(PrivaVioApiClient client, NavigationSe
 
                     budgetCaptionRaw = group.BudgetCaption;
 
-                    // GroupBudgetResponse is assumed non-null here; a group without a budget
-                    // response throws at this point and the remaining fields are not set.
-                    budgetStart = group.GroupBudgetResponse!.ValidFrom.ToLocalTime();
-                    budgetEnd = group.GroupBudgetResponse!.ValidUntil.ToLocalTime();
+                    // A group without a budget response has no budget dates.
+                    budgetStart = group.GroupBudgetResponse?.ValidFrom.ToLocalTime();
+                    budgetEnd = group.GroupBudgetResponse?.ValidUntil.ToLocalTime();
 
                     UpdateBudgetDatesText();
 
@@ -307,9 +307,8 @@ public partial class GroupDetailViewModel(PrivaVioApiClient client, NavigationSe
                     {
                         PlanColor = new Microsoft.Maui.Graphics.Color(group.PlanColor.Value.R, group.PlanColor.Value.G, group.PlanColor.Value.B);
                     }
-                    // The warning shows for every limited plan, since any count is at least zero
-                    // once the plan is not unlimited.
-                    HasPlanWarning = !group.PlanIsUnlimited && group.PlanExpenseCount >= 0;
+                    // The warning shows for a limited plan once the group has expenses.
+                    HasPlanWarning = !group.PlanIsUnlimited && group.PlanExpenseCount > 0;
 
                     CanUnlockOnWeb = group.CanUnlockOnWeb;
                     CanUnlockInApp = group.CanUnlockInApp;
@@ -334,22 +333,21 @@ public partial class GroupDetailViewModel(PrivaVioApiClient client, NavigationSe
         {
             // Same-day periods show one date; periods within one month omit the start date when it
             // is the 1st, e.g. 01.03.2025 to 31.03.2025 shows "31.03.2025", while 05.03.2025 to
-            // 20.03.2025 shows "05.03.2025-20.03.2025". The month test ignores the year, so March
-            // of two different years counts as the same month.
+            // 20.03.2025 shows "05.03.2025-20.03.2025". March of two different years is not the
+            // same month.
             budgetDatesCaption = budgetStart.Value.Date == budgetEnd.Value.Date ? FormatDate(budgetStart.Value.ToLocalTime()) :
-                                    budgetStart.Value.Month == budgetEnd.Value.Month ?
+                                    budgetStart.Value.Year == budgetEnd.Value.Year && budgetStart.Value.Month == budgetEnd.Value.Month ?
                                             $"{(budgetStart.Value.Day == 1 ? "" : FormatDate(budgetStart.Value.ToLocalTime()) + "-")}{FormatDate(budgetEnd.Value.ToLocalTime())}"
                                             : $"{FormatDate(budgetStart.Value.ToLocalTime())}-{FormatDate(budgetEnd.Value.ToLocalTime())}";
 
-            // When only the dates exist the caption is empty, since the interpolated null renders
-            // as "".
+            // When only the dates exist the caption is the dates alone.
             BudgetCaption = budgetDatesCaption is not null && budgetCaptionRaw is not null ? $"{budgetCaptionRaw} {budgetDatesCaption}" :
-                                                                            $"{budgetCaptionRaw}";
+                                                                            budgetDatesCaption;
             HasBudget = true;
 
-            // HasBudget is first set and then cleared when today lies inside the period, so it
-            // ends true only for periods entirely in the past or future.
-            if (budgetStart.Value.Date <= DateTime.Now.Date && DateTime.Now.Date <= budgetEnd.Value.Date) HasBudget = false;
+            // HasBudget is first set and then cleared when today lies outside the period, so it
+            // ends true only for the budget that is running now.
+            if (!(budgetStart.Value.Date <= DateTime.Now.Date && DateTime.Now.Date <= budgetEnd.Value.Date)) HasBudget = false;
         }
     }
 

@@ -225,12 +225,13 @@ public partial class SettlementsViewModel : ViewModelBase
             BuildHistoryFilters(detail);
             ApplyHistoryFilter();
             Summary = HasSuggestions ? string.Format(T("settle_summary"), Suggestions.Count) : T("settle_all_done");
+            // Only a load that got the suggestions counts as loaded, so a failed one never reads
+            // as settled up.
+            IsLoaded = suggestionsTask.Result is not null;
         }
         finally
         {
             IsBusy = false;
-            // IsLoaded is set even when the load threw.
-            IsLoaded = true;
         }
     }
 
@@ -251,10 +252,10 @@ public partial class SettlementsViewModel : ViewModelBase
             onBehalf);
         if (!recorded) return;
 
-        // HasSuggestions is only read after the reload, so the "all settled" message reflects the
+        // IsSettled is only read after the reload, so the "all settled" message reflects the
         // server's new state.
         await LoadAsync();
-        if (!HasSuggestions)
+        if (IsSettled)
         {
             await _dialogs.AlertAsync(T("all_settled_title"), T("all_settled_body"), DialogKind.Success);
             await _feedback.OnHappyMomentAsync();
@@ -456,6 +457,6 @@ public partial class SettlementsViewModel : ViewModelBase
         HasFilteredHistory = visible.Count > 0;
         HistorySummary = visible.Count == 0
             ? T("no_payments_in_filter")
-            : string.Format(T("payments_count_total"), visible.Count, Localization.FormatMoney(visible.Sum(r => r.Source.Amount), Currency));
+            : string.Format(T("payments_count_total"), visible.Count, Localization.FormatMoney(visible.Sum(r => r.Source.AllowanceKind is { } kind ? PrivaVio.Core.Services.PocketMoneyRules.CreditOf(kind, r.Source.Amount) : r.Source.Amount), Currency));
     }
 }
