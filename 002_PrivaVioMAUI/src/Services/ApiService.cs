@@ -157,7 +157,7 @@ namespace PrivaVio.MAUI.Services
             }
             catch (Exception ex)
             {
-                LastFailureWasNetwork = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
+                LastFailureWasNetwork = IsNetworkFailure(ex);
                 CrashLog.WriteApiFailure("GET", ex, LastFailureWasNetwork);
                 return default;
             }
@@ -189,11 +189,15 @@ namespace PrivaVio.MAUI.Services
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LastFailureWasNetwork = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
+                LastFailureWasNetwork = IsNetworkFailure(ex);
                 CrashLog.WriteApiFailure("POST", ex, LastFailureWasNetwork);
                 return default;
             }
         }
+
+        /// <summary>Whether a request failed for want of a connection, not on an answer.</summary>
+        private static bool IsNetworkFailure(Exception ex) =>
+            ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
 
         private static string? TryReadCode(string body)
         {
@@ -272,7 +276,7 @@ namespace PrivaVio.MAUI.Services
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LastFailureWasNetwork = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
+                LastFailureWasNetwork = IsNetworkFailure(ex);
                 CrashLog.WriteApiFailure("PUT", ex, LastFailureWasNetwork);
                 return default;
             }
@@ -325,7 +329,7 @@ namespace PrivaVio.MAUI.Services
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LastFailureWasNetwork = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
+                LastFailureWasNetwork = IsNetworkFailure(ex);
                 CrashLog.WriteApiFailure("multipart", ex, LastFailureWasNetwork);
                 return default;
             }
@@ -359,7 +363,7 @@ namespace PrivaVio.MAUI.Services
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LastFailureWasNetwork = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
+                LastFailureWasNetwork = IsNetworkFailure(ex);
                 CrashLog.WriteApiFailure("bytes", ex, LastFailureWasNetwork);
                 return default;
             }
@@ -391,7 +395,7 @@ namespace PrivaVio.MAUI.Services
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LastFailureWasNetwork = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
+                LastFailureWasNetwork = IsNetworkFailure(ex);
                 CrashLog.WriteApiFailure("file", ex, LastFailureWasNetwork);
                 return (null, null);
             }
@@ -419,7 +423,7 @@ namespace PrivaVio.MAUI.Services
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LastFailureWasNetwork = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException;
+                LastFailureWasNetwork = IsNetworkFailure(ex);
                 CrashLog.WriteApiFailure("DELETE", ex, LastFailureWasNetwork);
                 return false;
             }

@@ -343,11 +343,8 @@ public partial class GroupDetailViewModel(PrivaVioApiClient client, NavigationSe
             // When only the dates exist the caption is the dates alone.
             BudgetCaption = budgetDatesCaption is not null && budgetCaptionRaw is not null ? $"{budgetCaptionRaw} {budgetDatesCaption}" :
                                                                             budgetDatesCaption;
-            HasBudget = true;
-
-            // HasBudget is first set and then cleared when today lies outside the period, so it
-            // ends true only for the budget that is running now.
-            if (!(budgetStart.Value.Date <= DateTime.Now.Date && DateTime.Now.Date <= budgetEnd.Value.Date)) HasBudget = false;
+            // Only the budget that is running now shows.
+            HasBudget = budgetStart.Value.Date <= DateTime.Now.Date && DateTime.Now.Date <= budgetEnd.Value.Date;
         }
     }
 
