@@ -2,9 +2,9 @@ using PrivaVio.Core.Entities;
 
 namespace PrivaVio.Core.Services;
 
-/// Retention rules (CL-ACCT-050): idle accounts go, the data they leave behind must not live forever.
-/// One pure decision and one tombstone format, shared by the housekeeping job and the admin replay
-/// (CL-ACCT-058): a replay is the same code path with a later clock.
+/// Retention rules: idle accounts go, the data they leave behind must not live forever.
+/// One pure decision and one tombstone format, shared by the housekeeping job and the admin replay:
+/// a replay is the same code path with a later clock.
 public static class AccountRetention
 {
     /// Inactive this long when nobody involved holds premium. Matches the store's data-retention promise.
@@ -24,7 +24,7 @@ public static class AccountRetention
     public static bool IsDeleted(User user)
         => user.DeletedAt.HasValue || user.Email.EndsWith(DeletedEmailDomain, StringComparison.OrdinalIgnoreCase);
 
-    /// Deleted accounts and group members stay out of marketing (CL-ACCT-054) and out of re-deletion.
+    /// Deleted accounts and group members stay out of marketing and out of re-deletion.
     public static bool IsLiveAccount(User user)
         => !user.IsManaged && !IsDeleted(user);
 

@@ -2,7 +2,7 @@ using PrivaVio.Core.Entities;
 
 namespace PrivaVio.Core.Services;
 
-/// <summary>Pure rules for non-user participants (СПЕЦИФИКАЦИЯ-3, §2–§9).
+/// <summary>Pure rules for non-user participants.
 /// No database access, no side effects: the caller passes the authorization data
 /// (who manages) as values.</summary>
 public static class ParticipantRules
@@ -19,7 +19,7 @@ public static class ParticipantRules
     public static bool IsPlaceholderEmail(string? email)
         => email is not null && email.EndsWith("@" + PlaceholderDomain, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>A random 192-bit link token (СЕК-3), as lowercase hex: 48 characters.</summary>
+    /// <summary>A random 192-bit link token, as lowercase hex: 48 characters.</summary>
     public static string NewOptOutToken()
         => Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
 
@@ -28,12 +28,12 @@ public static class ParticipantRules
     /// </summary>
     public static bool IsManaged(GroupMember? member) => member?.User?.IsManaged == true;
 
-    /// <summary>Owners and administrators may act for participants of a managed group (§4).</summary>
+    /// <summary>Owners and administrators may act for participants of a managed group.</summary>
     public static bool IsAdmin(GroupMember? member)
         => member is { IsActive: true, Role: GroupRole.Owner or GroupRole.Administrator };
 
     /// <summary>The member who manages a participant: the administrator that created them,
-    /// else the first active owner (§4, transition rule).</summary>
+    /// else the first active owner (transition rule).</summary>
     public static GroupMember? EffectiveManager(Group group, GroupMember participant)
     {
         if (!IsManaged(participant)) return null;
@@ -45,7 +45,7 @@ public static class ParticipantRules
             ?? group.Members.FirstOrDefault(m => m.IsActive && m.Role == GroupRole.Owner);
     }
 
-    /// <summary>SEC-3: who may press the link, help the participant and speak in their name (§2, §4, §6).</summary>
+    /// <summary>Who may press the link, help the participant and speak in their name.</summary>
     public static bool CanActFor(Group group, Guid actorUserId, Guid targetUserId)
     {
         // An actor must be an active member and not a managed participant, since such participants

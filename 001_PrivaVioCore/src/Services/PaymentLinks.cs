@@ -2,9 +2,9 @@ using System.Globalization;
 
 namespace PrivaVio.Core.Services;
 
-/// <summary>Member's own payment provider link on a debt (SPEC §3.7, §8.1).
+/// <summary>Member's own payment provider link on a debt.
 /// The SPA shows the link and, for the providers listed here, builds the prefilled
-/// payment URL from the exact amount. No provider API, no app link (SEC-1).</summary>
+/// payment URL from the exact amount. No provider API, no app link.</summary>
 public static class PaymentLinks
 {
     public const int MaxLength = 300;
@@ -28,7 +28,7 @@ public static class PaymentLinks
             || !string.IsNullOrEmpty(uri.UserInfo))              // no user:pass@ trickery
             return (null, "Enter a web link that starts with https://.");
 
-        // The own site is not a payment link (SPEC §8.1): with it the button would
+        // The own site is not a payment link: with it the button would
         // launch the app instead of a payment provider.
         if (uri.Host.EndsWith("ledger-app.example", StringComparison.OrdinalIgnoreCase))
             return (null, "Enter the link of your own payment service.");
@@ -39,7 +39,7 @@ public static class PaymentLinks
     }
 
     /// <summary>The link with the exact amount filled in, for the providers that
-    /// take it in the address (PayPal, bunq). Others get the plain link (SPEC §8.1).</summary>
+    /// take it in the address (PayPal, bunq). Others get the plain link.</summary>
     public static string WithAmount(string link, decimal amount, string currency, string? description = null)
     {
         // An unparsable link or a zero or negative amount leaves the link unchanged.
@@ -67,7 +67,7 @@ public static class PaymentLinks
         return link;
     }
 
-    /// <summary>The service name shown for the link (SPEC §8.1). Unknown
+    /// <summary>The service name shown for the link. Unknown
     /// providers show their own domain as the service name.</summary>
     public static string ServiceName(string link)
     {

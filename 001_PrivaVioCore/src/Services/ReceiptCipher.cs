@@ -3,15 +3,15 @@ using System.Text;
 
 namespace PrivaVio.Core.Services;
 
-/// <summary>Encrypts a receipt image before it is written anywhere (SEC-4, §9.2):
+/// <summary>Encrypts a receipt image before it is written anywhere:
 /// AES-GCM with a key derived from the server secret. The storage key of the object
-/// goes into the additional data, so a ciphertext cannot be taken as another file
-/// (СЕК-4). The stored format is the magic, the key id, the nonce, the tag and the
+/// goes into the additional data, so a ciphertext cannot be taken as another file.
+/// The stored format is the magic, the key id, the nonce, the tag and the
 /// encrypted content type and image — the content type comes back from the inside,
-/// not from the blob's metadata (СЕК-3).</summary>
+/// not from the blob's metadata.</summary>
 public static class ReceiptCipher
 {
-    // Magic with the key id: a format the reader recognizes, whatever the key's age (§9.2).
+    // Magic with the key id: a format the reader recognizes, whatever the key's age.
     private static readonly byte[] Magic = "CBR1"u8.ToArray();
     private const int NonceSize = 12;
     private const int TagSize = 16;
@@ -53,12 +53,12 @@ public static class ReceiptCipher
         return stored;
     }
 
-    /// <summary>The key id of a stored object, or null for a file that is not one (СЕК-3).</summary>
+    /// <summary>The key id of a stored object, or null for a file that is not one.</summary>
     public static byte? KeyIdOf(ReadOnlySpan<byte> stored)
         => stored.Length <= HeaderSize || !stored[..4].SequenceEqual(Magic) ? null : stored[4];
 
     /// <summary>Throws <see cref="CryptographicException"/> for a wrong key, changed data
-    /// or a changed storage key — all by design (СЕК-4).</summary>
+    /// or a changed storage key — all by design.</summary>
     public static (string ContentType, byte[] Image) Decrypt(byte[] key, string storageKey, ReadOnlySpan<byte> stored)
     {
         // The file must have at least one payload byte, so payload[0] below always exists.
@@ -81,8 +81,8 @@ public static class ReceiptCipher
     }
 
     /// <summary>A 256-bit key from the server secret. The info string names the use and the format:
-    /// a key for another format is never the same key (СЕК-3). The info string must not
-    /// change — the key is derived from the secret (§9.2).</summary>
+    /// a key for another format is never the same key. The info string must not
+    /// change — the key is derived from the secret.</summary>
     public static byte[] DeriveKey(string secret)
         => HKDF.DeriveKey(HashAlgorithmName.SHA256, Encoding.UTF8.GetBytes(secret),
                           32, info: Encoding.UTF8.GetBytes("privavio-receipts-v1"));
