@@ -117,19 +117,19 @@ public static class ReportBuilder
             {
                 // Записи карманных денег: у списания стороны меняются местами,
                 // примечание дополняется подписью вида записи.
-                string? kindAllowance = s.AllowanceKind;
+                string? allowanceKind = s.AllowanceKind;
                 // For allowance records, a deduction shows ToUserId as the payer and FromUserId as
                 // the payee. Other allowance kinds show them the other way round. The note always
                 // starts with the label for the record kind.
-                return kindAllowance is null
+                return allowanceKind is null
                     ? new ReportPayment(s.SettlementDate,
                         names.GetValueOrDefault(s.FromUserId, s.FromUser?.DisplayName ?? "?"),
                         names.GetValueOrDefault(s.ToUserId, s.ToUser?.DisplayName ?? "?"), s.Amount, s.Status, s.Notes)
                     : new ReportPayment(s.SettlementDate,
-                        names.GetValueOrDefault(kindAllowance == "deduction" ? s.ToUserId : s.FromUserId, "?"),
-                        names.GetValueOrDefault(kindAllowance == "deduction" ? s.FromUserId : s.ToUserId, "?"),
+                        names.GetValueOrDefault(allowanceKind == "deduction" ? s.ToUserId : s.FromUserId, "?"),
+                        names.GetValueOrDefault(allowanceKind == "deduction" ? s.FromUserId : s.ToUserId, "?"),
                         s.Amount, s.Status, string.IsNullOrWhiteSpace(s.Notes)
-                            ? t["pocket_" + kindAllowance] : t["pocket_" + kindAllowance] + " · " + s.Notes);
+                            ? t["pocket_" + allowanceKind] : t["pocket_" + allowanceKind] + " · " + s.Notes);
             }).ToList();
 
         return new ReportModel
@@ -155,12 +155,12 @@ public static class ReportBuilder
     /// Один перевод с реквизитами получателя: IBAN, держатель счёта, назначение платежа,
     /// EPC QR (только в евро) и платёжная ссылка.
     /// </summary>
-    public static ReportTransfer Transfer(ReportSource src, SettlementSuggestionDto x)
+    public static ReportTransfer Transfer(ReportSource src, SettlementSuggestionDto suggestion)
     {
         Group group = src.Group;
         // The matching member must be active. Everything below tolerates no match: the transfer
         // then carries only the amount and names.
-        GroupMember toMember = group.Members.FirstOrDefault(m => m.UserId == x.ToUserId && m.IsActive)!;
+        GroupMember? toMember = group.Members.FirstOrDefault(m => m.UserId == suggestion.ToUserId && m.IsActive);
         User? toUser = toMember?.User;
         // Подопечный с оплатой через ответственного: реквизиты и платёжная ссылка берутся
         // у ответственного, а в назначении платежа указывается подопечный.
@@ -168,23 +168,23 @@ public static class ReportBuilder
             toUser = ParticipantRules.EffectiveManager(group, toMember)?.User;
         // The memo names the intended recipient only when the money goes to someone else, such as
         // a managing member.
-        string memo = toUser is not null && toUser.Id != x.ToUserId
-            ? "PrivaVio - " + group.Name + " - " + x.ToUserName
+        string memo = toUser is not null && toUser.Id != suggestion.ToUserId
+            ? "PrivaVio - " + group.Name + " - " + suggestion.ToUserName
             : "PrivaVio - " + group.Name;
         // Платёжная ссылка перевода: сервис подставляет сумму и назначение платежа.
         string? transferLink = string.IsNullOrWhiteSpace(toUser?.PaymentLink) ? null
-            : PaymentLinks.WithAmount(toUser.PaymentLink!, x.Amount, group.Currency, memo);
+            : PaymentLinks.WithAmount(toUser.PaymentLink!, suggestion.Amount, group.Currency, memo);
         // Without an IBAN, no bank details or QR code are produced. A payment link can still be
         // present.
         if (toUser is null || string.IsNullOrWhiteSpace(toUser.Iban))
-            return new ReportTransfer(x.FromUserId, x.FromUserName, x.ToUserId, x.ToUserName, x.Amount,
+            return new ReportTransfer(suggestion.FromUserId, suggestion.FromUserName, suggestion.ToUserId, suggestion.ToUserName, suggestion.Amount,
                 null, null, null, null, transferLink);
         // The account holder falls back to the display name when no holder name is stored.
-        string holder = string.IsNullOrWhiteSpace(toUser.IbanHolderName) ? toUser.DisplayName : toUser.IbanHolderName!;
+        string holder = string.IsNullOrWhiteSpace(toUser.IbanHolderName) ? toUser.DisplayName : toUser.IbanHolderName;
         // EPC QR code only in euros.
         string? qr = string.Equals(group.Currency, "EUR", StringComparison.OrdinalIgnoreCase)
-            ? EpcQrPayload.Build(holder, toUser.Iban, x.Amount, memo) : null;
-        return new ReportTransfer(x.FromUserId, x.FromUserName, x.ToUserId, x.ToUserName, x.Amount,
+            ? EpcQrPayload.Build(holder, toUser.Iban, suggestion.Amount, memo) : null;
+        return new ReportTransfer(suggestion.FromUserId, suggestion.FromUserName, suggestion.ToUserId, suggestion.ToUserName, suggestion.Amount,
             IbanValidator.Format(toUser.Iban), holder, memo, qr, transferLink);
     }
 
@@ -227,23 +227,23 @@ public static class ReportBuilder
                 total == 0 ? 0 : Math.Round(g.Sum(x => x.Amount) / total * 100, 1)))
             .OrderByDescending(l => l.Amount).ToList();
 
-    private static List<string> DescribeFilters(ReportSource src, ReportRequest r,
+    private static List<string> DescribeFilters(ReportSource src, ReportRequest request,
         IReadOnlyDictionary<Guid, string> names, ReportTexts t, string kind)
     {
         var result = new List<string>();
-        if (!string.IsNullOrWhiteSpace(r.CategoryId))
+        if (!string.IsNullOrWhiteSpace(request.CategoryId))
             result.Add(t.Format("filter_category",
-                string.Equals(r.CategoryId, "uncategorized", StringComparison.OrdinalIgnoreCase)
+                string.Equals(request.CategoryId, "uncategorized", StringComparison.OrdinalIgnoreCase)
                     ? t["category_none"]
-                    : Guid.TryParse(r.CategoryId, out Guid cid)
+                    : Guid.TryParse(request.CategoryId, out Guid cid)
                         ? src.Categories.FirstOrDefault(c => c.Id == cid)?.Name
                           ?? src.Expenses.FirstOrDefault(e => e.CategoryId == cid)?.ExpenseCategory?.Name ?? "?"
                         : "?"));
-        if (r.PayerId is Guid payer) result.Add(t.Format("filter_payer", names.GetValueOrDefault(payer, "?")));
+        if (request.PayerId is Guid payer) result.Add(t.Format("filter_payer", names.GetValueOrDefault(payer, "?")));
         // In personal reports the participant filter is replaced by the subject, so it is not
         // described.
-        if (r.ParticipantId is Guid part && kind != "personal") result.Add(t.Format("filter_participant", names.GetValueOrDefault(part, "?")));
-        if (r.ActivityId is Guid act && kind != "activity")
+        if (request.ParticipantId is Guid part && kind != "personal") result.Add(t.Format("filter_participant", names.GetValueOrDefault(part, "?")));
+        if (request.ActivityId is Guid act && kind != "activity")
             result.Add(t.Format("filter_activity", src.Activities.FirstOrDefault(a => a.Id == act)?.Name ?? "?"));
         return result;
     }

@@ -22,7 +22,7 @@ public static class AmountReminderEmailBuilder
 
     /// <summary>The deep link the button points at: the group, the pending tab.</summary>
     public static string GroupUrl(string publicBaseUrl, Guid groupId) =>
-        $"{publicBaseUrl.TrimEnd('/')}/app/#/g/{groupId}?pending={1}";
+        $"{publicBaseUrl.TrimEnd('/')}/app/#/g/{groupId}?pending=1";
 
     /// <summary>The subject line.</summary>
     public static string BuildSubject(string description, string language) =>

@@ -50,12 +50,11 @@ public static class ExpenseShares
     /// </summary>
     public static ExpenseParticipantRequest ToRequest(ExpenseParticipant p, Func<decimal, decimal> toEntered)
     {
-        var weight = p.Weight;
         // The stored flags are tested in a fixed order: equal first, then weighted, then custom.
         // Only a custom share is converted back through toEntered, because equal and weighted
         // splits are recomputed from the total.
         return p.IsEqual ? new ExpenseParticipantRequest(p.UserId, null, null)
-            : weight is { } w ? new ExpenseParticipantRequest(p.UserId, null, w)
+            : p.Weight is { } w ? new ExpenseParticipantRequest(p.UserId, null, w)
             : new ExpenseParticipantRequest(p.UserId, toEntered(p.Share), null);
     }
 

@@ -38,15 +38,15 @@ public static class FeedbackEligibility
         if (reason != null)
             return new FeedbackEligibilityResult(false, false, false, reason);
 
-        var satisfactionBlocked = SatisfactionReason(user, options, utcNow, appMajorVersion);
+        var satisfactionReason = SatisfactionReason(user, options, utcNow, appMajorVersion);
         // TotalDays is fractional, so the interval is measured to the moment, not by calendar
         // days.
-        var reviewBlocked = user.ReviewRequestLastAt is { } last && (utcNow - last).TotalDays < options.ReviewIntervalDays
+        var reviewReason = user.ReviewRequestLastAt is { } last && (utcNow - last).TotalDays < options.ReviewIntervalDays
             ? "review_interval"
             : null;
 
         // When both prompts are blocked, the satisfaction reason is the one reported.
-        return new FeedbackEligibilityResult(true, satisfactionBlocked == null, reviewBlocked == null, satisfactionBlocked ?? reviewBlocked);
+        return new FeedbackEligibilityResult(true, satisfactionReason == null, reviewReason == null, satisfactionReason ?? reviewReason);
     }
 
     /// <summary>Why the account does not yet count as an active user, or null when it does.</summary>

@@ -26,7 +26,7 @@ public static class GroupRules
 
     /// Dates without a meaningful time, stored as UTC midnight so nothing shifts with the server's zone.
     public static DateTime? AsDate(DateTime? value)
-        => value is null ? null! : DateTime.SpecifyKind(value.Value.Date, DateTimeKind.Utc);
+        => value is null ? null : DateTime.SpecifyKind(value.Value.Date, DateTimeKind.Utc);
 
     /// The owner may grant or revoke a member's admin access. Pure policy for one change.
     public static string? CheckRoleChange(GroupMember actor, GroupMember target, string newRole)

@@ -259,8 +259,8 @@ public static class OverviewEmailBuilder
             {
                 sb.Append($"""
                       <table role="presentation" width="100%" cellspacing="0" cellpadding="0" style="margin-top:12px;background:{OffWhite};border-radius:8px;">
-                      {DetailRow(t["iban"], transfer.ToIban!, mono: true)}
-                      {DetailRow(t["beneficiary"], string.IsNullOrWhiteSpace(transfer.ToIbanHolder) ? transfer.ToName : transfer.ToIbanHolder!)}
+                      {DetailRow(t["iban"], transfer.ToIban, mono: true)}
+                      {DetailRow(t["beneficiary"], string.IsNullOrWhiteSpace(transfer.ToIbanHolder) ? transfer.ToName : transfer.ToIbanHolder)}
                       {DetailRow(t["amount"], Money(m, transfer.Amount))}
                       {DetailRow(t["reference"], transfer.Reference ?? $"PrivaVio - {m.GroupName}")}
                       </table>
@@ -428,7 +428,7 @@ public static class OverviewEmailBuilder
         foreach (var x in m.Expenses)
         {
             var meta = new List<string> { Date(m, x.Date), string.Format(t["paid_by"], x.PaidByRecipient ? t["you_cap"] : x.PaidBy) };
-            if (!string.IsNullOrWhiteSpace(x.Category)) meta.Add(x.Category!);
+            if (!string.IsNullOrWhiteSpace(x.Category)) meta.Add(x.Category);
             // Expenses the recipient has no share in show a dash and are drawn in the muted
             // colour.
             var share = x.RecipientShare is { } s ? Money(m, s) : "–";
@@ -510,7 +510,7 @@ public static class OverviewEmailBuilder
         var why = E(string.Format(t["footer_why_managed"], m.ManagerName ?? m.SenderName, m.GroupName));
         return string.IsNullOrWhiteSpace(m.UnsubscribeUrl)
             ? why
-            : $"{why}<br/><a href=\"{E(m.UnsubscribeUrl!)}\" style=\"color:{Teal};\">{E(t["unsubscribe"])}</a>";
+            : $"{why}<br/><a href=\"{E(m.UnsubscribeUrl)}\" style=\"color:{Teal};\">{E(t["unsubscribe"])}</a>";
     }
 
     private static string Who(OverviewEmailModel m, EmailTexts t, Guid id, string name) =>

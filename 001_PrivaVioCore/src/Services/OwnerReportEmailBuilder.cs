@@ -176,8 +176,8 @@ public static class OwnerReportEmailBuilder
                 // The score is clamped to 0–5, so an out-of-range value still yields exactly five
                 // stars in total.
                 if (f.Score is { } score) meta.Add(new string('★', Math.Clamp(score, 0, 5)) + new string('☆', 5 - Math.Clamp(score, 0, 5)));
-                if (!string.IsNullOrWhiteSpace(f.Topic)) meta.Add(f.Topic!);
-                if (!string.IsNullOrWhiteSpace(f.Platform)) meta.Add(f.Platform!);
+                if (!string.IsNullOrWhiteSpace(f.Topic)) meta.Add(f.Topic);
+                if (!string.IsNullOrWhiteSpace(f.Platform)) meta.Add(f.Platform);
                 sb.Append($@"<div style=""margin:0 0 10px;padding:12px 14px;background:{OffWhite};border-left:3px solid {Coral};border-radius:6px;"">
   <p style=""margin:0 0 4px;font:400 12px/1.4 {BodyFont};color:{Muted};"">{E(string.Join(" · ", meta))}</p>
   <p style=""margin:0;font:400 14px/1.5 {BodyFont};color:{Charcoal};"">{E(Shorten(f.Message, 400))}</p>

@@ -5,7 +5,7 @@ using System.Text;
 namespace PrivaVio.Core.Services;
 
 /// <summary>Signed deep links for the reports the owner ordered for the monthly mail.
-/// The link is signed with the owner's access token as the key (СЕК-8)
+/// The link is signed with the owner's access token as the key
 /// and carries no login; the expiry is part of what is signed, so a link cannot be
 /// extended in the address bar.</summary>
 public static class OwnerReportLinks
@@ -36,10 +36,10 @@ public static class OwnerReportLinks
         // The signature is recomputed over the exp string exactly as received, not over the parsed
         // number.
         var expected = Sign(accessToken, exp);
-        var a = Encoding.ASCII.GetBytes(expected);
-        var b = Encoding.ASCII.GetBytes(sig);
+        var expectedBytes = Encoding.ASCII.GetBytes(expected);
+        var actualBytes = Encoding.ASCII.GetBytes(sig);
         // FixedTimeEquals needs equal lengths; the length check first returns false instead.
-        return a.Length == b.Length && CryptographicOperations.FixedTimeEquals(a, b);
+        return expectedBytes.Length == actualBytes.Length && CryptographicOperations.FixedTimeEquals(expectedBytes, actualBytes);
     }
 
     private static string Sign(string accessToken, string exp)

@@ -2,7 +2,7 @@ using PrivaVio.Core.DTOs;
 
 namespace PrivaVio.Core.Services;
 
-/// <summary>Rules of pending amounts (SPECIFIKACE-CB-2.md §3, §6).
+/// <summary>Rules of pending amounts.
 /// No database access; the caller passes the facts.</summary>
 public static class PendingAmountRules
 {
@@ -11,7 +11,7 @@ public static class PendingAmountRules
     public const int MaxReminders = 4;
     public const int AskCooldownHours = 24;
 
-    /// <summary>Checks a request to create or edit a pending expense (§3).</summary>
+    /// <summary>Checks a request to create or edit a pending expense.</summary>
     public static object? ValidateCreate(IReadOnlyCollection<ExpenseParticipantRequest> participants,
         string currency, string groupCurrency, decimal? estimate)
     {
@@ -33,16 +33,16 @@ public static class PendingAmountRules
     private static object? ValidateEstimate(decimal? estimate)
     {
         // Null passes, as does zero; only negatives and amounts above one billion fail.
-        if (estimate is < 0m or > 1_000_000_000m)
+        if (estimate is < 0m or > ExpenseSplitValidator.MaxAmount)
             return new { code = "estimate_invalid", message = "The estimate must be a positive amount." };
         return null;
     }
 
-    /// <summary>Normalizes the estimate for a pending expense (§2).</summary>
+    /// <summary>Normalizes the estimate for a pending expense.</summary>
     public static decimal? NormalizeEstimate(decimal? estimate)
         => estimate is > 0m ? decimal.Round(estimate.Value, 2, MidpointRounding.AwayFromZero) : null;
 
-    /// <summary>Has the moment of the payer's next reminder come (§6, §3.6).</summary>
+    /// <summary>Has the moment of the payer's next reminder come.</summary>
     public static bool ReminderDue(DateTime createdAt, int sent, DateTime? lastSentAt,
         bool remindersOff, DateTime now)
     {
@@ -55,7 +55,7 @@ public static class PendingAmountRules
             || now - lastSentAt.Value >= TimeSpan.FromDays(ReminderIntervalDays);
     }
 
-    /// <summary>May a debtor ask now (§3.7) — at most once per 24 hours
+    /// <summary>May a debtor ask now — at most once per 24 hours
     /// per pair and expense.</summary>
     public static bool CanAsk(DateTime? lastSentAt, DateTime now)
         => lastSentAt is null || now - lastSentAt.Value >= TimeSpan.FromHours(AskCooldownHours);

@@ -3,13 +3,13 @@ using PrivaVio.Core.Entities;
 
 namespace PrivaVio.Core.Services;
 
-/// <summary>Pocket money rules (specification: SPECIFIKACE-CB-2), pure functions.
-/// The payout and the deduction are one entry in the settlement ledger with a kind
-/// (§3, §4); the signed effect on the child's balance follows from the kind (§5).
-/// Splits like expense shares (§13).</summary>
+/// <summary>Pocket money rules, pure functions.
+/// The payout and the deduction are one entry in the settlement ledger with a kind;
+/// the signed effect on the child's balance follows from the kind.
+/// Splits like expense shares.</summary>
 public static class PocketMoneyRules
 {
-    /// <summary>Shares of the givers in integer cents; remainders by index (§13).
+    /// <summary>Shares of the givers in integer cents; remainders by index.
     /// No givers, no shares.</summary>
     public static IReadOnlyList<decimal> Split(decimal amount, int givers)
     {
@@ -24,14 +24,14 @@ public static class PocketMoneyRules
         var extra = (int)(cents % givers);
 
         return Enumerable.Range(0, givers)
-            .Select(i => (decimal)(each + (i < extra ? 1 : 0)) / 100m)
+            .Select(i => (each + (i < extra ? 1 : 0)) / 100m)
             .ToList();
     }
 
-    /// <summary>From one entry of the pocket money to the settlement rows (§4): the payout
+    /// <summary>From one entry of the pocket money to the settlement rows: the payout
     /// gives the givers a ledger debt to the child, the deduction the child to the givers.
-    /// Row 'confirmed' from the outset (exception: specification §4). The kind is saved
-    /// on the row, so the balance needs no joins (§5).</summary>
+    /// Row 'confirmed' from the outset (an exception). The kind is saved
+    /// on the row, so the balance needs no joins.</summary>
     public static List<Settlement> Booking(Allowance allowance, IReadOnlyList<Guid> givers,
         string kind, decimal amount, DateTime date, string currency, string? note,
         Guid? createdBy, DateTime now)
@@ -45,15 +45,15 @@ public static class PocketMoneyRules
         for (var i = 0; i < givers.Count; i++)
         {
             // With 0.02 over 3 givers the third share is 0 and gets no row.
-            if (shares[i] <= 0m) continue;   // fewer cents than givers (§10)
+            if (shares[i] <= 0m) continue;   // fewer cents than givers
 
-            var payout = kind == "deduction";
+            var isDeduction = kind == "deduction";
             rows.Add(new Settlement
             {
                 Id = Guid.NewGuid(),
                 GroupId = allowance.GroupId,
-                FromUserId = payout ? givers[i] : allowance.ChildUserId,
-                ToUserId = payout ? allowance.ChildUserId : givers[i],
+                FromUserId = isDeduction ? givers[i] : allowance.ChildUserId,
+                ToUserId = isDeduction ? allowance.ChildUserId : givers[i],
                 Amount = shares[i],
                 Currency = currency,
                 SettlementDate = date,
@@ -71,12 +71,12 @@ public static class PocketMoneyRules
         return rows;
     }
 
-    /// <summary>The signed effect of a row on the child's balance (§5): the deduction
+    /// <summary>The signed effect of a row on the child's balance: the deduction
     /// enters with minus, the rest as before.</summary>
     public static decimal CreditOf(string kind, decimal amount)
         => kind == "deduction" ? -amount : amount;
 
-    /// <summary>Who has an entry and who take over the backlog (§12). The participant is the
+    /// <summary>Who has an entry and who take over the backlog. The participant is the
     /// non-child side: recipient of a payout, payer of a deduction.</summary>
     public static IReadOnlyDictionary<Guid, IReadOnlyList<Guid>> SettleWith(IEnumerable<SettlementDto> settlements)
         => Map(settlements
@@ -98,18 +98,18 @@ public static class PocketMoneyRules
         // position.
         foreach (var row in rows.OrderBy(r => r.Date))   // oldest first
         {
-            var payout = row.Kind == "deduction";
-            var giver = payout ? row.To : row.From;
-            var child = payout ? row.From : row.To;
+            var isDeduction = row.Kind == "deduction";
+            var giver = isDeduction ? row.To : row.From;
+            var child = isDeduction ? row.From : row.To;
 
             // The collection expression creates a new list and stores it under the giver in one
             // step.
-            if (!map.TryGetValue(giver, out var participants)) map[giver] = participants = [];
-            if (!participants.Contains(child)) participants.Add(child);
+            if (!map.TryGetValue(giver, out var children)) map[giver] = children = [];
+            if (!children.Contains(child)) children.Add(child);
         }
 
         // Someone who has an entry of their own is not listed under another one:
-        // roles do not chain (Pravidlo K4).
+        // roles do not chain.
         foreach (var giver in map.Keys.ToList())
             map[giver].RemoveAll(child => map.ContainsKey(child));
 

@@ -54,7 +54,7 @@ public static class RecurrenceRules
         {
             Weekly => start.AddDays(7 * step),
             Monthly => AddMonthsKeepingDay(start, step),
-            Yearly => AddMonthsKeepingDay(start, MaxCatchUp * step),
+            Yearly => AddMonthsKeepingDay(start, 12 * step),
             _ => throw new ArgumentException($"Unknown frequency '{frequency}'.", nameof(frequency)),
         };
     }
