@@ -6,5 +6,5 @@ public static class EmailNormalizer
         => string.IsNullOrWhiteSpace(email) ? string.Empty : email.Trim().ToLowerInvariant();
 
     public static bool EqualsNormalized(string? a, string? b)
-        => string.Equals(Normalize(a ?? string.Empty), Normalize(b ?? string.Empty), StringComparison.Ordinal);
+        => string.Equals(Normalize(a), Normalize(b), StringComparison.Ordinal);
 }
