@@ -9,6 +9,6 @@ public record ExpenseListDto(
     decimal Total,
     decimal MyPaid,
     decimal MyShare,
-    // عدد الفواتير المعلقة المطلوب مراجعتها
+    // Number of pending expenses that still need review
     int PendingCount = 0
 );

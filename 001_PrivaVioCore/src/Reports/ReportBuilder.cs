@@ -6,16 +6,17 @@ using PrivaVio.Core.Utilities;
 namespace PrivaVio.Core.Reports;
 
 /// <summary>
-/// Денормализует группу в <see cref="ReportModel"/> — входной контракт рендеринга.
-/// Балансы и предложенные переводы вычисляются вне построителя и приходят в <see cref="ReportSource"/>.
+/// Denormalizes a group into a <see cref="ReportModel"/>, the input contract for rendering.
+/// Balances and suggested transfers are computed outside the builder and arrive in
+/// <see cref="ReportSource"/>.
 /// </summary>
 public static class ReportBuilder
 {
-    /// <summary>Предел строк в ведомости расходов.</summary>
+    /// <summary>Maximum number of rows in a report's expense list.</summary>
     public const int MaxExpenseLines = 2000;
 
     /// <summary>
-    /// Строит модель отчёта заданного вида; неизвестный вид трактуется как сводный.
+    /// Builds the report model of the requested kind; an unknown kind is treated as a summary.
     /// </summary>
     public static ReportModel Build(ReportSource src, ReportRequest request, ReportTexts t)
     {
@@ -30,8 +31,8 @@ public static class ReportBuilder
         // subject, so subjectId is null for them.
         Guid? subjectId = kind == "personal" ? request.PersonId ?? src.RequesterId : null;
 
-        // Выборка: детерминированный порядок ExpenseFilter — дата расхода по убыванию,
-        // затем дата внесения. «Мои расходы» — расходы, где субъект участник или плательщик.
+        // Selection: ExpenseFilter's deterministic order, expense date descending, then entry date.
+        // "My expenses" are the expenses where the subject is a participant or the payer.
         List<Expense> selection = ExpenseFilter.Apply(src.Expenses, from, to, request.CategoryId,
                 request.PayerId, kind == "personal" ? subjectId : request.ParticipantId, activityId).ToList();
         // Personal reports add the expenses the subject paid to those where the subject takes
@@ -40,7 +41,6 @@ public static class ReportBuilder
         if (kind == "personal" && subjectId is Guid id)
             selection = selection.Union(ExpenseFilter.Apply(src.Expenses, from, to, request.CategoryId, id, null, activityId))
                 .OrderByDescending(e => e.ExpenseDate).ThenByDescending(e => e.CreatedAt).ToList();
-        // Расходы с суммой в обработке выводятся отдельным списком и не входят в суммы отчёта.
         List<ReportPending> pending = selection.Where(e => e.IsAmountPending).OrderBy(e => e.ExpenseDate).Select(e => new ReportPending(
             e.ExpenseDate, e.Description,
             names.GetValueOrDefault(e.PaidByUserId, e.PaidByUser?.DisplayName ?? "?"), e.EstimatedAmount)).ToList();
@@ -48,8 +48,6 @@ public static class ReportBuilder
         // and nowhere in the totals, months or expense list.
         selection = selection.Where(e => !e.IsAmountPending).ToList();
 
-        // Выплаты отбираются по дате выплаты в пределах периода; в суммы участников идут
-        // только выплаты с учитываемым статусом.
         Activity? activity = activityId is Guid aid ? src.Activities.FirstOrDefault(a => a.Id == aid) : null;
         // Participants' sent and received totals use every settlement with a counting status,
         // whatever its date. The payments list below is cut to the period instead and keeps every
@@ -60,7 +58,8 @@ public static class ReportBuilder
             .Where(s => to is null || s.SettlementDate.Date <= to)
             .ToList();
 
-        // Состав: все участники группы плюс все, кто фигурирует в выборке (в т. ч. вышедшие).
+        // Roster: all active group members plus everyone who appears in the selection, including
+        // those who have left.
         List<GroupMember> active = group.Members.Where(m => m.IsActive).ToList();
         List<Guid> ids = active.Select(m => m.UserId)
             .Union(selection.Select(e => e.PaidByUserId))
@@ -115,8 +114,6 @@ public static class ReportBuilder
             .OrderByDescending(s => s.SettlementDate)
             .Select(s =>
             {
-                // Записи карманных денег: у списания стороны меняются местами,
-                // примечание дополняется подписью вида записи.
                 string? allowanceKind = s.AllowanceKind;
                 // For allowance records, a deduction shows ToUserId as the payer and FromUserId as
                 // the payee. Other allowance kinds show them the other way round. The note always
@@ -152,8 +149,8 @@ public static class ReportBuilder
     }
 
     /// <summary>
-    /// Один перевод с реквизитами получателя: IBAN, держатель счёта, назначение платежа,
-    /// EPC QR (только в евро) и платёжная ссылка.
+    /// One transfer with the recipient's payment details: IBAN, account holder, payment reference,
+    /// EPC QR code (euro only) and payment link.
     /// </summary>
     public static ReportTransfer Transfer(ReportSource src, SettlementSuggestionDto suggestion)
     {
@@ -162,8 +159,8 @@ public static class ReportBuilder
         // then carries only the amount and names.
         GroupMember? toMember = group.Members.FirstOrDefault(m => m.UserId == suggestion.ToUserId && m.IsActive);
         User? toUser = toMember?.User;
-        // Подопечный с оплатой через ответственного: реквизиты и платёжная ссылка берутся
-        // у ответственного, а в назначении платежа указывается подопечный.
+        // A managed participant paid through their manager: the bank details and payment link
+        // come from the manager, and the payment reference names the managed participant.
         if (toMember is not null && toUser?.IsManaged == true && toMember.PayViaManager)
             toUser = ParticipantRules.EffectiveManager(group, toMember)?.User;
         // The memo names the intended recipient only when the money goes to someone else, such as
@@ -171,7 +168,7 @@ public static class ReportBuilder
         string memo = toUser is not null && toUser.Id != suggestion.ToUserId
             ? "PrivaVio - " + group.Name + " - " + suggestion.ToUserName
             : "PrivaVio - " + group.Name;
-        // Платёжная ссылка перевода: сервис подставляет сумму и назначение платежа.
+        // The transfer's payment link: the service fills in the amount and the payment reference.
         string? transferLink = string.IsNullOrWhiteSpace(toUser?.PaymentLink) ? null
             : PaymentLinks.WithAmount(toUser.PaymentLink!, suggestion.Amount, group.Currency, memo);
         // Without an IBAN, no bank details or QR code are produced. A payment link can still be

@@ -1,15 +1,15 @@
 namespace PrivaVio.Core.Services;
 
 /// <summary>
-/// Statistički pregled skladišta: iskorišćenje po baketima, veličina baze i disk servera.
-/// Procenti se računaju prema zadatim kvotama, ako su zadate.
+/// Statistical overview of storage: usage per bucket, database size and the server's disk.
+/// Percentages are computed against the configured quotas, when quotas are set.
 /// </summary>
 public sealed class StorageUsage
 {
     /// <summary>
     /// Recomputed from Buckets on every read.
     /// </summary>
-    public long UsedBytes => Buckets.Sum(b => b.Bytes);                 // zbir baketa
+    public long UsedBytes => Buckets.Sum(b => b.Bytes);
     public long BytesAddedWeek => Buckets.Sum(b => b.BytesAddedWeek);
 
     public long? QuotaBytes { get; init; }
