@@ -6,12 +6,12 @@ using Microsoft.Maui.Graphics;
 namespace PrivaVio.MAUI.Dialogs;
 
 /// <summary>
-/// Модальные окна приложения: один код и один внешний вид.
+/// The app's modal dialogs: one implementation and one look.
 /// </summary>
 public partial class AppDialogs
 {
-    /// <summary>Лист действий графика: доступен владельцу активного графика
-    /// в неархивной группе.</summary>
+    /// <summary>Action sheet for a schedule: offered to the owner of an active schedule
+    /// in a non-archived group.</summary>
     private async Task<bool> SeriesActionAsync(GroupDetailDto group, RecurringSeriesDto s)
     {
         // The same conditions that hide the action sheet also guard against being called for a
@@ -43,9 +43,9 @@ public partial class AppDialogs
     }
 
     /// <summary>
-    /// Редактирование графика: описание, сумма, периодичность, дата начала
-    /// (только если ещё ничего не списано) и окончание. Сумма трат с
-    /// неравными долями не меняется.
+    /// Editing a schedule: description, amount, frequency, start date
+    /// (only while nothing has been booked yet) and end. The amount of expenses
+    /// with unequal shares cannot be changed.
     /// </summary>
     private async Task<bool> EditSeriesAsync(GroupDetailDto group, RecurringSeriesDto s)
     {
@@ -110,11 +110,11 @@ public partial class AppDialogs
         return true;
     }
 
-    /// <summary>Остаток карманных денег со знаком: «взято с запасом» — в минус.</summary>
+    /// <summary>Signed pocket-money balance: an advance (money taken ahead) is negative.</summary>
     private string CreditText(decimal balance, Func<decimal, string> money)
         => string.Format(T(balance < -0.005m ? "allowance_advance" : "allowance_credit"), money(Math.Abs(balance)));
 
-    /// <summary>Выбор участника группы (кроме вышедших) с дополнительным фильтром.</summary>
+    /// <summary>Picker of group members (except those who left), with an extra filter.</summary>
     private Picker MemberPicker(GroupDetailDto group, Func<GroupMemberDto, bool> filter, Guid? selected, out List<GroupMemberDto> members)
     {
         // Members who have left are always excluded before the caller's filter runs.
@@ -128,8 +128,8 @@ public partial class AppDialogs
     }
 
     /// <summary>
-    /// Лист действий карманных денег: кошелёк открыть может каждый, остальные
-    /// действия — тот, кто управляет активной выдачей в неархивной группе.
+    /// Action sheet for pocket money: anyone may open the wallet; the other
+    /// actions are for whoever manages an active allowance in a non-archived group.
     /// </summary>
     private async Task<bool> AllowanceActionAsync(GroupDetailDto group, AllowanceDto a, Guid me)
     {
@@ -171,8 +171,8 @@ public partial class AppDialogs
     }
 
     /// <summary>
-    /// Кошелёк участника: итоги и все движения. Удаляемую запись можно нажать —
-    /// после подтверждения она удаляется, и кошелёк перечитывается.
+    /// A member's wallet: totals and every movement. A deletable entry can be tapped;
+    /// after confirmation it is deleted and the wallet is read again.
     /// </summary>
     private async Task<bool> WalletAsync(GroupDetailDto group, Guid userId, string name)
     {
@@ -245,7 +245,7 @@ public partial class AppDialogs
         }
     }
 
-    /// <summary>Общий счёт для участников без приложения: отметки по каждому.</summary>
+    /// <summary>Shared account for participants without the app: one tick per person.</summary>
     private async Task<bool> SharedAccountsAsync(GroupDetailDto group)
     {
         var managed = group.Members.Where(m => m.IsManaged && m.Status != "left").ToList();
@@ -281,7 +281,7 @@ public partial class AppDialogs
         return changed;
     }
 
-    /// <summary>Разовое пополнение или удержание карманных денег.</summary>
+    /// <summary>One-off top-up or deduction of pocket money.</summary>
     private async Task<bool> AllowanceEntryFormAsync(GroupDetailDto group, AllowanceDto a, string kind)
     {
         var amount = new InputField { Label = T("amount") + " (" + group.Currency + ")", Placeholder = "0,00",
@@ -295,7 +295,7 @@ public partial class AppDialogs
         body.Add(WrapInput(datePicker));
         body.Add(note);
         bool saved = false;
-        // Заголовок — что и кому вносится; подзаголовок — группа.
+        // Title: what is being added and for whom; subtitle: the group.
         string title = string.Format(T(kind == "extra" ? "allowance_extra_title" : "allowance_deduction_title"), a.ChildName);
         var page = new DialogPage(title, group.Name, DialogKind.None, body,
             [new DialogButton("cancel", T("cancel"), DialogButtonRole.Tertiary),

@@ -16,7 +16,7 @@ public static class AppVersion
             .GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == key)?.Value;
 
-    // On Windows the AppxManifest must stay MSIX-numeric (CICD-0028): the package
+    // On Windows the AppxManifest must stay MSIX-numeric: the package
     // version carries the build number and Display the human-readable label from
     // PrivaVioDisplayVersion. Elsewhere VersionString already is "X.Y.Z (build)".
     private static bool IsWindows => DeviceInfo.Current.Platform == DevicePlatform.WinUI;

@@ -1,8 +1,8 @@
 using PrivaVio.Core.DTOs;
 namespace PrivaVio.MAUI.Services;
-// Pytania o feedback i kolejka wysyłki. Stan pytań (ile razy pokazano,
-// ewentualny snooze) żyje na serwerze (POST feedback/prompt-state), a lokalnie
-// trzymana jest tylko kolejka niewysłanych zgłoszeń.
+// Feedback prompts and the send queue. The prompt state (how often shown,
+// any snooze) lives on the server (POST feedback/prompt-state); only the queue
+// of unsent submissions is kept locally.
 public interface IFeedbackPrompts
 {
     Task<bool> ShouldShowSatisfactionAsync();
@@ -170,7 +170,7 @@ public class FeedbackPrompts : IFeedbackPrompts
             Preferences.Default.Set(QueueKey, System.Text.Json.JsonSerializer.Serialize(queue));
     }
 
-    // Stan pytania o satysfakcję pochodzi z serwera, nie z Preferences
+    // The satisfaction prompt state comes from the server, not from Preferences.
     public async Task<bool?> GetSatisfactionEnabledAsync() {
         var state = await GetStateAsync();
         // Null means the state could not be fetched, distinct from enabled or disabled.

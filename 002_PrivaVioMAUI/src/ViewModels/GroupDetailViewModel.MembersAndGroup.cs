@@ -358,7 +358,7 @@ public partial class GroupDetailViewModel : ViewModelBase
         }
     }
 
-    // Li deixa liquidar abans de seguir (compartit amb sortir d'un grup amb deute). Retorna
+    // Offers to settle up before going on (shared with leaving a group while in debt). Returns
     // "cancel"/"proceed"/"settle".
     private async Task<string> SettleFirstAsync(string title, string message, string proceedText)
     {

@@ -10,7 +10,7 @@ using PrivaVio.MAUI.Services;
 namespace PrivaVio.MAUI.ViewModels;
 
 /// <summary>
-/// Screen 4 — "Todos tus grupos": fetches the user's groups, splits them into active and
+/// Fetches the user's groups, splits them into active and
 /// archived sections, and resolves a card image for each. Also drives the three header
 /// actions (new group / join by code / add expense).
 /// </summary>
@@ -116,15 +116,14 @@ public partial class GroupsViewModel : ViewModelBase
         };
 
         if (!string.IsNullOrWhiteSpace(imageUrl))
-            _ = LoadCardImageAsync(card, imageUrl!);
+            _ = LoadCardImageAsync(card, imageUrl);
 
         return card;
     }
 
     private static async Task LoadCardImageAsync(GroupCard card, string url)
     {
-        var source = await RemoteImages.LoadAsync(url);
-        var image = source;
+        var image = await RemoteImages.LoadAsync(url);
         // Image is assigned on the main thread because the card is bound to the UI.
         Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() => card.Image = image);
     }
