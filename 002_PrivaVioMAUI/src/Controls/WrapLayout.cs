@@ -28,7 +28,7 @@ public class WrapLayout : Layout
         /// <summary>
         /// Collapsed children take no space at all, while Hidden ones still count.
         /// </summary>
-        private List<IView> Visible() => Enumerable.ToList(owner.Where(v => v.Visibility != Visibility.Collapsed));
+        private List<IView> Visible() => owner.Where(v => v.Visibility != Visibility.Collapsed).ToList();
 
         private bool FitsOnOneLine(List<IView> items, double width)
         {

@@ -48,7 +48,7 @@ public partial class AppDialogs
         dateBox.CheckedChanged += (_, e) => datePicker.IsVisible = e.Value;
         var notes = new Editor { Text = existing?.Notes ?? string.Empty, Placeholder = T("notes_optional"), AutoSize = EditorAutoSizeOption.TextChanges };
         var participantsError = new Label { FontSize = 12, TextColor = Brand.Danger, IsVisible = false };
-        var boxes = new List<(GroupMemberDto, CheckBox)>();
+        var boxes = new List<(GroupMemberDto Member, CheckBox Box)>();
         var body = new VerticalStackLayout { Spacing = 12 };
         body.Add(nameField);
         body.Add(dateRow); body.Add(WrapInput(datePicker));
@@ -77,7 +77,7 @@ public partial class AppDialogs
 
             // Participants are taken in checkbox order; an activity without at least one
             // participant is never sent.
-            var participantIds = boxes.Where(b => b.Item2.IsChecked).Select(b => b.Item1.UserId).ToList();
+            var participantIds = boxes.Where(b => b.Box.IsChecked).Select(b => b.Member.UserId).ToList();
             if (participantIds.Count == 0)
             {
                 participantsError.Text = T("participants_required");
@@ -87,7 +87,7 @@ public partial class AppDialogs
 
             var request = new SaveActivityRequest(
                 nameField.Text.Trim(),
-                dateBox.IsChecked ? AsUtcDate(datePicker.Date ?? DateTime.Today) : (DateTime?)null,
+                dateBox.IsChecked ? AsUtcDate(datePicker.Date ?? DateTime.Today) : null,
                 string.IsNullOrWhiteSpace(notes.Text) ? null : notes.Text.Trim(),
                 participantIds);
 

@@ -30,8 +30,8 @@ public partial class AppDialogs
         {
             ItemsSource = new[] { T("allowance_second_none") }
                 .Concat(secondCandidates.Select(m => m.DisplayName)).ToList(),
-            SelectedIndex = preselectedSecond is { } sg
-                ? Math.Max(0, secondCandidates.FindIndex(m => m.UserId == sg) + 1) : 0
+            SelectedIndex = preselectedSecond is { } secondId
+                ? Math.Max(0, secondCandidates.FindIndex(m => m.UserId == secondId) + 1) : 0
         };
 
         // No recorded instalment yet (the start date has never moved) unlocks a chance to put the
@@ -161,11 +161,11 @@ public partial class AppDialogs
                 new DialogButton("send", T("send_invite"), DialogButtonRole.Primary,
                     async () =>
                     {
-                        (response, var result) = await _api.InviteMemberAsync(groupId,
+                        (response, var error) = await _api.InviteMemberAsync(groupId,
                             new InviteMemberRequest(emailField.Text.Trim()));
                         // A null response means the request failed; the toast shows the reason and
                         // returning false keeps the dialog open for another try.
-                        if (response == null) { await Toast(string.Empty, result); return false; }
+                        if (response == null) { await Toast(string.Empty, error); return false; }
                         return true;
                     })
             ], closeOnBackdrop: true, maxWidth: 480);
@@ -173,10 +173,10 @@ public partial class AppDialogs
         // validation and close rule.
         emailField.ReturnCommand = new Command(async () => _ = await _dialogs.ActivateAsync("send"));
         FocusOnAppear(page, emailField);
-        var sent = await _dialogs.ShowAsync(page);
+        var choice = await _dialogs.ShowAsync(page);
         // Covers both cancel and a dismissal before any successful send, when response is still
         // null.
-        if (sent != "send" || response == null) return false;
+        if (choice != "send" || response == null) return false;
 
         var emailFailed = !response.EmailSent;
         var resultBody = new VerticalStackLayout { Spacing = 12 };

@@ -42,38 +42,38 @@ public partial class AppDialogs
         }
     }
 
-    private async Task<bool> HandleDisputeAsync(DisputeDto d)
+    private async Task<bool> HandleDisputeAsync(DisputeDto dispute)
     {
         var details = DetailsView.Create(
-            (T("description"), d.ExpenseDescription),
-            (T("date"), _loc.FormatDate(d.ExpenseDate)),
-            (T("dispute_reason"), T($"dispute_reason_{d.Reason}")),
-            (T("dispute_message"), string.IsNullOrWhiteSpace(d.Message) ? "–" : d.Message));
+            (T("description"), dispute.ExpenseDescription),
+            (T("date"), _loc.FormatDate(dispute.ExpenseDate)),
+            (T("dispute_reason"), T($"dispute_reason_{dispute.Reason}")),
+            (T("dispute_message"), string.IsNullOrWhiteSpace(dispute.Message) ? "–" : dispute.Message));
         var buttons = new List<DialogButton> { new("cancel", T("cancel"), DialogButtonRole.Tertiary) };
-        if (d.CanWithdraw) buttons.Add(new("withdraw", T("dispute_withdraw"), DialogButtonRole.Secondary));
-        if (d.CanResolve)
+        if (dispute.CanWithdraw) buttons.Add(new("withdraw", T("dispute_withdraw"), DialogButtonRole.Secondary));
+        if (dispute.CanResolve)
         {
             buttons.Add(new("reject", T("dispute_reject"), DialogButtonRole.Secondary));
             // When the participant can be removed, accepting and removing are one action, so the
             // plain accept button is not shown at the same time.
-            buttons.Add(new(d.CanRemoveParticipant ? "remove" : "accept",
-                d.CanRemoveParticipant
-                    ? string.Format(T("dispute_accept_remove"), d.RaisedByName)
+            buttons.Add(new(dispute.CanRemoveParticipant ? "remove" : "accept",
+                dispute.CanRemoveParticipant
+                    ? string.Format(T("dispute_accept_remove"), dispute.RaisedByName)
                     : T("dispute_accept"), DialogButtonRole.Primary));
         }
 
         // Members who can only withdraw or look see a waiting message instead of the hint about
         // resolving.
-        var message = d.CanResolve
-            ? d.CanRemoveParticipant ? T("dispute_handle_remove_hint") : T("dispute_handle_hint")
+        var message = dispute.CanResolve
+            ? dispute.CanRemoveParticipant ? T("dispute_handle_remove_hint") : T("dispute_handle_hint")
             : T("dispute_waiting");
-        var choice = await _dialogs.ShowAsync(new DialogPage(string.Format(T("dispute_from"), d.RaisedByName),
+        var choice = await _dialogs.ShowAsync(new DialogPage(string.Format(T("dispute_from"), dispute.RaisedByName),
             message, DialogKind.Question, details, buttons, true, true, 560));
 
         switch (choice)
         {
             case "withdraw":
-                if (await _api.PostAsync<object, object>($"disputes/{d.Id}/withdraw", new { }) != null) return true;
+                if (await _api.PostAsync<object, object>($"disputes/{dispute.Id}/withdraw", new { }) != null) return true;
                 break;
             case "reject":
             {
@@ -81,7 +81,7 @@ public partial class AppDialogs
                     T("dispute_reject_hint"), confirmText: T("dispute_reject"));
                 // Cancelling the note prompt drops the whole rejection without calling the server.
                 if (note == null) return false;
-                if (await _api.PostAsync<ResolveDisputeRequest, DisputeDto>($"disputes/{d.Id}/resolve",
+                if (await _api.PostAsync<ResolveDisputeRequest, DisputeDto>($"disputes/{dispute.Id}/resolve",
                         new ResolveDisputeRequest("reject", note, false)) != null) return true;
                 break;
             }
@@ -89,7 +89,7 @@ public partial class AppDialogs
             case "remove":
             {
                 var removePerson = choice == "remove";
-                if (await _api.PostAsync<ResolveDisputeRequest, DisputeDto>($"disputes/{d.Id}/resolve",
+                if (await _api.PostAsync<ResolveDisputeRequest, DisputeDto>($"disputes/{dispute.Id}/resolve",
                         new ResolveDisputeRequest("accept", null, removePerson)) != null)
                 {
                     // After a removal there is nothing left to edit, so the edit notice only

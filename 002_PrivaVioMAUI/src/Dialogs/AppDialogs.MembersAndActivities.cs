@@ -16,22 +16,22 @@ public partial class AppDialogs
     /// A payment request for a debt the starter owes, or, when onBehalf, a debt the starter
     /// is collecting on someone's behalf. After the first request it turns into a reminder,
     /// with a hint while the last one is less than a week old.
-    private Microsoft.Maui.Controls.View PaymentRequestBlock(System.Guid groupId, string groupName,
-        string currency, SettlementSuggestionDto s, bool onBehalf)
+    private View PaymentRequestBlock(Guid groupId, string groupName,
+        string currency, SettlementSuggestionDto suggestion, bool onBehalf)
     {
         // The key is per group and per from/to pair, so each debt direction keeps its own reminder
         // history.
-        var reminderKey = $"{groupId}_{s.FromUserId}_{s.ToUserId}";
+        var reminderKey = $"{groupId}_{suggestion.FromUserId}_{suggestion.ToUserId}";
         var lastReminder = ShareHelper.LastReminder(reminderKey);
-        var amount = _loc.FormatMoney(s.Amount, currency);
+        var amount = _loc.FormatMoney(suggestion.Amount, currency);
         // With no earlier mark this is a first request, with a separate wording when collecting on
         // someone's behalf; after that it becomes a reminder, which uses one wording for both
         // cases.
         var text = lastReminder is null
             ? onBehalf
-                ? string.Format(T("share_request_text_for"), s.FromUserName, amount, groupName, s.ToUserName)
-                : string.Format(T("share_request_text"), s.FromUserName, amount, groupName)
-            : string.Format(T("share_reminder_text"), s.FromUserName, amount, groupName);
+                ? string.Format(T("share_request_text_for"), suggestion.FromUserName, amount, groupName, suggestion.ToUserName)
+                : string.Format(T("share_request_text"), suggestion.FromUserName, amount, groupName)
+            : string.Format(T("share_reminder_text"), suggestion.FromUserName, amount, groupName);
 
         var block = new VerticalStackLayout { Spacing = 8 };
         block.Add(new Label { Text = T("share_request"), FontFamily = "InterMedium", FontSize = 14, TextColor = Brand.DeepTeal });
@@ -411,7 +411,7 @@ public partial class AppDialogs
             Placeholder = T("dispute_message_placeholder"),
             AutoSize = EditorAutoSizeOption.TextChanges,
             MinimumHeightRequest = 72,
-            MaxLength = 1000,
+            MaxLength = DisputeRules.MaxMessageLength,
         };
         var error = new Label
         {

@@ -1,6 +1,7 @@
 using PrivaVio.MAUI.Controls;
 using PrivaVio.Core.Localization;
 using PrivaVio.Core.Utilities;
+using PrivaVio.Core.Services;
 
 namespace PrivaVio.MAUI.Dialogs
 {
@@ -68,7 +69,7 @@ namespace PrivaVio.MAUI.Dialogs
                 {
                     Label = owner.T("name"), Text = name ?? "",
                     Placeholder = owner.T("participant_name_placeholder"),
-                    Icon = "\uE19F", MaxLength = 100,
+                    Icon = "\uE19F", MaxLength = ParticipantRules.MaxNameLength,
                 };
 
                 _email = new PrivaVio.MAUI.Controls.InputField
@@ -82,7 +83,7 @@ namespace PrivaVio.MAUI.Dialogs
                 _note = new PrivaVio.MAUI.Controls.InputField
                 {
                     Label = owner.T("participant_note"), Text = note ?? "",
-                    Placeholder = owner.T("participant_note_placeholder"), MaxLength = 200,
+                    Placeholder = owner.T("participant_note_placeholder"), MaxLength = ParticipantRules.MaxNoteLength,
                 };
 
                 _language = new Picker

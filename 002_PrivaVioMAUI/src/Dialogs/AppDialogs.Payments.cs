@@ -100,7 +100,6 @@ public partial class AppDialogs
 
                 if (hasIban)
                 {
-                    var ibanRef = remittance;
                     details.Add(new Label
                     {
                         Text = holder,
@@ -110,7 +109,7 @@ public partial class AppDialogs
                     });
                     details.Add(CopyRow(IbanValidator.Format(payee!.Iban), false));
                     details.Add(new Label
-                        { Text = string.Format(T("payment_reference"), ibanRef), FontSize = 13, TextColor = Brand.TextSecondary });
+                        { Text = string.Format(T("payment_reference"), remittance), FontSize = 13, TextColor = Brand.TextSecondary });
 
                     var copyButtons = new WrapLayout { Spacing = 8 };
                     var copyAmount = SmallSecondaryButton(T("copy_amount"));
@@ -119,7 +118,7 @@ public partial class AppDialogs
                     // synchronous.
                     copyAmount.Clicked += (_, _) => _ = Copy(suggestion.Amount.ToString("0.00", culture));
                     var copyRef = SmallSecondaryButton(T("copy_reference"));
-                    copyRef.Clicked += (_, _) => _ = Copy(ibanRef);
+                    copyRef.Clicked += (_, _) => _ = Copy(remittance);
                     var copyAll = SmallSecondaryButton(T("copy_all_details"));
                     copyAll.Clicked += (_, _) => _ = Copy(string.Format(T("iban_details"), holder, IbanValidator.Format(payee.Iban)!, suggestion.Amount.ToString("0.00", culture), currency));
                     copyButtons.Add(copyAmount);
@@ -132,7 +131,7 @@ public partial class AppDialogs
                     if (string.Equals(currency, "EUR", StringComparison.OrdinalIgnoreCase))
                     {
                         qr = new Image { WidthRequest = 200, HeightRequest = 200, Aspect = Aspect.AspectFit, HorizontalOptions = LayoutOptions.Center,
-                            Source = PaymentQr.Create(EpcQrPayload.Build(holder, payee.Iban, suggestion.Amount, ibanRef)) };
+                            Source = PaymentQr.Create(EpcQrPayload.Build(holder, payee.Iban, suggestion.Amount, remittance)) };
                         SemanticProperties.SetDescription(qr, T("sepa_qr"));
                         var qrBlock = new VerticalStackLayout { Spacing = 6, HorizontalOptions = LayoutOptions.Center };
                         qrBlock.Add(new Border
@@ -229,7 +228,7 @@ public partial class AppDialogs
                 // The error is cleared on every attempt so that a stale message never outlives a
                 // corrected entry.
                 amountField.ErrorText = string.Empty;
-                if (!AmountParser.TryParse(amountField.Text, out var a) || a <= 0)
+                if (!AmountParser.TryParse(amountField.Text, out var amount) || amount <= 0)
                 {
                     amountField.ErrorText = T("amount_invalid");
                     return false;
@@ -237,18 +236,18 @@ public partial class AppDialogs
                 // Rounding to two decimals first means the overpayment check, the confirmation text
                 // and the posted amount all use the same value; for example, 10.004 becomes 10.00 and
                 // is not treated as an overpayment against 10.00.
-                a = Math.Round(a, 2);
+                amount = Math.Round(amount, 2);
                 // A confirmation is asked for only when the rounded amount exceeds the suggestion by
                 // at least one cent. Declining it leaves the sheet open with nothing posted.
-                if (a - suggestion.Amount >= 0.01m
+                if (amount - suggestion.Amount >= 0.01m
                     && !await _dialogs.ConfirmAsync(T("overpay_title"),
-                        string.Format(T("effect_overpaid"), _loc.FormatMoney(a - suggestion.Amount, currency),
+                        string.Format(T("effect_overpaid"), _loc.FormatMoney(amount - suggestion.Amount, currency),
                                       suggestion.ToUserName), T("record_payment_cta"), null, false, null,
                         DialogKind.Warning))
                     return false;
                 // The method is set to "transfer" only when the payee has an IBAN on file; otherwise
                 // it is left null.
-                var request = new CreateSettlementRequest(groupId, suggestion.ToUserId, a, null,
+                var request = new CreateSettlementRequest(groupId, suggestion.ToUserId, amount, null,
                     payee?.Iban != null ? "transfer" : null,
                     suggestion.FromUserId);
                 var created = await _api.PostAsync<CreateSettlementRequest, object>("settlements", request);

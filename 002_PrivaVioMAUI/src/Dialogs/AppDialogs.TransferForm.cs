@@ -91,10 +91,10 @@ public partial class AppDialogs
             var choice = RepeatChoicesAll[Math.Max(0, repeat.SelectedIndex)];
             var request = new CreateRecurringRequest(
                 "transfer",
-                choice.Item2,
-                choice.Item3,
+                choice.Frequency,
+                choice.Interval,
                 AsUtcDate(startPicker.Date ?? DateTime.Today),
-                endBox.IsChecked ? AsUtcDate(endPicker.Date ?? DateTime.Today) : (DateTime?)null,
+                endBox.IsChecked ? AsUtcDate(endPicker.Date ?? DateTime.Today) : null,
                 null,
                 fromId,
                 toId,

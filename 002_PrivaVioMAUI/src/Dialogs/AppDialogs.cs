@@ -166,10 +166,9 @@ public partial class AppDialogs
         if (result != "save") return null;
 
         // Local calendar days travel as UTC dates.
-        var selectedCurrency = picker.SelectedIndex >= 0 ? currencies[picker.SelectedIndex].Code : _loc.CurrentCurrency;
+        var groupCurrency = picker.SelectedIndex >= 0 ? currencies[picker.SelectedIndex].Code : _loc.CurrentCurrency;
         var groupName = nameField.Text.Trim();
         var groupDescription = string.IsNullOrWhiteSpace(descriptionField.Text) ? null : descriptionField.Text.Trim();
-        var groupCurrency = selectedCurrency;
         // SelectedIndex is -1 when the picker has nothing selected; Math.Max clamps that to the
         // first kind, the same fallback used when the picker was first filled.
         var groupKind = kinds[Math.Max(0, kindPicker.SelectedIndex)];
@@ -372,7 +371,7 @@ public partial class AppDialogs
         var list = new VerticalStackLayout { Spacing = 4 };
         var addField = new InputField
         {
-            Placeholder = T("new_category_placeholder"), Icon = "\uE183", MaxLength = 60
+            Placeholder = T("new_category_placeholder"), Icon = "\uE183", MaxLength = PlanLimits.MaxCategoryNameLength
         };
         var addButton = new Button { Text = T("add") };
         ApplyStyle(addButton, "SecondaryButton");
@@ -481,7 +480,7 @@ public partial class AppDialogs
                 FontSize = 14
             };
             ApplyStyle(action, "DangerButton"); ApplyStyle(action, "IconButton");
-            action.BackgroundColor = Color.FromArgb("#FDECE4");
+            action.BackgroundColor = Brand.CoralTint;
             // The screen-reader text uses the raw category name, while the visible label shows the
             // localized name.
             SemanticProperties.SetDescription(action, $"{T("delete_category")} {category.Name}");

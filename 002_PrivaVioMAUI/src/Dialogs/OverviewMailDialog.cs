@@ -136,7 +136,7 @@ public partial class OverviewMailDialog
         // The counter follows the text length. NewTextValue can be null, which is counted as 0.
         message.TextChanged += (_, e) => messageCount.Text = $"{e.NewTextValue?.Length ?? 0} / 500";
 
-        PrivaVio.Core.DTOs.SendOverviewEmailRequest BuildRequest(bool forPreview)
+        SendOverviewEmailRequest BuildRequest(bool forPreview)
         {
             // Out-of-range picker indexes are clamped: -1 (nothing picked) maps to 0, which is
             // Period.All. The period list above must stay in the same order as the Period enum,
@@ -145,7 +145,7 @@ public partial class OverviewMailDialog
             var ids = items.Where(i => i.IsSelected).Select(i => i.Member.UserId).ToList();
             // A preview gets null recipient ids, so it never depends on the current selection.
             // Only a send carries the selected user ids.
-            return new PrivaVio.Core.DTOs.SendOverviewEmailRequest(
+            return new SendOverviewEmailRequest(
                 forPreview ? null : ids,
                 from,
                 to,
@@ -155,7 +155,7 @@ public partial class OverviewMailDialog
         }
 
         // Filled by the send button and evaluated once the dialog has closed.
-        PrivaVio.Core.DTOs.SendOverviewEmailResponse? result = null;
+        SendOverviewEmailResponse? result = null;
         string? sendError = null;
         int? sendStatus = null;
 
@@ -187,7 +187,7 @@ public partial class OverviewMailDialog
                 new DialogButton("cancel", T("cancel"), DialogButtonRole.Tertiary),
                 new DialogButton("preview", T("overview_preview"), DialogButtonRole.Secondary, async () =>
                 {
-                    var preview = await _api.PostAsync<PrivaVio.Core.DTOs.SendOverviewEmailRequest, OverviewEmailPreviewDto>($"groups/{groupId}/overview-email/preview", BuildRequest(forPreview: true));
+                    var preview = await _api.PostAsync<SendOverviewEmailRequest, OverviewEmailPreviewDto>($"groups/{groupId}/overview-email/preview", BuildRequest(forPreview: true));
                     if (preview == null)
                     {
                         await _dialogs.ErrorAsync(_api.LastError);
@@ -222,7 +222,7 @@ public partial class OverviewMailDialog
                         // Every outcome is stored rather than reported here. Returning true closes
                         // the dialog, and the stored outcome is evaluated once ShowAsync has
                         // returned "send".
-                        result = await _api.PostAsync<PrivaVio.Core.DTOs.SendOverviewEmailRequest, SendOverviewEmailResponse>($"groups/{groupId}/overview-email", request);
+                        result = await _api.PostAsync<SendOverviewEmailRequest, SendOverviewEmailResponse>($"groups/{groupId}/overview-email", request);
                         // LastError and LastStatusCode are read right after the call, before any
                         // other API request can replace them.
                         sendError = _api.LastError;
@@ -266,7 +266,7 @@ public partial class OverviewMailDialog
             return true;
         }
 
-        var details = DetailsView.Create(result.Failures.Select(f => (Title: f.Name, Body: f.Error)));
+        var details = DetailsView.Create(result.Failures.Select(f => (f.Name, f.Error)));
         var page = new DialogPage(
             T("overview_partly_sent_title"),
             string.Format(T("overview_partly_sent_body"), result.Sent, result.Failed),

@@ -51,8 +51,7 @@ public class PrintDialog
             if (activities.Count > 0)
                 options.Insert(4, new DialogOption("activity", T("print_activity"), "\uE347",
                                                     false, T("print_activity_hint")));
-            var picked = await _dialogs.ChooseAsync(T("print_title"), options, T("print_intro"));
-            kind = picked;
+            kind = await _dialogs.ChooseAsync(T("print_title"), options, T("print_intro"));
             // A dismissed chooser returns null and nothing further is built.
             if (kind is null) return;
         }
@@ -263,9 +262,8 @@ public class PrintDialog
             return true;
         }
 
-        string title;
         // Any other kind falls back to the summary title.
-        title = kind switch
+        var title = kind switch
         {
             "expenses" => T("print_expenses"), "personal" => T("print_personal"),
             "monthly"  => T("print_monthly"),  "activity" => T("print_activity"),

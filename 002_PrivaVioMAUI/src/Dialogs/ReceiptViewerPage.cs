@@ -8,8 +8,8 @@ using Microsoft.Maui.ApplicationModel.DataTransfer;
 namespace PrivaVio.MAUI.Dialogs;
 
 /// <summary>
-/// Vollbild-Ansicht der Belege (Beschreibung · Datum · Betrag) mit Pinch-Zoom,
-/// Pan und Doppeltipp; ungezoomt blättert ein waagrechter Strich zum Nachbarn.
+/// Full-screen view of the receipts (description · date · amount) with pinch zoom,
+/// pan and double tap; when not zoomed, a horizontal swipe moves to the neighbouring receipt.
 /// </summary>
 public sealed class ReceiptViewerPage : ContentPage
 {
@@ -65,8 +65,8 @@ public sealed class ReceiptViewerPage : ContentPage
         var zoomIn = RoundButton("\uE1B6", T("zoom_in"), () => ZoomTo(_scale * 1.4));
         var close = RoundButton("\uE1B2", T("viewer_close"), () => _ = CloseAsync(null));
 
-        // Oben: Zähler links, Aktionen rechts; unten: Infoleiste mit Beschreibung,
-        // Datum·wer, Betrag und dem Direktsprung in diesen Beleg.
+        // Top: counter on the left, actions on the right; bottom: info bar with description,
+        // date · who, amount and the button that jumps straight to this receipt's expense.
         var top = new Grid { Padding = new Thickness(16, 12), ColumnSpacing = 8 };
         top.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         top.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
@@ -79,21 +79,21 @@ public sealed class ReceiptViewerPage : ContentPage
         top.Add(_share, 3, 0);
         top.Add(close, 4, 0);
 
-        var pan = new BoxView { Color = Colors.Transparent };
+        var gestureLayer = new BoxView { Color = Colors.Transparent };
         var pinch = new PinchGestureRecognizer();
         pinch.PinchUpdated += OnPinch;
         var panGesture = new PanGestureRecognizer();
         panGesture.PanUpdated += OnPan;
-        var taps = new TapGestureRecognizer { NumberOfTapsRequired = 2 };
+        var doubleTap = new TapGestureRecognizer { NumberOfTapsRequired = 2 };
         // Double tap toggles between fit (1) and 2.5x; any zoom above 1 returns to fit.
-        taps.Tapped += (_, _) => ZoomTo(_scale > 1 ? 1 : 2.5);
-        pan.GestureRecognizers.Add(pinch);
-        pan.GestureRecognizers.Add(panGesture);
-        pan.GestureRecognizers.Add(taps);
+        doubleTap.Tapped += (_, _) => ZoomTo(_scale > 1 ? 1 : 2.5);
+        gestureLayer.GestureRecognizers.Add(pinch);
+        gestureLayer.GestureRecognizers.Add(panGesture);
+        gestureLayer.GestureRecognizers.Add(doubleTap);
 
         _stage = new Grid { IsClippedToBounds = true };
         _stage.Add(_image);
-        _stage.Add(pan);
+        _stage.Add(gestureLayer);
         _stage.Add(new VerticalStackLayout { Children = { _busy, _error }, VerticalOptions = LayoutOptions.Center, HorizontalOptions = LayoutOptions.Center });
         _prev.HorizontalOptions = LayoutOptions.Start; _prev.VerticalOptions = LayoutOptions.Center; _prev.Margin = new Thickness(12, 0);
         _next.HorizontalOptions = LayoutOptions.End; _next.VerticalOptions = LayoutOptions.Center; _next.Margin = new Thickness(12, 0);
@@ -123,8 +123,8 @@ public sealed class ReceiptViewerPage : ContentPage
         Show();
     }
 
-    /// <summary>Zeigt die Belegansicht; liefert den geöffneten Beleg (zum
-    /// Direktsprung in den Verlauf) oder null beim reinen Schließen.</summary>
+    /// <summary>Shows the receipt viewer; returns the opened receipt (to jump straight
+    /// to it in the history) or null when it was simply closed.</summary>
     public static async Task<ExpenseRow?> ShowAsync(IApiService api, ILocalizationService loc,
         IReadOnlyList<ExpenseRow> rows, int index)
     {
@@ -190,7 +190,7 @@ public sealed class ReceiptViewerPage : ContentPage
         _ = LoadAsync(row);
     }
 
-    // ---- Laden + Cache ----
+    // ---- Loading + cache ----
 
     private static string KeyOf(ExpenseRow row) => $"{row.Source.Id:N}";
 
@@ -206,7 +206,7 @@ public sealed class ReceiptViewerPage : ContentPage
         // Reference check: if the user paged away during the fetch, this result is dropped so it
         // cannot overwrite the newer receipt or its spinner.
         if (!ReferenceEquals(_rows[_index], row))
-            return; // zwischenzeitlich weitergeblättert
+            return;
         _busy.IsRunning = _busy.IsVisible = false;
         if (bytes is not { Length: > 0 })
         {
@@ -219,7 +219,7 @@ public sealed class ReceiptViewerPage : ContentPage
         // The factory creates a new stream per call, so the image can be decoded again from the
         // same bytes.
         _image.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
-        // Nachbarn vorausladen, damit Blättern sofort ein Bild zeigt.
+        // Preload the neighbouring receipts so paging shows an image at once.
         foreach (var neighbour in (int[])[_index + 1, _index - 1])
             if (neighbour >= 0 && neighbour < _rows.Count)
                 _ = FetchAsync(_rows[neighbour]);
@@ -330,7 +330,7 @@ public sealed class ReceiptViewerPage : ContentPage
                 }
                 break;
             case GestureStatus.Completed:
-                // Ungezoomt blättert ein deutlich waagrechter Strich zum Nachbarn.
+                // When not zoomed, a clearly horizontal swipe moves to the neighbouring receipt.
                 if (_scale <= 1 && Math.Abs(_panX) > 60 && Math.Abs(_panX) > Math.Abs(_panY))
                     Go(_panX < 0 ? 1 : -1);
                 break;
@@ -354,7 +354,7 @@ public sealed class ReceiptViewerPage : ContentPage
         _image.TranslationY = _y;
     }
 
-    // ---- Schließen ----
+    // ---- Closing ----
 
     protected override bool OnBackButtonPressed()
     {
@@ -381,7 +381,7 @@ public sealed class ReceiptViewerPage : ContentPage
                 await Navigation.PopModalAsync(false);
             DialogPage.MarkClosed();
         }
-        catch { /* bereits geschlossen */ }
+        catch { /* already closed */ }
         finally
         {
             // Always completes the result, even if the pop threw, so ShowAsync never hangs.

@@ -105,7 +105,7 @@ public class DialogService : IDialogService
         {
             new PrivaVio.MAUI.Dialogs.DialogButton("cancel", T("cancel"), PrivaVio.MAUI.Dialogs.DialogButtonRole.Tertiary),
             new PrivaVio.MAUI.Dialogs.DialogButton("confirm", confirmText ?? T("ok"), PrivaVio.MAUI.Dialogs.DialogButtonRole.Primary,
-                (Func<Task<bool>>)Validate),
+                Validate),
         });
 
         // Enter on a single-line field confirms the dialog.

@@ -48,7 +48,7 @@ public static class GoogleSignIn
         // Windows uses a loopback listener that the browser redirects to;
         // other platforms return through the callback URI.
         var desktop = DeviceInfo.Current.Platform == DevicePlatform.WinUI;
-        var listener = (TcpListener?)null;
+        TcpListener? listener = null;
         try
         {
             var query = $"challenge={challenge}&language={Uri.EscapeDataString(language)}";

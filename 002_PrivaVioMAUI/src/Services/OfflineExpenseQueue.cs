@@ -66,10 +66,10 @@ public sealed class OfflineExpenseQueue : IOfflineExpenseQueue
     /// This is Guid.Empty when nobody is signed in or the id does not parse, and FlushAsync then
     /// sends nothing.
     /// </summary>
-    private Guid CurrentUser => Guid.TryParse(_auth.CurrentUserId, out var id) ? id : Guid.Empty;
+    private Guid CurrentUserId => Guid.TryParse(_auth.CurrentUserId, out var id) ? id : Guid.Empty;
 
     public IReadOnlyList<PendingExpense> ForGroup(Guid groupId) =>
-        _items.Where(i => i.GroupId == groupId && i.UserId == CurrentUser).ToList();
+        _items.Where(i => i.GroupId == groupId && i.UserId == CurrentUserId).ToList();
 
     public async Task AddAsync(PendingExpense item)
     {
@@ -109,7 +109,7 @@ public sealed class OfflineExpenseQueue : IOfflineExpenseQueue
 
     public async Task<int> FlushAsync()
     {
-        var user = CurrentUser;
+        var user = CurrentUserId;
         if (user == Guid.Empty
             || _items.All(i => i.UserId != user)
             || Connectivity.Current.NetworkAccess != NetworkAccess.Internet)

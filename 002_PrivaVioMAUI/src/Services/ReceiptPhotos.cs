@@ -19,7 +19,7 @@ public static class ReceiptPhotos
         await using var source = await photo.OpenReadAsync();
         using var buffer = new MemoryStream();
         await source.CopyToAsync(buffer);
-        if (buffer.Length == 0 || buffer.Length > 15 * 1024 * 1024) return null;
+        if (buffer.Length == 0 || buffer.Length > ReceiptRules.MaxBytes) return null;
 
         var bytes = buffer.ToArray();
         var type = ReceiptRules.DetectContentType(bytes);

@@ -66,10 +66,10 @@ public class UpdateService : IUpdateService
 
             var info = new AppVersionInfo
             {
-                LatestVersion = root.TryGetProperty("latestVersion", out var lv) ? lv.GetString() ?? CurrentVersion : CurrentVersion,
-                LatestBuild = root.TryGetProperty("latestBuild", out var lb) && lb.TryGetInt32(out var lbi) ? lbi : 0,
-                ReleaseNotes = root.TryGetProperty("releaseNotes", out var rn) ? rn.GetString() : null,
-                DownloadPage = root.TryGetProperty("downloadPage", out var dp) ? dp.GetString() : "https://downloads.example/#download"
+                LatestVersion = root.TryGetProperty("latestVersion", out var latestVersion) ? latestVersion.GetString() ?? CurrentVersion : CurrentVersion,
+                LatestBuild = root.TryGetProperty("latestBuild", out var latestBuild) && latestBuild.TryGetInt32(out var buildNumber) ? buildNumber : 0,
+                ReleaseNotes = root.TryGetProperty("releaseNotes", out var releaseNotes) ? releaseNotes.GetString() : null,
+                DownloadPage = root.TryGetProperty("downloadPage", out var downloadPage) ? downloadPage.GetString() : "https://downloads.example/#download"
             };
 
             if (root.TryGetProperty("downloads", out var downloads))

@@ -239,10 +239,10 @@ public partial class DashboardViewModel : ViewModelBase
             Bars.Clear();
             // Archived groups and groups with no spending are left out, and at most the six
             // largest are kept.
-            var mine2 = groups.Where(g => g.Currency == mainCurrency && !g.IsArchived && g.TotalExpenses > 0m)
+            var chartGroups = groups.Where(g => g.Currency == mainCurrency && !g.IsArchived && g.TotalExpenses > 0m)
                               .OrderByDescending(g => g.TotalExpenses).Take(6).ToList();
-            var maxVal = mine2.Count == 0 ? 0m : mine2.Max(g => g.TotalExpenses);
-            foreach (var g in mine2)
+            var maxVal = chartGroups.Count == 0 ? 0m : chartGroups.Max(g => g.TotalExpenses);
+            foreach (var g in chartGroups)
             {
                 Bars.Add(new ChartBar
                 {

@@ -186,9 +186,9 @@ public partial class GroupDetailViewModel : ViewModelBase
 
         // The viewer pages through only the currently filtered rows that have a receipt and are
         // synced; if the row is not among them, it starts at the first.
-        var paid = Expenses.Where(e => e.Source.HasReceipt && !e.IsPending).ToList();
-        var index = Math.Max(0, paid.IndexOf(row));
-        var chosen = await ReceiptViewerPage.ShowAsync(_apiService, Localization, paid, index);
+        var withReceipt = Expenses.Where(e => e.Source.HasReceipt && !e.IsPending).ToList();
+        var index = Math.Max(0, withReceipt.IndexOf(row));
+        var chosen = await ReceiptViewerPage.ShowAsync(_apiService, Localization, withReceipt, index);
         // Picking an expense inside the viewer reopens its action menu.
         if (chosen is not null) await OpenExpenseAsync(chosen);
     }

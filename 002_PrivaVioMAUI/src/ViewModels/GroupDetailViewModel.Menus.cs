@@ -51,8 +51,8 @@ public partial class GroupDetailViewModel : ViewModelBase
         // Leaving is offered in every state. Only deleting depends on a separate right.
         options.Add(new("leave", T("leave_group"), "\uE3DA", true));
         if (CanDelete) options.Add(new("delete", T("delete_group"), "\uE18E", true, T("delete_group_hint")));
-        var r = await _dialogs.ChooseAsync(T("manage_group"), options, GroupName);
-        switch (r)
+        var choice = await _dialogs.ChooseAsync(T("manage_group"), options, GroupName);
+        switch (choice)
         {
             case "edit": await EditGroupAsync(); break;
             case "photo": await ManageGroupPhotoAsync(); break;
@@ -84,8 +84,8 @@ public partial class GroupDetailViewModel : ViewModelBase
         // Managers and the activity's creator get the owner actions. The last argument hides
         // actions that need an active group.
         var owner = CanManage || a.CreatedByUserId == MeId;
-        var r = await _appDialogs.ActivitySummaryAsync(GroupDetail.Id, a.Id, owner, !IsArchived);
-        switch (r)
+        var choice = await _appDialogs.ActivitySummaryAsync(GroupDetail.Id, a.Id, owner, !IsArchived);
+        switch (choice)
         {
             case "add": await _navigator.PushAddExpenseAsync(GroupId, activityId: a.Id); break;
             case "print": await _print.ShowAsync(GroupDetail, new("activity", null, a.Id)); break;

@@ -106,7 +106,7 @@ public partial class SettlementsViewModel : ViewModelBase
 
             // ToDictionary throws on a duplicate UserId. A missing detail gives an empty map, so
             // the photo lookups get null URLs.
-            var members = (detail?.Members ?? new List<GroupMemberDto>()).ToDictionary(m => m.UserId, m => m.AvatarUrl);
+            var avatarByUser = (detail?.Members ?? new List<GroupMemberDto>()).ToDictionary(m => m.UserId, m => m.AvatarUrl);
             _actFor.Clear();
             foreach (var m in detail?.Members ?? new List<GroupMemberDto>())
                 if (m.IsManaged && m.CanManage) _actFor[m.UserId] = m.DisplayName;
@@ -157,39 +157,39 @@ public partial class SettlementsViewModel : ViewModelBase
                 row.WaitingText = involved ? string.Empty : string.Format(T("waiting_for_parties"), s.FromUserName, s.ToUserName);
                 // Photos arrive later through the callback, after the row may already be in
                 // Suggestions.
-                MemberPhotos.Load(_authService, members.GetValueOrDefault(s.FromUserId), image => row.FromPhoto = image);
-                MemberPhotos.Load(_authService, members.GetValueOrDefault(s.ToUserId), image => row.ToPhoto = image);
+                MemberPhotos.Load(_authService, avatarByUser.GetValueOrDefault(s.FromUserId), image => row.FromPhoto = image);
+                MemberPhotos.Load(_authService, avatarByUser.GetValueOrDefault(s.ToUserId), image => row.ToPhoto = image);
                 Suggestions.Add(row);
             }
 
             _allHistory.Clear();
             foreach (var s in historyTask.Result ?? new List<SettlementDto>())
             {
-                var who = Localization.FormatDate(s.SettlementDate);
+                var meta = Localization.FormatDate(s.SettlementDate);
                 if (!string.IsNullOrWhiteSpace(s.CreatedByUserName))
-                    who += " · " + string.Format(T("recorded_by"), s.CreatedByUserName);
-                if (!string.IsNullOrWhiteSpace(s.PaymentMethod)) who += " · " + s.PaymentMethod;
-                if (s.UpdatedAt != null) who += " · " + T("changed");
+                    meta += " · " + string.Format(T("recorded_by"), s.CreatedByUserName);
+                if (!string.IsNullOrWhiteSpace(s.PaymentMethod)) meta += " · " + s.PaymentMethod;
+                if (s.UpdatedAt != null) meta += " · " + T("changed");
 
                 // Pocket entries are keyed by kind. Each AllowanceKind value needs a
                 // "pocket_row_<kind>" text. Only "deduction" swaps the roles and gets a minus
                 // sign; every other kind shows "+".
                 if (s.AllowanceKind != null)
                 {
-                    var spending = s.AllowanceKind == "deduction";
-                    var personName = spending ? s.ToUserName : s.FromUserName;
-                    var salary = spending ? s.FromUserName : s.ToUserName;
+                    var isDeduction = s.AllowanceKind == "deduction";
+                    var personName = isDeduction ? s.ToUserName : s.FromUserName;
+                    var giverName = isDeduction ? s.FromUserName : s.ToUserName;
                     var date = Localization.FormatDate(s.SettlementDate);
                     _allHistory.Add(new SettlementHistoryRow
                     {
                         Source = s,
-                        Title = string.Format(T("pocket_row_" + s.AllowanceKind), personName, salary),
-                        AmountText = (spending ? "−" : "+") + Localization.FormatMoney(s.Amount, s.Currency),
+                        Title = string.Format(T("pocket_row_" + s.AllowanceKind), personName, giverName),
+                        AmountText = (isDeduction ? "−" : "+") + Localization.FormatMoney(s.Amount, s.Currency),
                         MetaText = string.IsNullOrWhiteSpace(s.Notes) ? date : date + " · " + s.Notes,
                         // Pocket entries can't be changed here.
                         CanChange = false,
                         StatusText = string.Empty,
-                        StatusColor = PrivaVio.MAUI.Controls.Brand.TextSecondary,
+                        StatusColor = Brand.TextSecondary,
                         CanConfirm = false,
                     });
                     // Pocket entries skip the payment row below.
@@ -201,7 +201,7 @@ public partial class SettlementsViewModel : ViewModelBase
                     Source = s,
                     Title = string.Format(T("person_paid_person"), s.FromUserName, s.ToUserName),
                     AmountText = Localization.FormatMoney(s.Amount, s.Currency),
-                    MetaText = who,
+                    MetaText = meta,
                     CanChange = !_isArchived && (_isManager || s.FromUserId == myId || s.ToUserId == myId
                         || s.CreatedByUserId == myId || _actFor.ContainsKey(s.FromUserId) || _actFor.ContainsKey(s.ToUserId)),
                     StatusText = s.Status switch
@@ -241,7 +241,7 @@ public partial class SettlementsViewModel : ViewModelBase
         // Rows outside my involvement, including everything in an archived group, can't be
         // recorded.
         if (!row.InvolvesMe) return;
-        // When the department owner records for a member, that member is who both
+        // When the user records for a managed member, that member is who both
         // parties get asked about – by name, not "the other one".
         var onBehalf = row.ActForPayer ? row.Source.FromUserName
             : row.ActForReceiver ? row.Source.ToUserName : null;

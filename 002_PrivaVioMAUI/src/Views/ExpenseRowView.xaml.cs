@@ -120,7 +120,7 @@ public partial class ExpenseRowView : ContentView
         TableAvatar.IsVisible = CompactAvatar.IsVisible = !show;
         if (BindingContext is ExpenseRow r)
         {
-            ILocalizationService? loc = IPlatformApplication.Current?.Services.GetService(typeof(ILocalizationService)) as ILocalizationService;
+            ILocalizationService? loc = IPlatformApplication.Current?.Services.GetService<ILocalizationService>();
             // Falls back to the bare description when the localization service or its string is
             // unavailable.
             string description = string.Format(loc?.T("receipt_view_of") ?? "{0}", r.Description);
