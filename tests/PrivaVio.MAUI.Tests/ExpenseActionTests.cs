@@ -50,7 +50,7 @@ public class ExpenseActionTests
     }
 
     [Fact(Timeout = 20000)]
-    public async Task J26_expense_asks_for_its_amount_then_is_deleted()
+    public async Task Expense_asks_for_its_amount_then_is_deleted()
     {
         var vm = await Open();
         Api.On("POST", $"expenses/{SupperId}/ask-amount", new { });
@@ -75,7 +75,7 @@ public class ExpenseActionTests
     }
 
     [Fact(Timeout = 20000)]
-    public async Task J27_dispute_an_expense()
+    public async Task Dispute_an_expense()
     {
         var vm = await Open();
         Api.On("POST", $"expenses/{SupperId}/disputes", Objection(Guid.NewGuid(), "Dinner", false, withdraw: true));
@@ -94,7 +94,7 @@ public class ExpenseActionTests
     }
 
     [Fact(Timeout = 20000)]
-    public async Task J28_disputes_are_withdrawn_rejected_and_accepted()
+    public async Task Disputes_are_withdrawn_rejected_and_accepted()
     {
         var vm = await Open();
         Guid w = Guid.NewGuid(), r = Guid.NewGuid(), x = Guid.NewGuid(), a = Guid.NewGuid();
@@ -131,7 +131,7 @@ public class ExpenseActionTests
     }
 
     [Fact(Timeout = 20000)]
-    public async Task J29_guest_link_is_shared_listed_and_revoked()
+    public async Task Guest_link_is_shared_listed_and_revoked()
     {
         var vm = await Open();
         var link = new GuestLinkDto(Guid.NewGuid(), Bob, "Bob", SupperId, "Dinner", DateTime.UtcNow, DateTime.UtcNow.AddDays(30),
@@ -161,7 +161,7 @@ public class ExpenseActionTests
     }
 
     [Fact(Timeout = 20000)]
-    public async Task J30_receipt_is_viewed_and_shared()
+    public async Task Receipt_is_viewed_and_shared()
     {
         var vm = await Open();
         Api.On("GET", $"expenses/{SupperId}/receipt", "RIFF\0\0\0\0WEBPVP8 ");
@@ -178,7 +178,7 @@ public class ExpenseActionTests
     }
 
     [Fact(Timeout = 20000)]
-    public async Task J31_activity_is_added_summarised_edited_and_deleted()
+    public async Task Activity_is_added_summarised_edited_and_deleted()
     {
         var vm = await Open();
         Api.On("POST", $"groups/{OutingId}/activities", Walk("Picnic"));
@@ -215,7 +215,7 @@ public class ExpenseActionTests
     }
 
     [Fact(Timeout = 20000)]
-    public async Task J34_report_is_built_from_the_choices_and_opened()
+    public async Task Report_is_built_from_the_choices_and_opened()
     {
         var vm = await Open();
         Api.On("GET", $"groups/{OutingId}/reports/expenses", "%PDF-1.4 report");
@@ -244,7 +244,7 @@ public class ExpenseActionTests
     }
 
     [Fact(Timeout = 20000)]
-    public async Task J35_overview_mail_is_previewed_then_sent_to_the_chosen()
+    public async Task Overview_mail_is_previewed_then_sent_to_the_chosen()
     {
         var vm = await Open();
         Api.On("POST", $"groups/{OutingId}/overview-email/preview", new OverviewEmailPreviewDto("OutingId overview", "<p>Hi</p>"));

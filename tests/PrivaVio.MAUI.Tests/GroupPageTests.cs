@@ -79,7 +79,7 @@ public class GroupPageTests
     static async Task<Task> Menu(Task run, string label) { await Pick(label); return run; }
 
     [Fact]
-    public async Task J13_open_group_shows_details_balances_plan_own_currency_and_cached_copy_offline()
+    public async Task Open_group_shows_details_balances_plan_own_currency_and_cached_copy_offline()
     {
         await Begin();
         Api.On("GET", "exchange-rates/quote", new ExchangeRateDto("USD", "EUR", 0.5m, DateTime.Today, "ECB"));
@@ -106,7 +106,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J14_filters_show_all_and_pending_amounts_query_the_expense_list()
+    public async Task Filters_show_all_and_pending_amounts_query_the_expense_list()
     {
         await Begin();
         var vm = await Open();
@@ -135,7 +135,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J15_manage_menu_offers_each_action_for_role_and_state()
+    public async Task Manage_menu_offers_each_action_for_role_and_state()
     {
         await Begin();
         var vm = await Open();
@@ -156,7 +156,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J16_edit_group_sends_the_form_and_refuses_an_empty_name()
+    public async Task Edit_group_sends_the_form_and_refuses_an_empty_name()
     {
         // On a device west of UTC, the stored period keeps its days.
         var zone = Environment.GetEnvironmentVariable("TZ");
@@ -193,7 +193,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J17_group_photo_is_uploaded_from_the_picker_and_removed()
+    public async Task Group_photo_is_uploaded_from_the_picker_and_removed()
     {
         await Begin();
         var vm = await Open(SkiDetail());
@@ -218,7 +218,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J18_categories_are_listed_added_and_deleted()
+    public async Task Categories_are_listed_added_and_deleted()
     {
         await Begin();
         var vm = await Open();
@@ -254,7 +254,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J19_invite_code_qr_regenerate_share_and_copy()
+    public async Task Invite_code_qr_regenerate_share_and_copy()
     {
         await Begin();
         var vm = await Open();
@@ -283,7 +283,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J20_invite_member_by_email()
+    public async Task Invite_member_by_email()
     {
         await Begin();
         var vm = await Open();
@@ -299,7 +299,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J21_add_participant_asks_consent_and_adds_despite_an_existing_account()
+    public async Task Add_participant_asks_consent_and_adds_despite_an_existing_account()
     {
         await Begin();
         var vm = await Open();
@@ -326,7 +326,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J22_manage_a_participant_without_the_app()
+    public async Task Manage_a_participant_without_the_app()
     {
         await Begin();
         var vm = await Open();
@@ -400,7 +400,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J23_manage_an_app_member_and_reactivate_an_archived_participant()
+    public async Task Manage_an_app_member_and_reactivate_an_archived_participant()
     {
         await Begin();
         var vm = await Open();
@@ -445,7 +445,7 @@ public class GroupPageTests
     }
 
     [Fact]
-    public async Task J24_archive_unarchive_new_season_leave_and_delete()
+    public async Task Archive_unarchive_new_season_leave_and_delete()
     {
         await Begin();
         var vm = await Open();
